@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace RingHUD {
+namespace VeldeVel {
   // Turns a square RawImage into a disc. The quad is replaced by a triangle fan, so no Mask and no
   // second stencil is needed.
   internal class CircleClip : BaseMeshEffect {

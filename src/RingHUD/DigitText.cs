@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace RingHUD
+namespace VeldeVel
 {
     // MaskableGraphic that draws a string from a baked sprite atlas (FontAtlases, one per
     // NumberFont): glyph slots, spacing and the stroke offset come from the atlas.

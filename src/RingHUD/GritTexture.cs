@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-namespace RingHUD
+namespace VeldeVel
 {
     // Shared grain tile: the skin's grit sprite when present, else seeded 128px value noise
     // on a tileable 8x8 lattice in a light warm gray. Built once and cached.

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace RingHUD {
+namespace VeldeVel {
   // Eight rivets around the map, countersunk into an invisible rim - nothing is drawn but their faces.
   internal class MapRivets : MaskableGraphic {
     protected override void Awake() {
@@ -12,14 +12,14 @@ namespace RingHUD {
 
     protected override void OnPopulateMesh(VertexHelper vh) {
       vh.Clear();
-      if (RingHUDPlugin.Style.Value == FrameStyle.Plain) return;
+      if (VeldeVelPlugin.Style.Value == FrameStyle.Plain) return;
       Rect r = rectTransform.rect;
       // Even 45 degree spacing - the SAME eight angles the skinned studs (MapStuds.cs) sit at. Where the
       // skinned set draws, this set stays hidden - see MapStuds.
       float radius = Mathf.Min(r.width, r.height) * 0.4884f;
       float rivet = Mathf.Max(1.6f, radius * 0.02f);
-      StylePreset pr = StylePreset.Get(RingHUDPlugin.Style.Value);
-      Color cs = RingHUDPlugin.MapRimColor.Value;
+      StylePreset pr = StylePreset.Get(VeldeVelPlugin.Style.Value);
+      Color cs = VeldeVelPlugin.MapRimColor.Value;
       Color cp = pr.Inner.a > 0f ? pr.Inner : RingDecor.Shade(cs, 0.35f);
       for (int i = 0; i < 8; i++) {
         float a = i * Mathf.PI * 0.25f + Mathf.PI * 0.5f;   // first one at top centre

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace RingHUD {
+namespace VeldeVel {
   // The skin's rivet set around the map - eight small studs evenly round the rim, drawn from the
   // skin's "vial_rivet_*" art. While the skin ships that art, the drawn MapRivets fallback is hidden,
   // so only one set of rivets shows.
@@ -37,7 +37,7 @@ namespace RingHUD {
       float radius = half * 0.9941406f - half * 0.04040404f * 0.5f;
       for (int i = 0; i < _studs.Length; i++) {
         Image im = _studs[i];
-        if (!skinned || (i == 4 && RingHUDPlugin.BiomeAtBottom.Value)) { im.enabled = false; continue; }
+        if (!skinned || (i == 4 && VeldeVelPlugin.BiomeAtBottom.Value)) { im.enabled = false; continue; }
         int key = 5000 + i;
         Sprite sprite = Skin.Load("vial_rivet_" + (int)(VialBar.Hash(key, 1) * 6f));
         im.sprite = sprite;

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace RingHUD {
+namespace VeldeVel {
   // Seats the map's outer ring on the target's rim and keeps it there.
   //
   // A child of the map root, relaid every frame. Visibility follows the target's own state and the

@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
-namespace RingHUD
+namespace VeldeVel
 {
     // -------------------------------------------------------------------------
     //  HpVial
@@ -244,14 +244,14 @@ namespace RingHUD
             float end = x0 + len;
             float neck = mx + NeckEnd * scale;
             float start = mx - 27 * scale;
-            float interval = RingHUDPlugin.TickInterval.Value;
-            if (_seamless && RingHUDPlugin.EvenSegments.Value && interval > 0.01f && max > 0.01f)
+            float interval = VeldeVelPlugin.TickInterval.Value;
+            if (_seamless && VeldeVelPlugin.EvenSegments.Value && interval > 0.01f && max > 0.01f)
             {
                 float sp = 54f * scale;
                 end = Mathf.Max(neck + 24f * scale, start + max / interval * sp);
                 len = end - x0;
             }
-            float tankH = th + RingHUDPlugin.VialTubeGrow.Value * 2f * scale;
+            float tankH = th + VeldeVelPlugin.VialTubeGrow.Value * 2f * scale;
             Put(_mask, mx, my - tankH * 0.5f, end - mx + 1.2f * scale, tankH);
 
             Put(_outline, neck - 9 * scale, my - th * 0.5f - st, end - neck + 9 * scale + st, th + st * 2);
@@ -276,7 +276,7 @@ namespace RingHUD
                 float amount = Mathf.Clamp01(Mathf.Max(0f, lk) / (LongW * scale));
                 if (Mathf.Abs(_lag.fillAmount - amount) > 0.0005f)
                     _lag.fillAmount = amount;
-                var lostColor = RingHUDPlugin.HealthTrailColor.Value;
+                var lostColor = VeldeVelPlugin.HealthTrailColor.Value;
                 if (_lag.color != lostColor) _lag.color = lostColor;
             }
             Tx.Enabled(_lag, lost);
@@ -299,11 +299,11 @@ namespace RingHUD
             }
             else if (_bulb.color != tint) _bulb.color = tint;
 
-            float every = RingHUDPlugin.ShowTicks.Value
-                ? RingHUDPlugin.TickInterval.Value : 0f;
-            _ticks.Set(k0, k1 - k0, tankH, max, every, 0.9f * scale, RingHUDPlugin.TickColor.Value, 0f);
+            float every = VeldeVelPlugin.ShowTicks.Value
+                ? VeldeVelPlugin.TickInterval.Value : 0f;
+            _ticks.Set(k0, k1 - k0, tankH, max, every, 0.9f * scale, VeldeVelPlugin.TickColor.Value, 0f);
             _flaskTicks.Set(k0 + FlaskCx * scale, k1 - k0, FlaskH * scale, 0f, every,
-                0.9f * scale, RingHUDPlugin.TickColor.Value, 0f);
+                0.9f * scale, VeldeVelPlugin.TickColor.Value, 0f);
 
             Tx.Anchored(_studs, new Vector2(mx, my));
             if (!Mathf.Approximately(_laidLen, len) || !Mathf.Approximately(_laidMax, max)

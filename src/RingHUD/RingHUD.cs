@@ -4,7 +4,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace RingHUD;
+namespace VeldeVel;
 
 /// <summary>
 /// A horizontal bar graphic: a shading profile swept along the bar's length,
@@ -165,7 +165,7 @@ internal class BarDecor : MaskableGraphic
             {
                 float x = _x0 + _len * (phase * _interval / _max);
                 RingDecor.AddLine(vh, new Vector2(x, bot), new Vector2(x, top),
-                    RingHUDPlugin.TickWidth.Value, RingHUDPlugin.TickColor.Value);
+                    VeldeVelPlugin.TickWidth.Value, VeldeVelPlugin.TickColor.Value);
             }
         }
         if (!_framed) return;

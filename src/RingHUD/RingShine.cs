@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace RingHUD
+namespace VeldeVel
 {
     // One traveling specular glint swept along an arc. Fires every configured shine
     // interval; the position is quantized and dirty-gated so the mesh only rebuilds on change.
@@ -27,7 +27,7 @@ namespace RingHUD
                 _strength = strength;
                 SetVerticesDirty();
             }
-            float interval = Mathf.Max(1.5f, RingHUDPlugin.ShineInterval.Value);
+            float interval = Mathf.Max(1.5f, VeldeVelPlugin.ShineInterval.Value);
             float t = Mathf.Repeat(Time.time - delay, interval);
             float p = t < SweepTime ? Mathf.Round(t / SweepTime * 30f) / 30f : -1f; // quantize
             bool dirty = !Mathf.Approximately(p, _pos) || !Mathf.Approximately(radius, _radius)

@@ -4,7 +4,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace RingHUD
+namespace VeldeVel
 {
     internal class TextureScale : MonoBehaviour
     {
@@ -25,12 +25,12 @@ namespace RingHUD
     [HarmonyPatch(typeof(InventoryGui), "UpdateTrophyList")]
     internal static class TrophyList_Patch
     {
-        private static void Postfix(InventoryGui __instance) { try { Grids.Trophies(__instance); } catch (Exception e) { RingHUDPlugin.Log.LogWarning("Trophy grid: " + e.Message); } }
+        private static void Postfix(InventoryGui __instance) { try { Grids.Trophies(__instance); } catch (Exception e) { VeldeVelPlugin.Log.LogWarning("Trophy grid: " + e.Message); } }
     }
 
     [HarmonyPatch(typeof(InventoryGui), "UpdateAchievementsList")]
     internal static class AchievementList_Patch
     {
-        private static void Postfix(InventoryGui __instance) { try { Grids.Achievements(__instance); } catch (Exception e) { RingHUDPlugin.Log.LogWarning("Achievement grid: " + e.Message); } }
+        private static void Postfix(InventoryGui __instance) { try { Grids.Achievements(__instance); } catch (Exception e) { VeldeVelPlugin.Log.LogWarning("Achievement grid: " + e.Message); } }
     }
 }

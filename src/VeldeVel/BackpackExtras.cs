@@ -695,6 +695,27 @@ internal static partial class BackpackExtras
         RightMargin(comp, box);
     }
 
+    /// <summary>
+    /// The room left of a text's letters inside the plate, in the text's units: the gap from the
+    /// plate's left edge to the text's, plus its left margin, as RightMargin measures it. 0 when
+    /// it cannot be read.
+    /// </summary>
+    internal static float LeftRoom(Component comp, RectTransform box)
+    {
+        if (comp == null || box == null || !(comp.transform is RectTransform rt)) return 0f;
+        if (_margin == null) _margin = InventoryReflection.Prop(comp.GetType(), "margin");
+        if (_margin == null || _margin.PropertyType != typeof(Vector4)) return 0f;
+        try
+        {
+            box.GetWorldCorners(MC);
+            float boxL = MC[0].x;
+            rt.GetWorldCorners(MC);
+            float scale = rt.lossyScale.x > 0f ? rt.lossyScale.x : 1f;
+            return (MC[0].x - boxL) / scale + ((Vector4)_margin.GetValue(comp, null)).x;
+        }
+        catch { return 0f; }
+    }
+
     private static readonly System.Text.RegularExpressions.Regex RarityRow =
         new System.Text.RegularExpressions.Regex(@"<align=""?center""?>([^\n]*[◆◇◈][^\n]*)</align>\n(?:<size=\d+> </size>\n)?");
 
@@ -780,7 +801,7 @@ internal static partial class BackpackExtras
         }
         Component title = st.Title, body = st.Body;
         if (title == null || body == null) return;
-        var tr = (RectTransform)title.transform, br = (RectTransform)body.transform;
+        RectTransform tr = (RectTransform)title.transform, br = (RectTransform)body.transform;
         tr.GetWorldCorners(AlignWc); float tw = AlignWc[0].x;
         br.GetWorldCorners(AlignWc); float bw = AlignWc[0].x;
         // Once settled, the margin is recomputed only when the body has moved relative to the
@@ -815,6 +836,23 @@ internal static partial class BackpackExtras
     private static readonly Regex BonusRx =
         new Regex(@"^\s*([^:<>\n]{1,32}?)\s+(<color=[^>]+>\s*[+-]\s*\d+(?:[.,]\d+)?\s*%?\s*</color>)\s*$");
     private static readonly Regex Tags = new Regex("<[^>]*>");
+
+    private static readonly object[] MeasureArgs = new object[1];
+
+    /// <summary>
+    /// The width s takes in the text's font and size, from its GetPreferredValues(string); 0 for
+    /// an empty string, a missing method or a measurement that throws.
+    /// </summary>
+    private static float Measure(Component comp, System.Reflection.MethodInfo getPreferredValues, string s)
+    {
+        if (comp == null || getPreferredValues == null || string.IsNullOrEmpty(s)) return 0f;
+        try
+        {
+            MeasureArgs[0] = s;
+            return getPreferredValues.Invoke(comp, MeasureArgs) is Vector2 v ? v.x : 0f;
+        }
+        catch { return 0f; }
+    }
 
     private static void Columns(GameObject tip)
     {
@@ -1143,18 +1181,18 @@ internal static partial class BackpackExtras
         const int S = 64;
         var tex = new Texture2D(S, S, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
         var px = new Color32[S * S];
-        // Corner radius is 4 for Rounded, 16 for Scalloped and 9 for the rest.
-        float r = style == VeldeVelPlugin.CornerStyle.Rounded ? 4f : style == VeldeVelPlugin.CornerStyle.Scalloped ? 16f : 9f;
+        // Corner radius is 4 for Rounded, 16 for Concave and 9 for the rest.
+        float r = style == VeldeVelPlugin.CornerStyle.Rounded ? 4f : style == VeldeVelPlugin.CornerStyle.Concave ? 16f : 9f;
         for (int y = 0; y < S; y++)
             for (int x = 0; x < S; x++)
             {
                 float fx = x + 0.5f, fy = y + 0.5f;
                 float ex = Mathf.Min(fx, S - fx), ey = Mathf.Min(fy, S - fy);
                 float d = Mathf.Min(ex, ey);
-                // Scalloped bites a radius-16 quarter circle out of each corner, centred on the
+                // Concave bites a radius-16 quarter circle out of each corner, centred on the
                 // corner point. Chamfer cuts at 45°, where 0.7071 (1/√2) turns ex + ey - r into a
                 // perpendicular distance. Other styles round the corner outward with radius r.
-                if (style == VeldeVelPlugin.CornerStyle.Scalloped) d = Mathf.Min(d, Mathf.Sqrt(ex * ex + ey * ey) - r);
+                if (style == VeldeVelPlugin.CornerStyle.Concave) d = Mathf.Min(d, Mathf.Sqrt(ex * ex + ey * ey) - r);
                 else if (style == VeldeVelPlugin.CornerStyle.Chamfer) d = Mathf.Min(d, (ex + ey - r) * 0.7071f);
                 else if (ex < r && ey < r) d = r - Mathf.Sqrt((r - ex) * (r - ex) + (r - ey) * (r - ey));
                 float edge = Mathf.Clamp01(d);

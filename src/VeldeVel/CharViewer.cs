@@ -213,7 +213,7 @@ namespace VeldeVel
                 // The private name label is read by reflection and used as the style source. If
                 // the field or the GUI is absent, this stays null.
                 Component head = inv != null ? AccessTools.Field(typeof(InventoryGui), "m_playerName")?.GetValue(inv) as Component : null;
-                _name = GameText.Shadowed(_frame, 20f, new Color(1f, 0.72f, 0.30f, 1f), underlay: true, source: head);
+                _name = GameText.Shadowed(_frame, 20f, new Color(1f, 0.72f, 0.30f, 1f), true, head);
             }
             if (_name != null) for (int i = 0; i < _name.Length; i++) Tx.Active(_name[i].gameObject, round);
             if (_name != null && round)

@@ -36,8 +36,8 @@ namespace VeldeVel {
 
         internal static void Settle() {
             if (!Chainloader.PluginInfos.TryGetValue(EaqsGuid, out PluginInfo info)) return;
-            // Any mode other than VeldeVel leaves that mod's patches in place.
-            if (VeldeVelPlugin.EaqsMode.Value != EaqsOwner.VeldeVel) {
+            // Any mode other than Miberia leaves that mod's patches in place.
+            if (VeldeVelPlugin.EaqsMode.Value != EaqsOwner.Miberia) {
                 VeldeVelPlugin.Log.LogInfo("Equipment and Quick Slots found and set to own the extra inventory rows: this mod's equipment slots, potion belt, food slots and quiver column are off.");
                 return;
             }

@@ -8,7 +8,6 @@
  */
 using System.Collections.Generic;
 using System.Reflection;
-using VeldeVel.Config;
 using HarmonyLib;
 using UnityEngine;
 

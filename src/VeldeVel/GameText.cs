@@ -87,6 +87,27 @@ namespace VeldeVel
             catch { }
         }
 
+        /// <summary>Lay one text, or a black-twin pair from Shadowed, into a slot centred at pos:
+        /// the same string on every copy, each fitted to width and the size ceiling (Fit). The last
+        /// copy takes the colour; a twin before it stays black at the colour's opacity, dropped a
+        /// little down and to the right. Like Fit and Tx, nothing unchanged is written again.</summary>
+        public static void Place(Component[] texts, Vector2 pos, string text, float width, float size, Color color)
+        {
+            if (texts == null) return;
+            // The drop is 6% of the size, at least 1. For example, size 26 drops the twin 1.56.
+            float drop = Mathf.Max(1f, size * 0.06f);
+            for (int i = 0; i < texts.Length; i++)
+            {
+                Component t = texts[i];
+                if (t == null) continue;
+                bool twin = i < texts.Length - 1;
+                Fit(t, width, size);
+                SetText(t, text);
+                SetColor(t, twin ? new Color(0f, 0f, 0f, 0.7f * color.a) : color);
+                Tx.Anchored((RectTransform)t.transform, twin ? pos + new Vector2(drop, -drop) : pos);
+            }
+        }
+
         /// <summary>A black twin plus the given colour, same vanilla face as everything else here.</summary>
         public static Component[] Shadowed(Transform parent, float size, Color color, bool serif, Component template = null)
         {

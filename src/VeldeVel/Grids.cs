@@ -683,6 +683,27 @@ namespace VeldeVel
             return true;
         }
 
+        // Writes s into a text wrapped at width and sizes its box to the height the wrapped text
+        // takes, which it returns; 0 for a missing text. The height comes from the text's
+        // GetPreferredValues(string, width, height), looked up again only for a new text type.
+        private static float Fill(Component text, string s, float width)
+        {
+            if (text == null) return 0f;
+            var t = text.GetType();
+            if (_prefFor != t)
+            {
+                _prefFor = t;
+                _prefValues = AccessTools.Method(t, "GetPreferredValues", new[] { typeof(string), typeof(float), typeof(float) });
+            }
+            GameText.SetText(text, s ?? "");
+            float h = 0f;
+            // The height is left unbounded, so only the width decides where lines wrap.
+            try { if (_prefValues != null) h = Mathf.Ceil(((Vector2)_prefValues.Invoke(text, new object[] { s ?? "", width, 10000f })).y); }
+            catch { }
+            Tx.Size((RectTransform)text.transform, new Vector2(width, h));
+            return h;
+        }
+
         // The world-space top and bottom of a text's drawn glyphs, read from its textBounds.
         private static bool Ink(Component text, out float top, out float bottom)
         {

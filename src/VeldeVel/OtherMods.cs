@@ -31,10 +31,10 @@ internal static class OtherMods
     if (VeldeVelPlugin.QualityStars.Value) { names.Add("InventoryGrid_UpdateGui_ItemLevelStars_Patch"); names.Add("HotkeyBar_UpdateIcons_ItemLevelStars_Patch"); }
     if (VeldeVelPlugin.DurabilityColors.Value) { names.Add("InventoryGrid_UpdateGui_DurabilityColor_Patch"); names.Add("HotkeyBar_UpdateIcons_DurabilityColor_Patch"); }
     // BetterUI's station hover-text patches, dropped for each station this mod handles.
-    if (Stations.Chests != null && Stations.Chests.Value != Off.None) names.Add("Container_GetHoverText_Style_Patch");
-    if (Stations.Fermenter != null && Stations.Fermenter.Value != Off.None) names.Add("Fermenter_GetHoverText_TimeLeft_Patch");
-    if (Stations.Plants != null && Stations.Plants.Value != Off.None) names.Add("Plant_GetHoverText_TimeLeft_Patch");
-    if (Stations.Cooking != null && Stations.Cooking.Value != Off.None) names.Add("CookingStation_GetHoverText_Style_Patch");
+    if (Stations.Chests != null && Stations.Chests.Value != Stations.SlotStyle.Off) names.Add("Container_GetHoverText_Style_Patch");
+    if (Stations.Fermenter != null && Stations.Fermenter.Value != Stations.TimeStyle.Off) names.Add("Fermenter_GetHoverText_TimeLeft_Patch");
+    if (Stations.Plants != null && Stations.Plants.Value != Stations.TimeStyle.Off) names.Add("Plant_GetHoverText_TimeLeft_Patch");
+    if (Stations.Cooking != null && Stations.Cooking.Value != Stations.TimeStyle.Off) names.Add("CookingStation_GetHoverText_Style_Patch");
     // BetterUI's combined character stats.
     if (VeldeVelPlugin.EquipOn) names.Add("InventoryGui_UpdateCharacterStats_CombinedStats_Patch");
     var done = new List<string>();

@@ -438,8 +438,8 @@ namespace VeldeVel
         private static Component _titleWFor;
         private static float _titleW;
         private static Image _lineL, _lineR;
-        private static RectTransform _hit, _thumb;
-        private static Image _track;
+        private static RectTransform _hit;
+        private static Image _track, _thumb;
         private static float _trackTop, _trackBot, _thumbH;
         private static bool _dragBar;
         private static readonly List<Row> Rows = new List<Row>();

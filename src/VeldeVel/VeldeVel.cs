@@ -123,9 +123,9 @@ namespace VeldeVel
             bool timing = VeldeVelPlugin.DebugTiming.Value || Bisect.On || FirstOpen.Active;
             if (timing) Perf.Begin();
             VanillaHider.Apply(__instance, VeldeVelPlugin.HideVanillaBars.Value && !Bisect.VanillaShown);
-            if (timing) Perf.End(Sec.VanillaHider);
+            if (timing) Perf.End(Perf.Vanilla);
             FoodLayout.Apply(__instance);
-            if (timing) Perf.End(Sec.FoodLayout);
+            if (timing) Perf.End(Perf.Food);
             if (VeldeVelPlugin.StatusChipsOn.Value && !Bisect.ChipsOff)
             {
                 StatusChips.Apply(__instance);
@@ -141,11 +141,11 @@ namespace VeldeVel
             CornerIconMover.Apply(__instance);
             // The tree dump falls inside the CornerIconMover timing section and is counted there.
             if (VeldeVelPlugin.LogHudTree.Value) CornerDump.Tick(__instance);
-            if (timing) Perf.End(Sec.CornerIconMover);
+            if (timing) Perf.End(Perf.Status);
             MinimapMover.Apply();
-            if (timing) Perf.End(Sec.MinimapMover);
+            if (timing) Perf.End(Perf.Minimap);
             HotbarScaler.Apply();
-            if (timing) Perf.End(Sec.HotbarScaler);
+            if (timing) Perf.End(Perf.Hotbar);
         }
     }
 }

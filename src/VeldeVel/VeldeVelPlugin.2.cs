@@ -5,7 +5,6 @@ using HarmonyLib;
 using System;
 using System.IO;
 using System.Reflection;
-using System.ComponentModel;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

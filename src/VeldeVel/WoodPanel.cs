@@ -9,7 +9,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using VeldeVel.Config;
 using UnityEngine;
 using UnityEngine.UI;
 

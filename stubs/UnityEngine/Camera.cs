@@ -1,0 +1,114 @@
+// Stand-in of Unity's Camera, Light, Renderer and the other scene components the mod touches (Animator, Rigidbody,
+// Collider, AudioSource): settings objects; a camera projects points and rays but renders nothing
+// (Render only raises Camera.onPreCull for it, as Unity does before culling).
+using System;
+
+namespace UnityEngine
+{
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum LightType { Spot, Directional, Point, Area = 3, Rectangle = 3, Disc = 4 }
+    public enum LightShadows { None, Hard, Soft }
+
+    public sealed class Camera : Behaviour
+    {
+        public delegate void CameraCallback(Camera cam);
+        public static CameraCallback onPreCull;
+        public static CameraCallback onPreRender;
+        public static CameraCallback onPostRender;
+
+        // The first enabled camera tagged MainCamera.
+        public static Camera main
+        {
+            get
+            {
+                foreach (var go in GameObject.s_All)
+                    if (!go.m_Destroyed && go.m_Tag == "MainCamera" && go.activeInHierarchy)
+                    { var c = go.GetComponent<Camera>(); if (c != null && c.enabled) return c; }
+                return null;
+            }
+        }
+
+        [NonSerialized] float m_Aspect = -1f;
+        public RenderTexture targetTexture { get; set; }
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
+        public int cullingMask { get; set; } = -1;
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public float depth { get; set; }
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
+        public float aspect { get => m_Aspect > 0 ? m_Aspect : pixelWidth / (float)Mathf.Max(1, pixelHeight); set => m_Aspect = value; }
+        public void ResetAspect() => m_Aspect = -1f;
+
+        public void Render() => onPreCull?.Invoke(this);
+
+        float TanHalf => (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+        Vector3 ToLocal(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
+
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            var p = ToLocal(position);
+            float sx = orthographic ? orthographicSize * aspect : p.z * TanHalf * aspect, sy = orthographic ? orthographicSize : p.z * TanHalf;
+            return new Vector3(p.x / sx * 0.5f + 0.5f, p.y / sy * 0.5f + 0.5f, p.z);
+        }
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            var v = WorldToViewportPoint(position);
+            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+        }
+        public Ray ViewportPointToRay(Vector3 pos)
+        {
+            float x = pos.x * 2f - 1f, y = pos.y * 2f - 1f;
+            if (orthographic)
+                return new Ray(transform.position + transform.rotation * new Vector3(x * orthographicSize * aspect, y * orthographicSize, nearClipPlane), transform.forward);
+            var d = new Vector3(x * TanHalf * aspect, y * TanHalf, 1f);
+            return new Ray(transform.position + transform.rotation * (d * nearClipPlane), transform.rotation * d);
+        }
+        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(new Vector3(pos.x / pixelWidth, pos.y / pixelHeight, pos.z));
+    }
+
+    public sealed class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public int cullingMask { get; set; } = -1;
+        public LightShadows shadows { get; set; }
+    }
+
+    // Unity computes a renderer's world bounds from its mesh; here a host sets them (world space).
+    public class Renderer : Component
+    {
+        [NonSerialized] bool m_Enabled = true;
+        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+        public Bounds bounds { get; set; }
+        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
+    }
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { }
+
+    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
+    public sealed class Animator : Behaviour
+    {
+        public AnimatorUpdateMode updateMode { get; set; }
+        // Advances the animation by deltaTime (the stand-in has no animation, so it only counts the time).
+        public void Update(float deltaTime) => playedTime += deltaTime;
+        public float playedTime { get; private set; }
+    }
+
+    public class Collider : Component
+    {
+        [NonSerialized] bool m_Enabled = true;
+        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+    }
+    public class CapsuleCollider : Collider { }
+    public sealed class Rigidbody : Component { }
+    public sealed class AudioSource : Behaviour { }
+}

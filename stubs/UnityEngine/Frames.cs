@@ -1,0 +1,57 @@
+// Stand-in of Unity's player loop, driven by the host: Frames.Tick runs one frame (Time, input edges, Start, Update,
+// LateUpdate, OnRectTransformDimensionsChange, Canvas.willRenderCanvases, then the frame's deferred Destroy calls).
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class Frames
+    {
+        internal static bool InFrame;
+        internal static readonly List<Object> PendingDestroy = new List<Object>();
+        static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
+
+        internal static void Register(MonoBehaviour b) => s_Behaviours.Add(b);
+        internal static void Forget(List<GameObject> gone) => s_Behaviours.RemoveAll(b => b.IsDead);
+
+        static bool Runs(MonoBehaviour b) => !b.IsDead && b.m_Enabled && b.m_Awoken && b.m_GameObject.activeInHierarchy;
+
+        public static void Tick(float dt = 1f / 60f)
+        {
+            InFrame = true;
+            try
+            {
+                Time.deltaTime = dt * Time.timeScale; Time.time += Time.deltaTime;
+                Time.unscaledDeltaTime = dt; Time.unscaledTime += dt;
+                Time.frameCount++;
+                Input.NextFrame();
+                s_Behaviours.RemoveAll(b => b.IsDead);
+                var now = s_Behaviours.ToArray();
+                foreach (var b in now) if (!b.m_Started && Runs(b)) { b.m_Started = true; Messages.Send(b, "Start"); }
+                foreach (var b in now) if (b.m_Started && Runs(b)) Messages.Send(b, "Update");
+                foreach (var b in now) if (b.m_Started && Runs(b)) Messages.Send(b, "LateUpdate");
+                RectsChanged();
+                Canvas.RaiseWillRender();
+            }
+            finally
+            {
+                InFrame = false;
+                Input.mouseScrollDelta = Vector2.zero;
+                var gone = PendingDestroy.ToArray(); PendingDestroy.Clear();
+                foreach (var o in gone) Object.DestroyNow(o);
+            }
+        }
+
+        // Unity tells a RectTransform's components when its rect's size or place in its parent changed.
+        static void RectsChanged()
+        {
+            foreach (var go in GameObject.s_All.ToArray())
+            {
+                if (go.IsDead || !(go.transform is RectTransform rt) || !go.activeInHierarchy) continue;
+                var r = rt.rect;
+                if (r == rt.m_LastRect) continue;
+                rt.m_LastRect = r;
+                foreach (var c in go.m_Components.ToArray()) if (!(c is Transform) && c.m_EnableCalled) Messages.Send(c, "OnRectTransformDimensionsChange");
+            }
+        }
+    }
+}
