@@ -19,6 +19,6 @@ public class StartTests
             .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0).ToList();
         Assert.NotEmpty(classes);
         Assert.All(classes, t => Assert.Contains(t, applied));
-        Assert.NotNull(Object.FindObjectOfType<MiberiaController>());
+        Assert.NotEmpty(Object.FindObjectsByType<MiberiaController>(FindObjectsSortMode.None));
     }
 }

@@ -16,11 +16,11 @@ namespace VeldeVel
                 // Hook the translator, whatever string the game is about to show. Check it first and
                 // swap 'armour' for 'armor'. Hook Localize and Translate.
                 MethodInfo m = loc != null ? AccessTools.Method(loc, "Localize", new Type[] { typeof(string) }) : null;
-                if (m != null) h.Patch(m, postfix: new HarmonyMethod(typeof(ArmorSpelling), nameof(Postfix)));
+                if (m != null) h.Patch(m, postfix: new HarmonyMethod(typeof(ArmorSpelling), nameof(Respell)));
                 // Both methods share one postfix. A method not found with a single string
                 // parameter is skipped without any warning.
                 MethodInfo t = loc != null ? AccessTools.Method(loc, "Translate", new Type[] { typeof(string) }) : null;
-                if (t != null) h.Patch(t, postfix: new HarmonyMethod(typeof(ArmorSpelling), nameof(Postfix)));
+                if (t != null) h.Patch(t, postfix: new HarmonyMethod(typeof(ArmorSpelling), nameof(Respell)));
             }
             catch (Exception e) { Quiet.Warn("Armor spelling: " + e.Message); }
         }
@@ -36,6 +36,6 @@ namespace VeldeVel
         }
 
         // Postfix on Localize or Translate. The string it returns may hold the game's 'Armour'. Fix it.
-        private static void Postfix(ref string __result) { __result = Fix(__result); }
+        private static void Respell(ref string __result) { __result = Fix(__result); }
     }
 }

@@ -17,7 +17,11 @@ namespace BepInEx.Bootstrap
         /// is skipped. Returns the new plugin instances.</summary>
         public static BaseUnityPlugin[] Load(params Type[] pluginTypes)
         {
-            if (ManagerObject == null) ManagerObject = new GameObject("BepInEx_Manager");
+            if (ManagerObject == null)
+            {
+                ManagerObject = new GameObject("BepInEx_Manager");
+                UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+            }
             var loaded = new List<BaseUnityPlugin>();
             foreach (var type in pluginTypes)
             {

@@ -13,8 +13,6 @@ namespace UnityEngine
     {
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull;
-        public static CameraCallback onPreRender;
-        public static CameraCallback onPostRender;
 
         // The first enabled camera tagged MainCamera.
         public static Camera main
@@ -28,7 +26,7 @@ namespace UnityEngine
             }
         }
 
-        [NonSerialized] float m_Aspect = -1f;
+        float m_Aspect = -1f;
         public RenderTexture targetTexture { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
@@ -39,34 +37,24 @@ namespace UnityEngine
         public float depth { get; set; }
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public float aspect { get => m_Aspect > 0 ? m_Aspect : pixelWidth / (float)Mathf.Max(1, pixelHeight); set => m_Aspect = value; }
-        public void ResetAspect() => m_Aspect = -1f;
 
         public void Render() => onPreCull?.Invoke(this);
 
         float TanHalf => (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
         Vector3 ToLocal(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);
 
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            var p = ToLocal(position);
-            float sx = orthographic ? orthographicSize * aspect : p.z * TanHalf * aspect, sy = orthographic ? orthographicSize : p.z * TanHalf;
-            return new Vector3(p.x / sx * 0.5f + 0.5f, p.y / sy * 0.5f + 0.5f, p.z);
-        }
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
-            var v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+            var p = ToLocal(position);
+            float sx = p.z * TanHalf * aspect, sy = p.z * TanHalf;
+            return new Vector3((p.x / sx * 0.5f + 0.5f) * pixelWidth, (p.y / sy * 0.5f + 0.5f) * pixelHeight, p.z);
         }
         public Ray ViewportPointToRay(Vector3 pos)
         {
             float x = pos.x * 2f - 1f, y = pos.y * 2f - 1f;
-            if (orthographic)
-                return new Ray(transform.position + transform.rotation * new Vector3(x * orthographicSize * aspect, y * orthographicSize, nearClipPlane), transform.forward);
             var d = new Vector3(x * TanHalf * aspect, y * TanHalf, 1f);
             return new Ray(transform.position + transform.rotation * (d * nearClipPlane), transform.rotation * d);
         }
@@ -86,7 +74,7 @@ namespace UnityEngine
     // Unity computes a renderer's world bounds from its mesh; here a host sets them (world space).
     public class Renderer : Component
     {
-        [NonSerialized] bool m_Enabled = true;
+        bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Bounds bounds { get; set; }
         public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
@@ -98,14 +86,13 @@ namespace UnityEngine
     public sealed class Animator : Behaviour
     {
         public AnimatorUpdateMode updateMode { get; set; }
-        // Advances the animation by deltaTime (the stand-in has no animation, so it only counts the time).
-        public void Update(float deltaTime) => playedTime += deltaTime;
-        public float playedTime { get; private set; }
+        // Advances the animation by deltaTime (the stand-in has no animation to advance).
+        public void Update(float deltaTime) { }
     }
 
     public class Collider : Component
     {
-        [NonSerialized] bool m_Enabled = true;
+        bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
     }
     public class CapsuleCollider : Collider { }

@@ -7,26 +7,25 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     public sealed class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
         public static event WillRenderCanvases willRenderCanvases;
-        internal static void RaiseWillRender() => willRenderCanvases?.Invoke();
+        internal static void RaiseWillRender()
+        {
+            try { willRenderCanvases?.Invoke(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
         public static void ForceUpdateCanvases() => RaiseWillRender();
 
-        [NonSerialized] float m_ScaleFactor = 1f;
+        float m_ScaleFactor = 1f;
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
         public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
 
         public bool isRootCanvas { get { for (var t = transform.parent; t != null; t = t.parent) if (t.GetComponent<Canvas>() != null) return false; return true; } }
         public Canvas rootCanvas
@@ -49,8 +48,8 @@ namespace UnityEngine
 
     public sealed class CanvasGroup : Behaviour
     {
-        [NonSerialized] float m_Alpha = 1f;
-        [NonSerialized] bool m_Interactable = true, m_BlocksRaycasts = true, m_IgnoreParentGroups;
+        float m_Alpha = 1f;
+        bool m_Interactable = true, m_BlocksRaycasts = true, m_IgnoreParentGroups;
         public float alpha { get => m_Alpha; set { m_Alpha = Mathf.Clamp01(value); Changed(); } }
         public bool interactable { get => m_Interactable; set { m_Interactable = value; Changed(); } }
         public bool blocksRaycasts { get => m_BlocksRaycasts; set { m_BlocksRaycasts = value; Changed(); } }
@@ -80,6 +79,7 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
+        // Renderer state is not serialized: a clone starts white and opaque, its Graphic sets it again.
         [NonSerialized] Color m_Color = Color.white;
         [NonSerialized] readonly List<Material> m_Materials = new List<Material>();
         [NonSerialized] Texture m_Texture;
@@ -88,9 +88,6 @@ namespace UnityEngine
         [NonSerialized] public Mesh mesh;
 
         public bool cull { get; set; }
-        public bool cullTransparentMesh { get; set; }
-        public bool hasPopInstruction { get; set; }
-        public int absoluteDepth => -1;
 
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
@@ -107,9 +104,5 @@ namespace UnityEngine
         public Material GetMaterial(int index) => index < m_Materials.Count ? m_Materials[index] : null;
         public void SetTexture(Texture texture) => m_Texture = texture;
         public Texture GetTexture() => m_Texture;
-        public void EnableRectClipping(Rect rect) { clipRect = rect; hasRectClipping = true; }
-        public void DisableRectClipping() => hasRectClipping = false;
-        public bool hasRectClipping { get; private set; }
-        public Rect clipRect { get; private set; }
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject.transform;
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         public override string name { get => m_GameObject.name; set => m_GameObject.name = value; }
         internal override bool IsDead => m_Destroyed || m_GameObject == null || m_GameObject.m_Destroyed;
 
@@ -39,8 +38,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type t) => m_GameObject.GetComponentInParent(t);
         public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
-        public bool CompareTag(string tag) => m_GameObject.tag == tag;
-        public void SendMessage(string methodName) => m_GameObject.SendMessage(methodName);
 
         // ---- lifecycle (driven by GameObject and Frames) ----
         internal bool IsEnabledForMessages => !(this is Behaviour b) || b.m_Enabled;
@@ -49,7 +46,6 @@ namespace UnityEngine
         {
             if (m_Awoken) return;
             m_Awoken = true;
-            if (this is MonoBehaviour) Frames.Register((MonoBehaviour)this);
             Messages.Send(this, "Awake");
         }
         internal void DoEnable()
@@ -95,9 +91,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal bool m_Started;
-        public bool useGUILayout { get; set; }
-        public void Invoke(string methodName, float time) => Messages.Send(this, methodName);
-        public static void print(object message) => Debug.Log(message);
     }
 
     // Finds and calls the message methods (any visibility, declared anywhere up the class chain).

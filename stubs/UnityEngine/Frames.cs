@@ -11,7 +11,7 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
 
         internal static void Register(MonoBehaviour b) => s_Behaviours.Add(b);
-        internal static void Forget(List<GameObject> gone) => s_Behaviours.RemoveAll(b => b.IsDead);
+        internal static void Forget() => s_Behaviours.RemoveAll(b => b.IsDead);
 
         static bool Runs(MonoBehaviour b) => !b.IsDead && b.m_Enabled && b.m_Awoken && b.m_GameObject.activeInHierarchy;
 
@@ -20,7 +20,7 @@ namespace UnityEngine
             InFrame = true;
             try
             {
-                Time.deltaTime = dt * Time.timeScale; Time.time += Time.deltaTime;
+                Time.deltaTime = dt; Time.time += dt;
                 Time.unscaledDeltaTime = dt; Time.unscaledTime += dt;
                 Time.frameCount++;
                 Input.NextFrame();
@@ -35,23 +35,17 @@ namespace UnityEngine
             finally
             {
                 InFrame = false;
-                Input.mouseScrollDelta = Vector2.zero;
+                Input.mouseScrollDelta = Vector2.zero; Input.inputString = "";
                 var gone = PendingDestroy.ToArray(); PendingDestroy.Clear();
                 foreach (var o in gone) Object.DestroyNow(o);
             }
         }
 
-        // Unity tells a RectTransform's components when its rect's size or place in its parent changed.
+        // Catches what no setter saw (a new Screen size): the roots re-check their trees.
         static void RectsChanged()
         {
             foreach (var go in GameObject.s_All.ToArray())
-            {
-                if (go.IsDead || !(go.transform is RectTransform rt) || !go.activeInHierarchy) continue;
-                var r = rt.rect;
-                if (r == rt.m_LastRect) continue;
-                rt.m_LastRect = r;
-                foreach (var c in go.m_Components.ToArray()) if (!(c is Transform) && c.m_EnableCalled) Messages.Send(c, "OnRectTransformDimensionsChange");
-            }
+                if (!go.IsDead && go.transform.m_Parent == null && go.activeInHierarchy) go.transform.Changed();
         }
     }
 }

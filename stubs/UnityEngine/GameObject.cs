@@ -33,7 +33,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get => m_Layer; set => m_Layer = value; }
         public string tag { get => m_Tag; set => m_Tag = value; }
-        public bool CompareTag(string tag) => m_Tag == tag;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
         {
@@ -43,8 +42,6 @@ namespace UnityEngine
                 return !m_Destroyed;
             }
         }
-        public bool isStatic { get; set; }
-        public SceneManagement.Scene scene => default;
 
         public void SetActive(bool value)
         {
@@ -61,7 +58,7 @@ namespace UnityEngine
         internal void Activate()
         {
             if (!activeInHierarchy) return;
-            foreach (var c in m_Components.ToArray()) { if (c.IsDead) continue; c.DoAwake(); if (!c.IsDead) c.DoEnable(); }
+            foreach (var c in m_Components.ToArray()) { if (!activeInHierarchy) return; if (c.IsDead) continue; c.DoAwake(); if (!c.IsDead && activeInHierarchy) c.DoEnable(); }
             foreach (var ch in transform.m_Children.ToArray()) if (ch.m_GameObject.m_ActiveSelf) ch.m_GameObject.Activate();
         }
         internal void Deactivate()
@@ -80,7 +77,7 @@ namespace UnityEngine
             var p = transform.m_Parent;
             if (p != null) { p.m_Children.Remove(transform); transform.m_Parent = null; }
             foreach (var g in all) { foreach (var c in g.m_Components) c.m_Destroyed = true; g.m_Destroyed = true; s_All.Remove(g); }
-            Frames.Forget(all);
+            Frames.Forget();
         }
         void Collect(List<GameObject> into) { into.Add(this); foreach (var ch in transform.m_Children) ch.m_GameObject.Collect(into); }
 
@@ -92,6 +89,7 @@ namespace UnityEngine
             type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(c, null);
             c.m_GameObject = this;
             m_Components.Add(c);
+            if (c is MonoBehaviour mb) Frames.Register(mb);   // frames run behaviours in creation order
             return c;
         }
 
@@ -133,7 +131,8 @@ namespace UnityEngine
         public T GetComponent<T>() { var c = GetComponent(typeof(T)); return c == null ? default : (T)(object)c; }
         public Component GetComponent(string type)
         {
-            foreach (var c in m_Components) if (!c.IsDead && (c.GetType().Name == type || c.GetType().FullName == type)) return c;
+            foreach (var c in m_Components)
+                if (!c.IsDead) for (var t = c.GetType(); t != typeof(Object); t = t.BaseType) if (t.Name == type || t.FullName == type) return c;
             return null;
         }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
@@ -180,14 +179,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             foreach (var c in GetComponentsInParent<Component>(includeInactive)) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-
-        public void SendMessage(string methodName) { foreach (var c in m_Components.ToArray()) Messages.Send(c, methodName); }
-
-        public static GameObject Find(string name)
-        {
-            foreach (var g in s_All) if (!g.m_Destroyed && g.activeInHierarchy && g.name == name) return g;
             return null;
         }
     }

@@ -13,8 +13,9 @@ namespace UnityEngine
         public static void SetMouseButton(int button, bool down) => SetKey(KeyCode.Mouse0 + button, down);
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
+        public static string inputString { get; set; } = "";
 
-        // Called by Frames.Tick at the start of a frame (the scroll delta is cleared at its end).
+        // Called by Frames.Tick at the start of a frame (the scroll delta and inputString are cleared at its end).
         internal static void NextFrame()
         {
             s_Down.Clear(); s_Up.Clear();
@@ -30,9 +31,6 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => s_Held.Count > 0;
-        public static bool anyKeyDown => s_Down.Count > 0;
-        public static bool mousePresent => true;
     }
 
     public enum KeyCode

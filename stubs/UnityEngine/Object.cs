@@ -8,8 +8,6 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum FindObjectsInactive { Exclude, Include }
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -17,7 +15,6 @@ namespace UnityEngine
         [NonSerialized] internal int m_InstanceID = --s_NextId;
         [NonSerialized] internal bool m_Destroyed;
         [NonSerialized] string m_Name = "";
-        [NonSerialized] public HideFlags hideFlags;
 
         public virtual string name { get => m_Name; set => m_Name = value ?? ""; }
         public int GetInstanceID() => m_InstanceID;
@@ -51,7 +48,7 @@ namespace UnityEngine
         {
             if (IsNull(obj)) return;
             if (obj is GameObject go) go.DestroyHierarchy();
-            else if (obj is Transform tr) tr.gameObject.DestroyHierarchy();
+            else if (obj is Transform) Debug.LogError("Destroying the transform component is not allowed.");
             else if (obj is Component c) c.DestroyComponent();
             else obj.m_Destroyed = true;
         }
@@ -66,32 +63,16 @@ namespace UnityEngine
                 else foreach (var c in go.m_Components.ToArray()) if (!c.IsDead && type.IsInstanceOfType(c)) yield return c;
             }
         }
-        public static Object FindObjectOfType(Type type) { foreach (var o in Live(type, false)) return o; return null; }
-        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { foreach (var o in Live(typeof(T), includeInactive)) return (T)o; return null; }
-        public static Object[] FindObjectsOfType(Type type) => new List<Object>(Live(type, false)).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
-            var l = new List<T>(); foreach (var o in Live(typeof(T), includeInactive)) l.Add((T)o); return l.ToArray();
+            var l = new List<T>(); foreach (var o in Live(typeof(T), false)) l.Add((T)o); return l.ToArray();
         }
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-            => FindObjectsOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
 
         // ---- instantiation ----
-        public static Object Instantiate(Object original) => Clone(original, null, false, null);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, instantiateInWorldSpace, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Clone(original, null, false, (position, rotation));
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Clone(original, parent, false, (position, rotation));
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, false, (position, rotation));
 
         // Objects that are not part of a GameObject (textures, materials, ...) are copied field by field.
         internal virtual Object CloneAsset() { var o = (Object)MemberwiseClone(); o.m_InstanceID = --s_NextId; return o; }
@@ -111,7 +92,6 @@ namespace UnityEngine
             Transform t = copy.transform;
             if (at != null) { t.SetParent(parent, false); t.SetPositionAndRotation(at.Value.pos, at.Value.rot); }
             else if (parent != null) t.SetParent(parent, worldStays);
-            else if (worldStays) { }
             if (copy.activeInHierarchy) copy.Activate();
             return map[original];
         }
@@ -140,43 +120,62 @@ namespace UnityEngine
             return go;
         }
 
+        // The fields Instantiate copies: every instance field down the class chain (public or private) except
+        // Unity's own bookkeeping ([NonSerialized]), readonly ones, and the kinds Unity never serializes
+        // (delegates, dictionaries and other generic collections but List<T>): those keep the clone's own initial value.
         static readonly Dictionary<Type, FieldInfo[]> s_Fields = new Dictionary<Type, FieldInfo[]>();
         internal static FieldInfo[] CopiedFields(Type type)
         {
             if (s_Fields.TryGetValue(type, out var fs)) return fs;
             var l = new List<FieldInfo>();
-            for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+            for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsNotSerialized && !f.IsInitOnly) l.Add(f);
+                {
+                    var ft = f.FieldType;
+                    if (f.IsNotSerialized || f.IsInitOnly || typeof(Delegate).IsAssignableFrom(ft)) continue;
+                    if (ft.IsGenericType && !ft.IsValueType && ft.GetGenericTypeDefinition() != typeof(List<>) && (ft.Namespace ?? "").StartsWith("System")) continue;
+                    l.Add(f);
+                }
             return s_Fields[type] = l.ToArray();
         }
 
         static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
         {
-            foreach (var f in CopiedFields(from.GetType())) f.SetValue(to, Remap(f.GetValue(from), map));
+            foreach (var f in CopiedFields(from.GetType())) f.SetValue(to, Remap(f.GetValue(from), map, 0));
         }
 
-        static object Remap(object v, Dictionary<Object, Object> map)
+        static readonly MethodInfo s_MemberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        // References into the cloned hierarchy go to their clones; arrays, lists, events and [Serializable] plain
+        // classes (RectOffset, ColorBlock-like settings) are copied, as Unity's serializer does.
+        static object Remap(object v, Dictionary<Object, Object> map, int depth)
         {
             switch (v)
             {
                 case null: return null;
+                case string _: return v;
                 case Object o: return map.TryGetValue(o, out var m) ? m : o;
-                case Events.UnityEventBase e: return e.CloneForInstantiate();
+                case Events.UnityEventBase e: return e.CloneForInstantiate(x => map.TryGetValue(x, out var y) ? y : x);
                 case Array a:
                     {
                         var na = (Array)a.Clone();
-                        if (!a.GetType().GetElementType().IsValueType) for (int i = 0; i < na.Length; i++) na.SetValue(Remap(na.GetValue(i), map), i);
+                        if (!a.GetType().GetElementType().IsPrimitive) for (int i = 0; i < na.Length; i++) na.SetValue(Remap(na.GetValue(i), map, depth + 1), i);
                         return na;
                     }
                 case IList l when v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>):
                     {
                         var nl = (IList)Activator.CreateInstance(v.GetType());
-                        foreach (var x in l) nl.Add(Remap(x, map));
+                        foreach (var x in l) nl.Add(Remap(x, map, depth + 1));
                         return nl;
                     }
-                default: return v;
             }
+            var t = v.GetType();
+            if (depth > 10 || t.IsPrimitive || t.IsEnum || !t.IsSerializable || t.Assembly == typeof(object).Assembly) return v;
+            var copy = s_MemberwiseClone.Invoke(v, null);
+            for (var bt = t; bt != null && bt != typeof(object) && bt != typeof(ValueType); bt = bt.BaseType)
+                foreach (var f in bt.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsNotSerialized && !f.FieldType.IsPrimitive) f.SetValue(copy, Remap(f.GetValue(copy), map, depth + 1));
+            return copy;
         }
     }
 }

@@ -8,11 +8,10 @@ namespace UnityEngine
     public sealed class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
 
         [NonSerialized] internal Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f), m_AnchorMax = new Vector2(0.5f, 0.5f);
         [NonSerialized] internal Vector2 m_AnchoredPosition, m_SizeDelta = new Vector2(100f, 100f), m_Pivot = new Vector2(0.5f, 0.5f);
-        [NonSerialized] internal Rect m_LastRect;   // for OnRectTransformDimensionsChange (see Frames)
+        [NonSerialized] internal Rect m_LastRect;   // for OnRectTransformDimensionsChange
 
         internal override void CopyLocalFrom(Transform src)
         {
@@ -21,16 +20,16 @@ namespace UnityEngine
             m_AnchorMin = r.m_AnchorMin; m_AnchorMax = r.m_AnchorMax; m_AnchoredPosition = r.m_AnchoredPosition; m_SizeDelta = r.m_SizeDelta; m_Pivot = r.m_Pivot;
         }
 
-        public Vector2 anchorMin { get => m_AnchorMin; set => m_AnchorMin = value; }
-        public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }
+        public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Changed(); } }
+        public Vector2 anchorMax { get => m_AnchorMax; set { m_AnchorMax = value; Changed(); } }
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
         public Vector3 anchoredPosition3D
         {
             get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_LocalPosition.z);
             set { m_AnchoredPosition = value; m_LocalPosition.z = value.z; }
         }
-        public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
-        public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
+        public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; Changed(); } }
+        public Vector2 pivot { get => m_Pivot; set { m_Pivot = value; Changed(); } }
         public Vector2 offsetMin
         {
             get => m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
@@ -39,6 +38,7 @@ namespace UnityEngine
                 var d = value - offsetMin;
                 m_SizeDelta -= d;
                 m_AnchoredPosition += Vector2.Scale(d, Vector2.one - m_Pivot);
+                Changed();
             }
         }
         public Vector2 offsetMax
@@ -49,12 +49,13 @@ namespace UnityEngine
                 var d = value - offsetMax;
                 m_SizeDelta += d;
                 m_AnchoredPosition += Vector2.Scale(d, m_Pivot);
+                Changed();
             }
         }
 
         bool IsRoot => !(m_Parent is RectTransform);
         Rect ParentRect => IsRoot ? default : ((RectTransform)m_Parent).rect;
-        Vector2 AnchorReference(Rect pr) => pr.min + Vector2.Scale(pr.size, Vector2.Lerp(m_AnchorMin, m_AnchorMax, m_Pivot));
+        Vector2 AnchorReference(Rect pr) => pr.min + Vector2.Scale(pr.size, m_AnchorMin + Vector2.Scale(m_AnchorMax - m_AnchorMin, m_Pivot));
 
         public Rect rect
         {
@@ -90,20 +91,19 @@ namespace UnityEngine
             var sd = m_SizeDelta;
             sd[i] = size - ParentRect.size[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
             m_SizeDelta = sd;
+            Changed();
         }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
+        // Unity tells a RectTransform's components when its rect changed size or place in its parent, and the
+        // same for its children whose rects follow: done when a setter, SetParent or a scale change moves it,
+        // and swept once a frame by Frames.Tick (screen size changes).
+        internal override void Changed()
         {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float a = end ? 1f : 0f;
-            var mn = m_AnchorMin; mn[axis] = a; m_AnchorMin = mn;
-            var mx = m_AnchorMax; mx[axis] = a; m_AnchorMax = mx;
-            var sd = m_SizeDelta; sd[axis] = size; m_SizeDelta = sd;
-            var ap = m_AnchoredPosition;
-            ap[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-            m_AnchoredPosition = ap;
+            var r = rect;
+            if (r == m_LastRect) return;
+            m_LastRect = r;
+            foreach (var c in m_GameObject.m_Components.ToArray()) if (!(c is Transform) && c.m_EnableCalled) Messages.Send(c, "OnRectTransformDimensionsChange");
+            foreach (var ch in m_Children.ToArray()) ch.Changed();
         }
-        public void ForceUpdateRectTransforms() { }
 
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
@@ -147,7 +147,5 @@ namespace UnityEngine
             return true;
         }
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? (Vector2)worldPoint : (Vector2)cam.WorldToScreenPoint(worldPoint);
-        public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas) => rectTransform.rect;
-        public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas) => point;
     }
 }

@@ -12,9 +12,7 @@ namespace UnityEngine
         public List<Vector4> uv = new List<Vector4>();
         public List<int> triangles = new List<int>();
 
-        public int vertexCount => vertices.Count;
         public void Clear() { vertices.Clear(); colors.Clear(); uv.Clear(); triangles.Clear(); }
-        public void Clear(bool keepVertexLayout) => Clear();
         public void SetVertices(List<Vector3> inVertices) { vertices.Clear(); vertices.AddRange(inVertices); }
         public void SetColors(List<Color32> inColors) { colors.Clear(); colors.AddRange(inColors); }
         public void SetColors(List<Color> inColors) { colors.Clear(); foreach (var c in inColors) colors.Add(c); }
@@ -47,7 +45,15 @@ namespace UnityEngine
             if (!s_Shaders.TryGetValue(name, out var s)) s_Shaders[name] = s = new Shader { name = name };
             return s;
         }
-        public static int PropertyToID(string name) => name.GetHashCode();
+
+        // Stand-in hook: a shader with the properties its source would declare (what Material.HasProperty answers from).
+        [NonSerialized] internal readonly HashSet<string> m_Properties = new HashSet<string>();
+        public static Shader Create(string name, params string[] properties)
+        {
+            var s = Find(name);
+            s.m_Properties.UnionWith(properties);
+            return s;
+        }
     }
 
     public class Material : Object
@@ -57,31 +63,28 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
         public Material(Material source)
         {
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
+            shader = source.shader; name = source.name;
             m_Props = new Dictionary<string, object>(source.m_Props); m_Keywords = new HashSet<string>(source.m_Keywords);
         }
         internal override Object CloneAsset() => new Material(this);
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords { get { var a = new string[m_Keywords.Count]; m_Keywords.CopyTo(a); return a; } set => m_Keywords = new HashSet<string>(value); }
 
-        // A property exists once set (the stand-in has no shader sources to list them).
-        public bool HasProperty(string name) => m_Props.ContainsKey(name);
+        public bool HasProperty(string name) => m_Props.ContainsKey(name) || shader != null && shader.m_Properties.Contains(name);
         public void SetColor(string name, Color value) => m_Props[name] = value;
         public Color GetColor(string name) => m_Props.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
         public void SetFloat(string name, float value) => m_Props[name] = value;
         public float GetFloat(string name) => m_Props.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => m_Props[name] = (float)value;
-        public void SetVector(string name, Vector4 value) => m_Props[name] = value;
-        public Vector4 GetVector(string name) => m_Props.TryGetValue(name, out var v) && v is Vector4 f ? f : default;
         public void SetTexture(string name, Texture value) => m_Props[name] = value;
         public Texture GetTexture(string name) => m_Props.TryGetValue(name, out var v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
-        public void CopyPropertiesFromMaterial(Material mat) { m_Props = new Dictionary<string, object>(mat.m_Props); m_Keywords = new HashSet<string>(mat.m_Keywords); }
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    // The mod imports this namespace (BuildInfo.cs) without using a type from it; the stencil comparison UI masks use.
+    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
 }

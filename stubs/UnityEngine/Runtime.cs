@@ -10,16 +10,14 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
+        public static float dpi { get; set; } = 96f;
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -27,9 +25,6 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isFocused { get; set; } = true;
-        public static bool isPlaying => true;
-        public static string dataPath { get; set; } = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "valheim_Data");
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "unity-persistent");
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         internal static void Raise(string text, string trace, LogType type) => logMessageReceived?.Invoke(text, trace, type);
@@ -44,10 +39,10 @@ namespace UnityEngine
 
     public static class Debug
     {
-        static void Write(LogType type, object message, string trace = "")
+        static void Write(LogType type, object message, string trace = "", string printed = null)
         {
             string s = message?.ToString() ?? "Null";
-            (type == LogType.Log ? Console.Out : Console.Error).WriteLine(type == LogType.Log ? s : "[" + type + "] " + s);
+            (type == LogType.Log ? Console.Out : Console.Error).WriteLine(type == LogType.Log ? s : "[" + type + "] " + (printed ?? s));
             Application.Raise(s, trace, type);
         }
         public static void Log(object message) => Write(LogType.Log, message);
@@ -56,7 +51,7 @@ namespace UnityEngine
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace, exception.ToString());
         public static void LogException(Exception exception, Object context) => LogException(exception);
     }
 

@@ -13,11 +13,10 @@ namespace UnityEngine
     public class Texture : Object
     {
         [NonSerialized] internal int m_Width, m_Height;
-        public virtual int width { get => m_Width; set => m_Width = value; }
-        public virtual int height { get => m_Height; set => m_Height = value; }
+        public int width => m_Width;
+        public int height => m_Height;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
         public Vector2 texelSize => new Vector2(1f / width, 1f / height);
     }
 
@@ -26,7 +25,6 @@ namespace UnityEngine
         [NonSerialized] internal Color32[] m_Pixels;
         public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
-        public int mipmapCount => 1;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -37,11 +35,7 @@ namespace UnityEngine
             for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = new Color32(205, 205, 205, 255);
         }
         internal override Object CloneAsset() { var t = (Texture2D)base.CloneAsset(); t.m_Pixels = (Color32[])m_Pixels.Clone(); return t; }
-        public override int width { get => m_Width; set => throw new NotSupportedException(); }
-        public override int height { get => m_Height; set => throw new NotSupportedException(); }
 
-        public bool Reinitialize(int width, int height) { m_Width = width; m_Height = height; m_Pixels = new Color32[width * height]; return true; }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
 
         int Wrap(int v, int size) => wrapMode == TextureWrapMode.Repeat ? ((v % size) + size) % size : Mathf.Clamp(v, 0, size - 1);
         public Color GetPixel(int x, int y) => m_Pixels[Wrap(y, m_Height) * m_Width + Wrap(x, m_Width)];
@@ -101,12 +95,9 @@ namespace UnityEngine
         }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() => m_Created;
         [NonSerialized] bool m_Created;
         public bool Create() => m_Created = true;
         public void Release() => m_Created = false;
-        public static RenderTexture active { get; set; }
     }
 
     public sealed class Sprite : Object
@@ -114,7 +105,6 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         // In pixels from the rect's bottom-left corner.
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }

@@ -52,11 +52,13 @@ namespace UnityEngine
             bool nowActive = m_GameObject.activeInHierarchy;
             if (nowActive && !wasActive) m_GameObject.Activate();
             else if (wasActive && !nowActive) m_GameObject.Deactivate();
+            Changed();
             TellParentChanged(this);
         }
+        internal virtual void Changed() { foreach (var ch in m_Children.ToArray()) ch.Changed(); }
         static void TellParentChanged(Transform t)
         {
-            foreach (var c in t.m_GameObject.m_Components.ToArray()) if (!(c is Transform)) Messages.Send(c, "OnTransformParentChanged");
+            foreach (var c in t.m_GameObject.m_Components.ToArray()) if (c.m_Awoken && !(c is Transform)) Messages.Send(c, "OnTransformParentChanged");
             foreach (var ch in t.m_Children.ToArray()) TellParentChanged(ch);
         }
         static float Div(float a, float b) => b == 0 ? a : a / b;
@@ -83,14 +85,13 @@ namespace UnityEngine
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_Parent) if (t == p) return true; return false; }
-        public void DetachChildren() { foreach (var c in m_Children.ToArray()) c.SetParent(null); }
 
         // ---- local and world frames ----
         internal virtual Vector3 GetLocalPosition() => m_LocalPosition;
         internal virtual void SetLocalPosition(Vector3 v) => m_LocalPosition = v;
         public Vector3 localPosition { get => GetLocalPosition(); set => SetLocalPosition(value); }
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value.Normalized(); }
-        public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
+        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; Changed(); } }
         public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
 
         public Vector3 position
@@ -106,18 +107,14 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_Parent != null ? Vector3.Scale(m_Parent.lossyScale, m_LocalScale) : m_LocalScale;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localRotation = localRotation; this.localPosition = localPosition; }
 
         public Vector3 TransformPoint(Vector3 p)
         {
             var v = localPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
             return m_Parent != null ? m_Parent.TransformPoint(v) : v;
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             var v = m_Parent != null ? m_Parent.InverseTransformPoint(p) : p;
@@ -125,12 +122,7 @@ namespace UnityEngine
             return new Vector3(Div(v.x, m_LocalScale.x), Div(v.y, m_LocalScale.y), Div(v.z, m_LocalScale.z));
         }
         public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
-        public void Translate(Vector3 translation) => position += rotation * translation;
-        public void Rotate(Vector3 eulers) => localRotation = m_LocalRotation * Quaternion.Euler(eulers);
         public void LookAt(Transform target) => LookAt(target.position);
         public void LookAt(Vector3 worldPosition)
         {

@@ -33,7 +33,7 @@ public class Hud : MonoBehaviour
     public GameObject m_actionBarRoot;
     public GuiBar m_actionProgress;
     public TMP_Text m_actionName;
-    public GameObject m_staggerAnimator;
+    public Animator m_staggerAnimator;
     public GuiBar m_staggerProgress;
     public TextMeshProUGUI m_hoverName;
     public Image m_crosshair;
@@ -174,7 +174,7 @@ public class Hud : MonoBehaviour
     private void UpdateStagger(Player player)
     {
         float s = player.GetStaggerPercentage();
-        if (m_staggerAnimator != null) m_staggerAnimator.SetActive(s > 0f);
+        if (m_staggerAnimator != null) m_staggerAnimator.gameObject.SetActive(s > 0f);
         if (m_staggerProgress != null) m_staggerProgress.SetValue(s);
     }
 

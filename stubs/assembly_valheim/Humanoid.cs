@@ -22,6 +22,7 @@ public class Humanoid : Character
     protected override void Awake()
     {
         base.Awake();
+        m_inventory = new Inventory("Inventory", null, 8, 4);
         m_visEquipment = GetComponent<VisEquipment>();
     }
 

@@ -123,7 +123,7 @@ public class InventoryElement : MonoBehaviour, IPointerClickHandler
     internal void Show(ItemDrop.ItemData item, ItemDrop.ItemData dragItem)
     {
         bool has = item != null;
-        if (m_icon != null) { m_icon.gameObject.SetActive(has); if (has) { m_icon.sprite = item.GetIcon(); m_icon.color = item == dragItem ? Color.grey : Color.white; } }
+        if (m_icon != null) { m_icon.gameObject.SetActive(has); if (has) { m_icon.sprite = item.GetIcon(); m_icon.color = item == dragItem ? new Color(0.5f, 0.5f, 0.5f, 1f) : Color.white; } }
         if (m_amount != null) { m_amount.gameObject.SetActive(has && item.m_shared.m_maxStackSize > 1); if (has) m_amount.text = item.m_stack + "/" + item.m_shared.m_maxStackSize; }
         if (m_quality != null) { m_quality.gameObject.SetActive(has && item.m_shared.m_maxQuality > 1); if (has) m_quality.text = item.m_quality.ToString(); }
         if (m_durability != null) { m_durability.gameObject.SetActive(has && item.m_shared.m_useDurability); if (has) m_durability.SetValue(item.GetDurabilityPercentage()); }

@@ -1,0 +1,46 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class MapPinsTests
+{
+    [Fact]
+    public void APortalGetsAPinWithItsTagThatARightClickLeavesAndThatGoesWithIt()
+    {
+        Started.Up();
+        var mm = Minimap.instance;
+        var portal = GameScene.Portal(new Vector3(30, 0, 20), "home");
+        Host.Run(70); // portals are looked for once a second
+        var pin = mm.GetPins().Single(p => p.m_name == "home");
+        Assert.Equal(Minimap.PinType.Icon4, pin.m_type);
+        Assert.Equal(portal.transform.position, pin.m_pos);
+        var mine = mm.AddPin(pin.m_pos, Minimap.PinType.Icon0, "mine", true, false);
+        mm.SetMapMode(Minimap.MapMode.Large);
+        Host.Run(1);
+        Input.mousePosition = pin.m_uiElement.position;
+        Input.SetMouseButton(1, true); Host.Run(1); Input.SetMouseButton(1, false); Host.Run(1);
+        mm.SetMapMode(Minimap.MapMode.Small);
+        Assert.DoesNotContain(mine, mm.GetPins());
+        Assert.Contains(pin, mm.GetPins());
+        Object.Destroy(portal.gameObject);
+        Host.Run(1);
+        Assert.DoesNotContain(pin, mm.GetPins());
+    }
+
+    [Fact]
+    public void ASeenShipGetsASailboatThatStaysWhereItWasLastSeen()
+    {
+        Started.Up();
+        var mm = Minimap.instance;
+        var ship = GameScene.Boat(new Vector3(20, 0, -30));
+        Host.Run(1);
+        var pin = mm.GetPins().Single(p => p.m_pos == ship.transform.position);
+        Assert.Equal("sailboat", pin.m_icon.name);
+        ship.transform.position = new Vector3(300, 0, 40);
+        Host.Run(1);
+        Object.Destroy(ship.gameObject);
+        Host.Run(2);
+        Assert.Contains(pin, mm.GetPins());
+        Assert.Equal(new Vector3(300, 0, 40), pin.m_pos);
+    }
+}
