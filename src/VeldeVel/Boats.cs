@@ -4,8 +4,8 @@ namespace VeldeVel
 {
     /// <summary>
     /// With BetterMap installed, its boat pins are to use this mod's sailboat. It is found by its
-    /// plugin's title, as nothing else of it is known: the first commit names none of its members,
-    /// so there is nothing to join and the hook patches nothing.
+    /// plugin's title, as nothing else of it is known: none of its members is named here, so there
+    /// is nothing to join and the hook patches nothing.
     /// </summary>
     internal static class Boats
     {

@@ -1,5 +1,5 @@
 // The art here is a blank placeholder: every icon name maps to one shared 1 x 1 transparent PNG,
-// since the first commit lacks the icons' pictures. Real art replaces the entries by name.
+// as the icons' pictures are not at hand. Real art replaces the entries by name.
 using System.Collections.Generic;
 
 namespace VeldeVel

@@ -161,7 +161,7 @@ namespace VeldeVel
             return false;
         }
 
-        // A blank placeholder picture: the first commit has none of these pictures.
+        // A blank placeholder picture, as these pictures are not at hand.
         private static Sprite Blank(string name)
         {
             var tex = new Texture2D(32, 32, TextureFormat.RGBA32, false);

@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-public static class GameScene
+public static partial class GameScene
 {
     /// <summary>The "GUI" overlay canvas every game panel hangs under.</summary>
     public static Canvas Gui { get; private set; }
