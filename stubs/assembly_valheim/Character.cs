@@ -34,6 +34,16 @@ public class Character : MonoBehaviour
     public virtual bool IsDead() => GetHealth() <= 0f;
     public float GetHealth() => m_currentHealth < 0f ? m_health : m_currentHealth;
     public void SetHealth(float health) => m_currentHealth = Mathf.Clamp(health, 0f, GetMaxHealth());
+
+    /// <summary>A hit takes its total damage off the health; the one that empties it kills.</summary>
+    public void Damage(HitData hit)
+    {
+        if (IsDead()) return;
+        m_currentHealth = Mathf.Max(0f, GetHealth() - hit.GetTotalDamage());
+        if (IsDead()) OnDeath();
+    }
+
+    protected virtual void OnDeath() { }
     public virtual float GetMaxHealth() => m_health;
     public float GetHealthPercentage() => GetMaxHealth() <= 0f ? 0f : GetHealth() / GetMaxHealth();
     public SEMan GetSEMan() => m_seman ?? (m_seman = new SEMan(this));

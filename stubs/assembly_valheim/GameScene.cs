@@ -58,6 +58,15 @@ public static partial class GameScene
         return rt;
     }
 
+    /// <summary>A button with its backing image, at pos in its parent.</summary>
+    private static Button Pressable(string name, Transform parent, float w, float h, Vector2 pos)
+    {
+        var rt = Rect(name, parent, w, h);
+        rt.anchoredPosition = pos;
+        rt.gameObject.AddComponent<Image>();
+        return rt.gameObject.AddComponent<Button>();
+    }
+
     private static Image Img(string name, Transform parent, float w = 32f, float h = 32f) => Rect(name, parent, w, h).gameObject.AddComponent<Image>();
 
     private static TextMeshProUGUI Text(string name, Transform parent, string text = "", float w = 160f, float h = 30f)
@@ -106,10 +115,12 @@ public static partial class GameScene
         var times = new List<TMP_Text>();
         for (int i = 0; i < 3; i++)
         {
-            var icon = Img("food" + i, health, 40f, 40f);
-            icon.rectTransform.anchoredPosition = new Vector2(i * 44f, 60f);
+            // A slot with its backing: the icon and its timer text under it.
+            var slot = Img("food" + i, health, 44f, 44f);
+            slot.rectTransform.anchoredPosition = new Vector2(i * 48f, 60f);
+            var icon = Img("foodicon", slot.transform, 40f, 40f);
             icons.Add(icon);
-            times.Add(Text("time", icon.transform, "", 40f, 16f));
+            times.Add(Text("time", slot.transform, "", 40f, 16f));
         }
         hud.m_foodIcons = icons.ToArray();
         hud.m_foodTime = times.ToArray();
@@ -147,6 +158,8 @@ public static partial class GameScene
         var bar = Rect("HotKeyBar", rootRt, 560f, 70f);
         var hk = bar.gameObject.AddComponent<HotkeyBar>();
         hk.m_elementPrefab = SlotPrefab("HotkeyElement", bar, false);
+        var hkRt = (RectTransform)hk.m_elementPrefab.transform; // slots hang from the bar's top-left corner
+        hkRt.anchorMin = hkRt.anchorMax = hkRt.pivot = new Vector2(0f, 1f);
 
         hud.m_buildHud = Rect("BuildHud", rootRt, 400f, 200f).gameObject;
         var sel = Rect("SelectedInfo", hud.m_buildHud.transform, 300f, 80f);
@@ -156,6 +169,7 @@ public static partial class GameScene
         var window = Rect("PieceSelection", rootRt, 600f, 400f);
         hud.m_pieceSelectionWindow = window.gameObject;
         hud.m_buildUi = window.gameObject.AddComponent<BuildUi>();
+        BuildMenu(window, hud.m_buildUi);
         hud.m_pieceHealthRoot = Rect("PieceHealthRoot", rootRt, 100f, 10f);
         hud.m_pieceHealthBar = Bar("PieceHealthBar", hud.m_pieceHealthRoot, 100f, 10f);
 
@@ -188,6 +202,7 @@ public static partial class GameScene
             el.m_selected = selected;
             el.m_dropFocus = Img("dropfocus", rt, 64f, 64f);
             el.m_tooltip = rt.gameObject.AddComponent<UITooltip>();
+            el.m_tooltip.m_tooltipPrefab = TooltipPrefab();
         }
         return t;
     }
@@ -203,25 +218,33 @@ public static partial class GameScene
         var root = Rect("root", screen, Screen.width, Screen.height);
         inv.m_inventoryRoot = root.gameObject;
 
+        // As in the game's menu: the backpack top left of centre, a container under it, the crafting board to their right.
         inv.m_player = Rect("Player", root, 600f, 420f);
+        inv.m_player.anchoredPosition = new Vector2(-300f, 250f);
         inv.m_player.gameObject.AddComponent<Image>();
         inv.m_playerGrid = Grid("PlayerGrid", inv.m_player);
-        inv.m_playerName = Text("Name", inv.m_player);
-        inv.m_armor = Text("Armor", inv.m_player);
-        inv.m_weight = Text("Weight", inv.m_player);
+        inv.m_playerName = Text("Name", inv.m_player); // the name and the armour and weight figures sit in the panel's top strip, above the grid
+        inv.m_playerName.rectTransform.anchoredPosition = new Vector2(0f, 190f);
+        inv.m_armor = Text("Armor", inv.m_player, "", 60f, 30f);
+        inv.m_armor.rectTransform.anchoredPosition = new Vector2(-260f, 190f);
+        inv.m_weight = Text("Weight", inv.m_player, "", 60f, 30f);
+        inv.m_weight.rectTransform.anchoredPosition = new Vector2(260f, 190f);
         inv.m_dropButton = Rect("Drop", root, 80f, 80f).gameObject.AddComponent<Button>();
 
         inv.m_container = Rect("Container", root, 600f, 300f);
+        inv.m_container.anchoredPosition = new Vector2(-300f, -150f);
         inv.m_containerGrid = Grid("ContainerGrid", inv.m_container);
         inv.m_containerName = Text("container_name", inv.m_container);
         inv.m_containerWeight = Text("Weight", inv.m_container);
-        inv.m_takeAllButton = Rect("TakeAll", inv.m_container, 120f, 40f).gameObject.AddComponent<Button>();
+        inv.m_takeAllButton = Img("TakeAll", inv.m_container, 120f, 40f).gameObject.AddComponent<Button>();
         inv.m_stackAllButton = Rect("StackAll", inv.m_container, 120f, 40f).gameObject.AddComponent<Button>();
 
         inv.m_crafting = Rect("Crafting", root, 700f, 500f);
-        inv.m_tabCraft = Rect("TabCraft", inv.m_crafting, 120f, 40f).gameObject.AddComponent<Button>();
-        inv.m_tabUpgrade = Rect("TabUpgrade", inv.m_crafting, 120f, 40f).gameObject.AddComponent<Button>();
+        inv.m_crafting.anchoredPosition = new Vector2(450f, 100f);
+        inv.m_tabCraft = Pressable("TabCraft", inv.m_crafting, 120f, 40f, new Vector2(-280f, 225f));
+        inv.m_tabUpgrade = Pressable("TabUpgrade", inv.m_crafting, 120f, 40f, new Vector2(-150f, 225f));
         var list = Rect("RecipeList", inv.m_crafting, 300f, 400f);
+        list.anchoredPosition = new Vector2(-190f, -20f);
         inv.m_recipeListRoot = Rect("Recipes", list, 300f, 400f);
         var recipe = Template("RecipeElement", inv.m_crafting, 300f, 30f, out var rrt);
         rrt.gameObject.AddComponent<Image>();
@@ -231,6 +254,7 @@ public static partial class GameScene
         Img("selected", rrt, 300f, 30f).gameObject.SetActive(false);
         inv.m_recipeElementPrefab = recipe;
         var desc = Rect("Decription", inv.m_crafting, 360f, 400f);
+        desc.anchoredPosition = new Vector2(170f, -20f);
         inv.m_recipeIcon = Img("icon", desc, 64f, 64f);
         inv.m_recipeName = Text("name", desc);
         inv.m_recipeDecription = Text("Description", desc, "", 340f, 200f);
@@ -247,10 +271,12 @@ public static partial class GameScene
             slots.Add(r.gameObject);
         }
         inv.m_recipeRequirementList = slots.ToArray();
-        inv.m_craftButton = Rect("CraftButton", desc, 160f, 40f).gameObject.AddComponent<Button>();
+        inv.m_craftButton = Pressable("CraftButton", desc, 160f, 40f, new Vector2(0f, -175f));
         inv.m_repairPanel = Rect("RepairSimple", inv.m_crafting, 60f, 60f);
-        inv.m_repairButton = Rect("RepairButton", inv.m_repairPanel, 60f, 60f).gameObject.AddComponent<Button>();
+        inv.m_repairPanel.anchoredPosition = new Vector2(310f, 215f);
+        inv.m_repairButton = Pressable("RepairButton", inv.m_repairPanel, 60f, 60f, Vector2.zero);
         var station = Rect("StationInfo", inv.m_crafting, 300f, 40f);
+        station.anchoredPosition = new Vector2(100f, 225f);
         inv.m_craftingStationName = Text("StationName", station);
         inv.m_craftingStationLevelRoot = Rect("StationLevel", station, 40f, 40f);
 
@@ -258,37 +284,12 @@ public static partial class GameScene
         split.gameObject.SetActive(false);
         var sd = split.gameObject.AddComponent<SplitDialog>();
         sd.m_splitAmount = Text("amount", split);
-        sd.m_okButton = Rect("OkButton", split, 80f, 30f).gameObject.AddComponent<Button>();
+        sd.m_okButton = Img("OkButton", split, 80f, 30f).gameObject.AddComponent<Button>();
         inv.m_splitDialog = sd;
         inv.m_variantDialog = Rect("VariantDialog", root, 300f, 200f).gameObject;
         inv.m_variantDialog.SetActive(false);
 
-        var skills = Rect("SkillsDialog", root, 600f, 600f);
-        skills.gameObject.SetActive(false);
-        var sk = skills.gameObject.AddComponent<SkillsDialog>();
-        sk.m_listRoot = Rect("SkillElements", skills, 500f, 500f);
-        var skillEl = Template("SkillElement", skills, 500f, 60f, out var srt);
-        Img("icon", srt, 40f, 40f);
-        Text("name", srt);
-        Text("leveltext", srt);
-        Bar("levelbar", srt, 300f, 10f);
-        sk.m_elementPrefab = skillEl;
-        inv.m_skillsDialog = skills.gameObject;
-
-        var texts = Rect("TextsDialog", root, 600f, 600f);
-        texts.gameObject.SetActive(false);
-        var td = texts.gameObject.AddComponent<TextsDialog>();
-        var frame = Rect("Texts_frame", texts, 600f, 600f);
-        td.m_listRoot = Rect("TextList", frame, 200f, 500f);
-        td.m_textArea = Text("TextArea", frame, "", 380f, 500f);
-        inv.m_textsDialog = texts.gameObject;
-
-        inv.m_trophiesPanel = Rect("TrophiesFrame", root, 600f, 600f).gameObject;
-        inv.m_trophieListRoot = Rect("Trophies", inv.m_trophiesPanel.transform, 600f, 600f);
-        inv.m_trophiesPanel.SetActive(false);
-        inv.m_achievementsPanel = Rect("AchievementsFrame", root, 600f, 600f).gameObject;
-        inv.m_achievementsListRoot = Rect("Achievements", inv.m_achievementsPanel.transform, 600f, 600f);
-        inv.m_achievementsPanel.SetActive(false);
+        BuildMenuPages(inv, root);
 
         go.SetActive(true);
     }
@@ -310,19 +311,20 @@ public static partial class GameScene
         rt.gameObject.SetActive(false);
         var mm = rt.gameObject.AddComponent<Minimap>();
         var small = Rect("small", rt, 256f, 256f);
+        small.gameObject.AddComponent<Image>();
         mm.m_smallRoot = small.gameObject;
         var smap = Rect("map", small, 256f, 256f);
         mm.m_mapImageSmall = smap.gameObject.AddComponent<RawImage>();
-        mm.m_smallMarker = Rect("player_marker", smap, 16f, 16f);
-        Rect("wind_marker", smap, 16f, 16f);
-        Text("small_biome", small, "Meadows");
+        mm.m_smallMarker = Img("player_marker", smap, 16f, 16f).rectTransform;
+        Img("wind_marker", smap, 16f, 16f);
+        mm.m_biomeNameSmall = Text("small_biome", small);
         mm.m_pinRootSmall = Rect("pin_root", smap, 256f, 256f);
 
         var large = Rect("large", rt, 1000f, 1000f);
         mm.m_largeRoot = large.gameObject;
         var lmap = Rect("map", large, 1000f, 1000f);
         mm.m_mapImageLarge = lmap.gameObject.AddComponent<RawImage>();
-        mm.m_largeMarker = Rect("player_marker", lmap, 24f, 24f);
+        mm.m_largeMarker = Img("player_marker", lmap, 24f, 24f).rectTransform;
         mm.m_pinRootLarge = Rect("pin_root", lmap, 1000f, 1000f);
         mm.m_pinNameRootLarge = Rect("pin_name_root", lmap, 1000f, 1000f);
         var hints = Rect("KeyHints", large, 400f, 40f);
@@ -337,6 +339,7 @@ public static partial class GameScene
         var kinds = new[] { Minimap.PinType.Icon0, Minimap.PinType.Icon1, Minimap.PinType.Icon2, Minimap.PinType.Icon3, Minimap.PinType.Icon4 };
         var presses = new UnityEngine.Events.UnityAction[] { mm.OnPressedIcon0, mm.OnPressedIcon1, mm.OnPressedIcon2, mm.OnPressedIcon3, mm.OnPressedIcon4 };
         var panel = Rect("IconPanel", large, 300f, 50f);
+        panel.anchoredPosition = new Vector2(0f, -470f); // along the big map's bottom edge
         var frames = new Image[kinds.Length];
         for (int i = 0; i < kinds.Length; i++)
         {
@@ -384,6 +387,7 @@ public static partial class GameScene
         go.AddComponent<ZNetView>();
         go.AddComponent<WearNTear>();
         var ship = go.AddComponent<Ship>();
+        BoatStorage(ship);
         go.SetActive(true);
         return ship;
     }
@@ -402,7 +406,7 @@ public static partial class GameScene
         Bar("health_fast", hp, 100f, 8f);
         Bar("health_fast_friendly", hp, 100f, 8f);
         Bar("health_slow", hp, 100f, 8f);
-        Text("HealthText", hp);
+        Text("HealthText", hp).gameObject.SetActive(false); // a creature's bar carries no number
         enemy.m_baseHud = baseHud;
         eh.gameObject.SetActive(true);
 
@@ -419,6 +423,8 @@ public static partial class GameScene
         var msg = mh.gameObject.AddComponent<MessageHud>();
         msg.m_messageText = Text("TopLeftMessage", mh, "", 600f, 40f);
         msg.m_messageCenterText = Text("CenterMessage", mh, "", 800f, 40f);
+        msg.m_messageText.raycastTarget = msg.m_messageCenterText.raycastTarget = false; // messages don't catch clicks
+        msg.m_messageText.raycastTarget = msg.m_messageCenterText.raycastTarget = false; // messages never catch the pointer
         var unlock = Template("UnlockMessage", mh, 300f, 100f, out var um);
         Img("Icon", um, 64f, 64f);
         Text("Topic", um);
@@ -453,8 +459,11 @@ public static partial class GameScene
     /// <summary>The player prefab: inactive, so each Instantiate copy wakes when activated.</summary>
     private static GameObject PlayerPrefab()
     {
+        // A prefab stays active under an inactive holder: it sleeps, and its copies wake at once.
+        var prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
         var go = new GameObject("Player");
-        go.SetActive(false);
+        go.transform.SetParent(prefabs.transform, false);
         go.AddComponent<ZNetView>();
         go.AddComponent<Skills>();
         go.AddComponent<VisEquipment>();

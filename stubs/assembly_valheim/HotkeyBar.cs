@@ -31,6 +31,7 @@ public class HotkeyBar : MonoBehaviour
         UpdateIcons(player);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void UpdateIcons(Player player)
     {
         m_items.Clear();

@@ -101,6 +101,7 @@ public class Hud : MonoBehaviour
             var icon = m_foodIcons[i];
             bool on = i < foods.Count;
             icon.gameObject.SetActive(on);
+            if (i < m_foodTime.Length && m_foodTime[i] != null) m_foodTime[i].gameObject.SetActive(on);
             if (!on) continue;
             var f = foods[i];
             icon.sprite = f.m_item.GetIcon();
@@ -182,17 +183,23 @@ public class Hud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateCrosshair(Player player, float bowDrawPercentage)
     {
-        if (m_hoverName != null) m_hoverName.text = m_hoverText;
+        if (m_hoverName != null) m_hoverName.text = Localization.instance.Localize(m_hoverText);
         if (m_crosshair != null) m_crosshair.color = string.IsNullOrEmpty(m_hoverText) ? new Color(1f, 1f, 1f, 0.5f) : Color.white;
     }
 
     private string m_hoverText = "";
     public void SetHoverText(string text) => m_hoverText = text ?? "";
 
+    /// <summary>In build mode the panel shows the selected piece; BuildMenu (right button) opens and closes the piece menu; the aimed piece's health shows in its bar.</summary>
     private void UpdateBuild(Player player)
     {
+        var wnt = player.GetHoveringPiece() != null ? player.GetHoveringPiece().GetComponent<WearNTear>() : null;
+        if (m_pieceHealthRoot != null) m_pieceHealthRoot.gameObject.SetActive(wnt != null);
+        if (wnt != null && m_pieceHealthBar != null) m_pieceHealthBar.SetValue(wnt.GetHealthPercentage());
+        bool place = player.InPlaceMode();
+        if (m_pieceSelectionWindow != null && (!place || ZInput.GetButtonDown("BuildMenu"))) m_pieceSelectionWindow.SetActive(place && !m_pieceSelectionWindow.activeSelf);
+        if (m_buildHud != null) m_buildHud.SetActive(place);
         var piece = player.GetSelectedPiece();
-        if (m_buildHud != null) m_buildHud.SetActive(piece != null);
         if (piece == null) return;
         if (m_buildIcon != null) m_buildIcon.sprite = piece.m_icon;
         if (m_buildSelection != null) m_buildSelection.text = piece.m_name;

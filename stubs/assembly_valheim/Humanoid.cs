@@ -54,7 +54,7 @@ public class Humanoid : Character
             default: UnequipItem(m_rightItem, false); m_rightItem = item; break;
         }
         item.m_equipped = true;
-        UpdateEquipmentStatusEffects();
+        SetupEquipment();
         return true;
     }
 
@@ -71,8 +71,27 @@ public class Humanoid : Character
         if (m_trinketItem == item) m_trinketItem = null;
         if (m_ammoItem == item) m_ammoItem = null;
         item.m_equipped = false;
+        SetupEquipment();
+    }
+
+    /// <summary>After a change of gear: the model is told the worn pieces' names, and their effects are updated.</summary>
+    private void SetupEquipment()
+    {
+        if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false);
         UpdateEquipmentStatusEffects();
     }
+
+    /// <summary>The worn helmet, cape, chest and legs, by their item prefab names ("" for none), go to the model.</summary>
+    public void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
+    {
+        if (visEq == null) return;
+        visEq.SetHelmetItem(PrefabName(m_helmetItem));
+        visEq.SetShoulderItem(PrefabName(m_shoulderItem), m_shoulderItem != null ? m_shoulderItem.m_variant : 0);
+        visEq.SetChestItem(PrefabName(m_chestItem));
+        visEq.SetLegItem(PrefabName(m_legItem));
+    }
+
+    private static string PrefabName(ItemDrop.ItemData item) => item != null && item.m_dropPrefab != null ? item.m_dropPrefab.name : "";
 
     public void UnequipAllItems()
     {
@@ -123,8 +142,10 @@ public class Humanoid : Character
     public virtual bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
     {
         if (item == null || amount <= 0) return false;
+        if (amount > item.m_stack) amount = item.m_stack;
         if (amount >= item.m_stack) { if (item.m_equipped) UnequipItem(item); inventory.RemoveItem(item); }
         else inventory.RemoveItem(item, amount);
+        ItemDrop.DropItem(item, amount, transform.position + transform.forward + Vector3.up, Quaternion.identity);
         return true;
     }
 

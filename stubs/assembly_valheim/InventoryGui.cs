@@ -52,6 +52,8 @@ public class InventoryGui : MonoBehaviour
     public GameObject m_textsDialog;
     public GameObject m_trophiesPanel;
     public RectTransform m_trophieListRoot;
+    public GameObject m_trophieElementPrefab;
+    private List<GameObject> m_trophyList = new List<GameObject>();
     public GameObject m_achievementsPanel;
     public RectTransform m_achievementsListRoot;
     public float m_craftDuration = 2f;
@@ -81,6 +83,8 @@ public class InventoryGui : MonoBehaviour
         if (m_takeAllButton != null) m_takeAllButton.onClick.AddListener(OnTakeAll);
         if (m_repairButton != null) m_repairButton.onClick.AddListener(OnRepairPressed);
         if (m_craftButton != null) m_craftButton.onClick.AddListener(OnCraftPressed);
+        if (m_tabCraft != null) { m_tabCraft.onClick.AddListener(OnTabCraftPressed); m_tabCraft.interactable = false; }
+        if (m_tabUpgrade != null) m_tabUpgrade.onClick.AddListener(OnTabUpgradePressed);
         if (m_inventoryRoot != null) m_inventoryRoot.SetActive(false);
     }
 
@@ -125,10 +129,11 @@ public class InventoryGui : MonoBehaviour
         if (m_weight != null) m_weight.text = Mathf.RoundToInt(player.GetInventory().GetTotalWeight()) + "/" + Mathf.RoundToInt(player.GetMaxCarryWeight());
         if (m_currentContainer != null)
         {
-            if (m_containerName != null) m_containerName.text = m_currentContainer.m_name;
+            if (m_containerName != null) m_containerName.text = Localization.instance.Localize(m_currentContainer.GetInventory().GetName());
             if (m_containerWeight != null) m_containerWeight.text = Mathf.RoundToInt(m_currentContainer.GetInventory().GetTotalWeight()).ToString();
         }
         UpdateRecipe(player, Time.deltaTime);
+        if (m_repairPanel != null) m_repairPanel.gameObject.SetActive(InCraftTab() && (player.GetCurrentCraftingStation() != null || player.NoCostCheat()));
         if (m_repairButton != null) m_repairButton.interactable = HaveRepairableItems();
         if (m_dragGo != null) m_dragGo.transform.position = Input.mousePosition;
     }
@@ -142,17 +147,41 @@ public class InventoryGui : MonoBehaviour
         if (ZInput.GetKeyDown(KeyCode.UpArrow)) SetRecipe(Mathf.Max(0, i - 1), true);
     }
 
-    private bool InCraftTab() => true;
+    /// <summary>The selected tab is the one that can't be pressed.</summary>
+    private bool InCraftTab() => m_tabCraft == null || !m_tabCraft.interactable;
 
-    /// <summary>The recipes the player can see at the current station, listed A-Z by the element prefab.</summary>
+    private void OnTabCraftPressed() { m_tabCraft.interactable = false; if (m_tabUpgrade != null) m_tabUpgrade.interactable = true; UpdateCraftingPanel(); }
+    private void OnTabUpgradePressed() { m_tabCraft.interactable = true; m_tabUpgrade.interactable = false; UpdateCraftingPanel(); }
+
+    private static bool AtStation(Recipe r, CraftingStation station) => r.m_craftingStation == null || station != null && station.m_name == r.m_craftingStation.m_name;
+
+    /// <summary>The craft tab: recipes of no station or of the current one. The upgrade tab: carried items below their top quality whose station is here and high enough. Also the station's name and level.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateCraftingPanel(bool focusView = false)
     {
         var player = Player.m_localPlayer;
         if (player == null || ObjectDB.instance == null) return;
-        var recipes = new List<Recipe>();
-        foreach (var r in ObjectDB.instance.m_recipes) if (r.m_enabled && r.m_item != null) recipes.Add(r);
-        UpdateRecipeList(recipes);
+        var station = player.GetCurrentCraftingStation();
+        if (m_craftingStationName != null) m_craftingStationName.text = Localization.instance.Localize(station != null ? station.m_name : "$hud_crafting");
+        if (m_craftingStationLevelRoot != null) m_craftingStationLevelRoot.gameObject.SetActive(station != null);
+        if (InCraftTab())
+        {
+            var recipes = new List<Recipe>();
+            foreach (var r in ObjectDB.instance.m_recipes) if (r.m_enabled && r.m_item != null && AtStation(r, station)) recipes.Add(r);
+            UpdateRecipeList(recipes);
+        }
+        else
+        {
+            foreach (var p in m_availableRecipes) Destroy(p.InterfaceElement);
+            m_availableRecipes.Clear();
+            foreach (var it in player.GetInventory().GetAllItems())
+            {
+                var r = ObjectDB.instance.GetRecipe(it);
+                if (r == null || it.m_quality >= it.m_shared.m_maxQuality || station == null || r.m_craftingStation == null || !AtStation(r, station)
+                    || station.GetLevel() < r.GetRequiredStationLevel(it.m_quality + 1)) continue;
+                AddRecipeToList(player, r, it, HaveRequirements(player, r, 1, it.m_quality + 1));
+            }
+        }
         SetRecipe(m_availableRecipes.Count > 0 ? 0 : -1, focusView);
     }
 
@@ -214,10 +243,11 @@ public class InventoryGui : MonoBehaviour
             if (m_recipeDecription != null) m_recipeDecription.text = "";
             return;
         }
-        var item = recipe.m_item.m_itemData;
+        var item = m_selectedRecipe.ItemData ?? recipe.m_item.m_itemData;
+        int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
         if (m_recipeIcon != null) m_recipeIcon.sprite = item.GetIcon();
-        if (m_recipeName != null) m_recipeName.text = item.m_shared.m_name + (recipe.m_amount > 1 ? " x" + recipe.m_amount : "");
-        if (m_recipeDecription != null) m_recipeDecription.text = ItemDrop.ItemData.GetTooltip(item, 1, true, Game.m_worldLevel);
+        if (m_recipeName != null) m_recipeName.text = Localization.instance.Localize(item.m_shared.m_name) + (recipe.m_amount > 1 ? " x" + recipe.m_amount : "");
+        if (m_recipeDecription != null) m_recipeDecription.text = Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(item, quality, true, Game.m_worldLevel));
         for (int i = 0; i < m_recipeRequirementList.Length; i++)
         {
             var slot = m_recipeRequirementList[i];
@@ -230,9 +260,9 @@ public class InventoryGui : MonoBehaviour
             var name = slot.transform.Find("res_name")?.GetComponent<TMP_Text>();
             if (name != null) name.text = req.m_resItem.m_itemData.m_shared.m_name;
             var amount = slot.transform.Find("res_amount")?.GetComponent<TMP_Text>();
-            if (amount != null) amount.text = req.GetAmount(1).ToString();
+            if (amount != null) amount.text = req.GetAmount(quality).ToString();
         }
-        if (m_craftButton != null) m_craftButton.interactable = HaveRequirements(player, recipe, m_multiCraftAmount);
+        if (m_craftButton != null) m_craftButton.interactable = HaveRequirements(player, recipe, m_multiCraftAmount, quality);
         if (m_craftTimer >= 0f)
         {
             m_craftTimer += dt;
@@ -240,12 +270,14 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
-    private static bool HaveRequirements(Player player, Recipe recipe, int amount)
+    private static bool HaveRequirements(Player player, Recipe recipe, int amount, int quality = 1)
     {
         if (player == null) return false;
         if (player.NoCostCheat()) return true;
+        var station = player.GetCurrentCraftingStation();
+        if (recipe.m_craftingStation != null && (station == null || station.GetLevel() < recipe.GetRequiredStationLevel(quality))) return false;
         foreach (var req in recipe.m_resources)
-            if (req.m_resItem != null && player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(1) * amount) return false;
+            if (req.m_resItem != null && player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(quality) * amount) return false;
         return true;
     }
 
@@ -254,14 +286,16 @@ public class InventoryGui : MonoBehaviour
     private void DoCrafting(Player player)
     {
         var recipe = m_selectedRecipe.Recipe;
-        if (recipe == null || !HaveRequirements(player, recipe, m_multiCraftAmount)) return;
+        var upgrade = m_selectedRecipe.ItemData;
+        int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
+        if (recipe == null || !HaveRequirements(player, recipe, upgrade != null ? 1 : m_multiCraftAmount, quality)) return;
         var inv = player.GetInventory();
-        for (int n = 0; n < m_multiCraftAmount; n++)
+        for (int n = 0; n < (upgrade != null ? 1 : m_multiCraftAmount); n++)
         {
             foreach (var req in recipe.m_resources)
             {
                 if (req.m_resItem == null) continue;
-                int left = req.GetAmount(1);
+                int left = req.GetAmount(quality);
                 foreach (var it in new List<ItemDrop.ItemData>(inv.GetAllItems()))
                 {
                     if (left <= 0) break;
@@ -271,6 +305,7 @@ public class InventoryGui : MonoBehaviour
                     left -= take;
                 }
             }
+            if (upgrade != null) { upgrade.m_quality = quality; upgrade.m_durability = upgrade.GetMaxDurability(); UpdateCraftingPanel(); return; }
             var made = recipe.m_item.m_itemData.Clone();
             made.m_stack = recipe.m_amount;
             made.m_durability = made.GetMaxDurability();
@@ -280,12 +315,19 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
+    /// <summary>A worn item whose recipe's station (or repair station) is the current one, at least at the level the recipe first asks for.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool CanRepair(ItemDrop.ItemData item)
     {
         if (!item.m_shared.m_useDurability || item.m_durability >= item.GetMaxDurability()) return false;
         var player = Player.m_localPlayer;
-        return player != null && (player.NoCostCheat() || player.GetCurrentCraftingStation() != null);
+        if (player == null) return false;
+        if (player.NoCostCheat()) return true;
+        var station = player.GetCurrentCraftingStation();
+        var recipe = ObjectDB.instance != null ? ObjectDB.instance.GetRecipe(item) : null;
+        if (station == null || recipe == null) return false;
+        bool here = recipe.m_craftingStation != null && recipe.m_craftingStation.m_name == station.m_name || recipe.m_repairStation != null && recipe.m_repairStation.m_name == station.m_name;
+        return here && station.GetLevel() >= recipe.m_minStationLevel;
     }
 
     private bool HaveRepairableItems()
@@ -307,7 +349,28 @@ public class InventoryGui : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateTrophyList() { if (m_trophiesPanel != null) m_trophiesPanel.SetActive(true); }
+    private void UpdateTrophyList()
+    {
+        // One element per trophy the player holds, listed down the page: its icon, name and description.
+        foreach (var go in m_trophyList) Destroy(go);
+        m_trophyList.Clear();
+        var player = Player.m_localPlayer;
+        if (player == null || m_trophieElementPrefab == null || m_trophieListRoot == null || ObjectDB.instance == null) return;
+        foreach (var name in player.GetTrophies())
+        {
+            var prefab = ObjectDB.instance.GetItemPrefab(name);
+            if (prefab == null) continue;
+            var shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            var el = Instantiate(m_trophieElementPrefab, m_trophieListRoot);
+            el.SetActive(true);
+            ((RectTransform)el.transform).anchoredPosition = new Vector2(0f, -m_trophyList.Count * 140f);
+            var icon = el.transform.Find("icon_bkg/icon")?.GetComponent<Image>();
+            if (icon != null) icon.sprite = shared.m_icons.Length > 0 ? shared.m_icons[0] : null;
+            el.transform.Find("name").GetComponent<TMP_Text>().text = shared.m_name;
+            el.transform.Find("description").GetComponent<TMP_Text>().text = shared.m_name + "_lore";
+            m_trophyList.Add(el);
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateAchievementsList() { if (m_achievementsPanel != null) m_achievementsPanel.SetActive(true); }
@@ -319,7 +382,7 @@ public class InventoryGui : MonoBehaviour
     public void OnOpenTexts() { if (m_textsDialog != null) m_textsDialog.SetActive(true); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnOpenTrophies() { UpdateTrophyList(); }
+    public void OnOpenTrophies() { if (m_trophiesPanel != null) m_trophiesPanel.SetActive(true); UpdateTrophyList(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnOpenAchievements() { UpdateAchievementsList(); }
@@ -400,7 +463,6 @@ public class SplitDialog : MonoBehaviour
     private void Awake()
     {
         if (m_okButton != null) m_okButton.onClick.AddListener(() => { gameObject.SetActive(false); m_onOk?.Invoke(Mathf.Clamp(m_amount, 1, m_max)); });
-        gameObject.SetActive(false);
     }
 
     public bool IsOpen() => gameObject.activeSelf;

@@ -17,6 +17,20 @@ public class ItemDrop : MonoBehaviour
 
     public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize); }
 
+    /// <summary>An item put down in the world: a copy of its prefab at position holding amount of it.</summary>
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        if (item.m_dropPrefab == null) return null;
+        var go = Instantiate(item.m_dropPrefab, position, rotation);
+        go.name = item.m_dropPrefab.name;
+        var drop = go.GetComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_stack = amount;
+        drop.m_itemData.m_equipped = false;
+        go.SetActive(true);
+        return drop;
+    }
+
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
@@ -75,6 +89,8 @@ public class ItemDrop : MonoBehaviour
             if (item.m_shared.m_maxQuality > 1) s.Append("\n$item_quality: <color=orange>" + qualityLevel + "</color>");
             if (item.m_shared.m_useDurability) s.Append("\n$item_durability: <color=orange>" + Mathf.CeilToInt(item.m_durability) + "/" + Mathf.CeilToInt(item.GetMaxDurability(qualityLevel)) + "</color>");
             if (item.m_shared.m_food > 0f) s.Append("\n$item_food_health: <color=orange>" + item.m_shared.m_food + "</color>\n$item_food_stamina: <color=orange>" + item.m_shared.m_foodStamina + "</color>\n$item_food_duration: <color=orange>" + item.m_shared.m_foodBurnTime + "s</color>");
+            float slash = item.m_shared.m_damages.m_slash + Mathf.Max(0, qualityLevel - 1) * item.m_shared.m_damagesPerLevel.m_slash;
+            if (slash > 0f) s.Append("\n$inventory_slash: <color=orange>" + slash + "</color>");
             float armor = item.GetArmor(qualityLevel);
             if (armor > 0f) s.Append("\n$item_armor: <color=orange>" + armor + "</color>");
             if (item.m_shared.m_blockPower > 0f) s.Append("\n$item_blockarmor: <color=orange>" + item.GetBlockPower(qualityLevel, 0f) + "</color>");
@@ -116,6 +132,8 @@ public class ItemDrop : MonoBehaviour
             public StatusEffect m_equipStatusEffect;
             public StatusEffect m_consumeStatusEffect;
             public StatusEffect m_fullAdrenalineSE;
+            public float m_maxAdrenaline;
+            public float m_equipDuration;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;

@@ -1,7 +1,8 @@
-// Stand-in of the game's Minimap (the small corner map and the large map: modes, pins, markers, the pin list's kind buttons and pictures, map/world coordinates), written from the mod's callers. The world is a square of m_worldSize centred on 0; the map texture covers it.
+// Stand-in of the game's Minimap (the small corner map and the large map: modes, pins, other players' pins, the biome name, markers, the pin list's kind buttons and pictures, map/world coordinates), written from the mod's callers. The world is a square of m_worldSize centred on 0; the map texture covers it.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -45,6 +46,7 @@ public class Minimap : MonoBehaviour
     public RectTransform m_largeMarker;
     public RectTransform m_smallShipMarker;
     public RectTransform m_largeShipMarker;
+    public TMP_Text m_biomeNameSmall;
     public List<SpriteData> m_icons = new List<SpriteData>();
     /// <summary>The pin list's buttons: each one's frame, lit while its kind is the one a double click places.</summary>
     public Image m_selectedIcon0, m_selectedIcon1, m_selectedIcon2, m_selectedIcon3, m_selectedIcon4;
@@ -155,7 +157,25 @@ public class Minimap : MonoBehaviour
         if (player == null) return;
         if (ZInput.GetButtonDown("Map")) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         else if (m_mode == MapMode.Large && ZInput.GetKeyDown(KeyCode.Escape)) SetMapMode(MapMode.Small);
+        UpdatePlayerPins();
+        UpdateBiome(player);
         UpdateMap(player, Time.deltaTime, m_mode == MapMode.Large);
+    }
+
+    /// <summary>A pin per other player who shares their position, kept where ZNet last heard they were.</summary>
+    private void UpdatePlayerPins()
+    {
+        var others = new List<ZNet.PlayerInfo>();
+        foreach (var info in ZNet.instance != null ? ZNet.instance.GetPlayerList() : others)
+            if (info.m_publicPosition && info.m_userID != ZNet.GetUID()) others.Add(info);
+        while (m_playerPins.Count > others.Count) { RemovePin(m_playerPins[m_playerPins.Count - 1]); m_playerPins.RemoveAt(m_playerPins.Count - 1); }
+        while (m_playerPins.Count < others.Count) m_playerPins.Add(AddPin(Vector3.zero, PinType.Player, "", false, false));
+        for (int i = 0; i < others.Count; i++) { m_playerPins[i].m_name = others[i].m_name; m_playerPins[i].m_pos = others[i].m_position; }
+    }
+
+    private void UpdateBiome(Player player)
+    {
+        if (m_biomeNameSmall != null) m_biomeNameSmall.text = Localization.instance.Localize("$biome_" + player.GetCurrentBiome().ToString().ToLower());
     }
 
     /// <summary>The player markers and pins are placed over the map image of the current mode; clicks on the large map go to OnMapLeftClick / OnMapDblClick.</summary>

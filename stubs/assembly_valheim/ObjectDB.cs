@@ -77,6 +77,15 @@ public class CraftingStation : MonoBehaviour
     public int m_level = 1;
 
     public int GetLevel(bool checkExtensions = true) => m_level;
+
+    /// <summary>The player uses the station: it becomes their current one and the menu opens on it.</summary>
+    public bool Interact(Humanoid user, bool repeat, bool alt)
+    {
+        if (repeat || !(user is Player player) || InventoryGui.instance == null) return false;
+        player.SetCraftingStation(this);
+        InventoryGui.instance.Show(null);
+        return true;
+    }
 }
 
 public class WearNTear : MonoBehaviour

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     private static List<Player> s_players = new List<Player>();
@@ -22,7 +22,6 @@ public class Player : Humanoid
     private float m_eitr;
     private float m_maxEitr;
     private float m_adrenaline;
-    private float m_maxAdrenaline;
     private float m_staggerDamage;
     private float m_staggerLimit = 50f;
     private bool m_pvp;
@@ -31,7 +30,7 @@ public class Player : Humanoid
     private string m_playerName = "Player";
     private long m_playerID = 1;
     private Piece m_hoveringPiece;
-    private Piece m_selectedPiece;
+    private PieceTable m_buildPieces;
     private CraftingStation m_currentStation;
     private StatusEffect m_guardianSE;
     private float m_guardianPowerCooldown;
@@ -89,19 +88,31 @@ public class Player : Humanoid
     public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;
     public float GetAdrenaline() => m_adrenaline;
-    public float GetMaxAdrenaline() => m_maxAdrenaline;
+    public float GetMaxAdrenaline() => m_trinketItem != null ? m_trinketItem.m_shared.m_maxAdrenaline : 0f;
     public float GetStaggerPercentage() => Mathf.Clamp01(m_staggerDamage / m_staggerLimit);
     public float GetMaxCarryWeight() => m_maxCarryWeight;
     public List<Food> GetFoods() => m_foods;
     public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
     public Piece GetHoveringPiece() => m_hoveringPiece;
-    public Piece GetSelectedPiece() => m_selectedPiece;
+    /// <summary>Host hook: the world isn't simulated, so the host says which piece the player aims at.</summary>
+    public void SetHoveringPiece(Piece piece) => m_hoveringPiece = piece;
+    /// <summary>Build mode: equipping a building tool hands over its piece table (null leaves build mode).</summary>
+    public void SetPlaceMode(PieceTable buildPieces) => m_buildPieces = buildPieces;
+    public bool InPlaceMode() => m_buildPieces != null;
+    public PieceTable GetBuildPieces() => m_buildPieces;
+    public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
+    public void SetSelectedPiece(Piece piece) { if (m_buildPieces != null) m_buildPieces.SetSelected(piece); }
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
     public bool NoCostCheat() => m_noPlacementCost;
     public bool IsTeleporting() => m_teleporting;
     public bool IsPVPEnabled() => m_pvp;
     public bool CanSwitchPVP() => true;
     public void SetPVP(bool enabled) => m_pvp = enabled;
+    private readonly HashSet<string> m_trophies = new HashSet<string>();
+    /// <summary>A trophy picked up is remembered by its prefab name for the trophies page.</summary>
+    public void AddTrophy(ItemDrop.ItemData item) { if (item.m_dropPrefab != null) m_trophies.Add(item.m_dropPrefab.name); }
+    public List<string> GetTrophies() => new List<string>(m_trophies);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public void AddKnownItem(ItemDrop.ItemData item) => m_knownMaterial.Add(item.m_shared.m_name);
 
@@ -178,25 +189,26 @@ public class Player : Humanoid
         DropInvalidItems();
     }
 
-    /// <summary>On death the inventory moves into a tombstone left where the player stood.</summary>
+    /// <summary>Death: the inventory goes into a tombstone (the respawn that follows in the game is not modelled).</summary>
+    protected override void OnDeath() { CreateTombStone(); }
+
+    /// <summary>On death the inventory moves into a tombstone (synced, a grid the inventory's size) left where the player stood.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CreateTombStone()
     {
         if (m_inventory.NrOfItems() == 0) return;
         UnequipAllItems();
         var go = new GameObject("Player_tombstone");
+        go.SetActive(false);
         go.transform.position = transform.position;
+        go.AddComponent<ZNetView>();
         var container = go.AddComponent<Container>();
+        container.m_name = "Grave";
+        container.m_width = m_inventory.GetWidth();
+        container.m_height = m_inventory.GetHeight();
         go.AddComponent<TombStone>();
+        go.SetActive(true);
         container.GetInventory().MoveAll(m_inventory);
         go.GetComponent<TombStone>().Setup(m_playerName, m_playerID);
-    }
-
-    public void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
-    {
-        if (visEq == null) return;
-        visEq.SetHelmetItem(m_helmetItem != null && m_helmetItem.m_dropPrefab != null ? m_helmetItem.m_dropPrefab.name : "");
-        visEq.SetChestItem(m_chestItem != null && m_chestItem.m_dropPrefab != null ? m_chestItem.m_dropPrefab.name : "");
-        visEq.SetLegItem(m_legItem != null && m_legItem.m_dropPrefab != null ? m_legItem.m_dropPrefab.name : "");
     }
 }

@@ -114,7 +114,7 @@ public class TextInput : MonoBehaviour
         m_visible = true;
         if (m_panel != null) m_panel.SetActive(true);
         if (m_topic != null) m_topic.text = topic;
-        if (m_inputField != null) { m_inputField.characterLimit = charLimit; m_inputField.text = sign.GetText(); }
+        if (m_inputField != null) { m_inputField.characterLimit = charLimit; m_inputField.text = sign.GetText(); m_inputField.ActivateInputField(); }
     }
 
     /// <summary>Enter hands the text to the receiver, Escape drops it.</summary>
@@ -150,7 +150,7 @@ public class GameCamera : MonoBehaviour
 
 public class PlayerController : MonoBehaviour
 {
-    private bool TakeInput() =>
+    private bool TakeInput(bool look = false) =>
         !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen() && !TextInput.IsVisible() && !Console.IsVisible()
         && (Chat.instance == null || !Chat.instance.HasFocus()) && !Hud.InRadial();
 }

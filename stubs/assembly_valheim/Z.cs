@@ -117,6 +117,9 @@ public class ZRoutedRpc
     private readonly bool m_server;
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
+    /// <summary>Host hook: every message this peer sends (target, method, parameters), as the other peers would get it.</summary>
+    public static event Action<long, string, object[]> Sent;
+
     public ZRoutedRpc(bool server)
     {
         m_server = server;
@@ -134,6 +137,7 @@ public class ZRoutedRpc
     /// <summary>A message to everybody or to this peer runs this peer's handler, with this peer as the sender.</summary>
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
+        Sent?.Invoke(targetPeerID, methodName, parameters);
         if (targetPeerID == Everybody || targetPeerID == ZNet.GetUID()) HandleRoutedRPC(ZNet.GetUID(), methodName, parameters);
     }
 
@@ -157,7 +161,7 @@ public class ZInput
         { "Use", KeyCode.E }, { "Inventory", KeyCode.Tab }, { "Map", KeyCode.M }, { "Sit", KeyCode.X }, { "AutoPickup", KeyCode.V },
         { "Jump", KeyCode.Space }, { "Crouch", KeyCode.LeftControl }, { "Run", KeyCode.LeftShift }, { "Hide", KeyCode.R },
         { "Forward", KeyCode.W }, { "Backward", KeyCode.S }, { "Left", KeyCode.A }, { "Right", KeyCode.D }, { "GP", KeyCode.F },
-        { "Attack", KeyCode.Mouse0 }, { "Block", KeyCode.Mouse1 }, { "Escape", KeyCode.Escape }
+        { "Attack", KeyCode.Mouse0 }, { "Block", KeyCode.Mouse1 }, { "BuildMenu", KeyCode.Mouse1 }, { "Escape", KeyCode.Escape }
     };
 
     public static Vector3 pointerPosition => Input.mousePosition;
