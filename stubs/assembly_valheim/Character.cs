@@ -19,7 +19,7 @@ public class Character : MonoBehaviour
     protected virtual void Awake()
     {
         s_characters.Add(this);
-        if (m_currentHealth < 0f) m_currentHealth = m_health;
+        if (m_currentHealth < 0f) m_currentHealth = GetMaxHealth();
         m_seman = new SEMan(this);
         m_skills = GetComponent<Skills>();
         m_nview = GetComponent<ZNetView>();
