@@ -5,6 +5,25 @@ using Xunit;
 public class MapPinsTests
 {
     [Fact]
+    public void AnExtraKindChosenInThePinListIsPlacedWithItsPicture()
+    {
+        Started.Up();
+        var mm = Minimap.instance;
+        mm.SetMapMode(Minimap.MapMode.Large);
+        Host.Run(2);
+        var list = mm.m_selectedIcon3.GetComponentInParent<UnityEngine.UI.Button>(true).transform.parent;
+        CraftingTests.Click(list.Find("RH_Pin_cave"));
+        CraftingTests.Click(mm.m_mapImageLarge.transform);
+        CraftingTests.Click(mm.m_mapImageLarge.transform);
+        var pin = mm.GetPins().Last();
+        mm.RemovePin(pin);
+        mm.SetMapMode(Minimap.MapMode.Small);
+        Host.Run(1);
+        Assert.Equal(103, (int)pin.m_type);
+        Assert.Equal("cave", pin.m_icon.name);
+    }
+
+    [Fact]
     public void APortalGetsAPinWithItsTagThatARightClickLeavesAndThatGoesWithIt()
     {
         Started.Up();
