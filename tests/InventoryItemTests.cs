@@ -278,4 +278,30 @@ public class InventoryItemTests
             Host.Run(1);
         }
     }
+
+    static void QuiverPlay()
+    {
+        var p = Player.m_localPlayer;
+        var inv = p.GetInventory();
+        var quiver = Kit.Copy(Kit.Item("BetterArchery_Quiver", "$item_quiver", ItemDrop.ItemData.ItemType.Utility));
+        inv.AddItem(quiver);
+        p.EquipItem(quiver);
+        var arrow = Kit.Item("ArrowWood", "$item_arrow_wood", ItemDrop.ItemData.ItemType.Ammo);
+        inv.AddItem(Kit.Copy(arrow, 20), 20, 1, BetterArchery.BetterArchery.QuiverRowIndex);
+        Tap(KeyCode.Tab); Host.Run(10);
+        var squares = Enumerable.Range(0, 3).Select(i => Find("Quiver" + i)).ToList();
+        Launch.Out["icons"] = string.Join(",", squares.Select(s => s.Find("Icon").GetComponent<UnityEngine.UI.Image>())
+            .Select(im => im.enabled && im.sprite != null ? im.sprite.name : "-"));
+        Launch.Out["count"] = squares[1].GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.enabled && t.text != "").Select(t => t.text).FirstOrDefault();
+    }
+
+    // I8: with Better Archery installed and a quiver worn, the menu shows its quiver row as the
+    // mod's three squares, the arrows in the square of their column, with their count.
+    [Fact]
+    public void TheQuiverRowShowsAsThreeSquaresHoldingTheArrows()
+    {
+        var got = Launch.Game(Launch.Folder(), new[] { "BetterArchery.BetterArchery" }, QuiverPlay);
+        Assert.Equal("-,icon_ArrowWood,-", got["icons"]);
+        Assert.Equal("20", got["count"]);
+    }
 }

@@ -246,4 +246,25 @@ public class InventoryTests
         InventoryGui.instance.Hide();
         Host.Run(1);
     }
+
+    // I1: the menu opens with no opening animation: in the frame Tab shows it, its animator stands at the
+    // end of its opening state (with InstantMenu off it has only begun).
+    [Fact]
+    public void I1_TheMenuOpensWithItsOpeningAnimationAlreadyAtItsEnd()
+    {
+        Ready();
+        var anim = InventoryGui.instance.GetComponent<Animator>();
+        float Opened()
+        {
+            Input.SetKey(KeyCode.Tab, true); Host.Run(1); Input.SetKey(KeyCode.Tab, false);
+            float t = anim.GetCurrentAnimatorStateInfo(0).normalizedTime;
+            InventoryGui.instance.Hide();
+            Host.Run(1);
+            return t;
+        }
+        Assert.True(Opened() >= 1f);
+        VeldeVel.VeldeVelPlugin.InstantMenu.Value = false;
+        try { Assert.True(Opened() < 0.5f); }
+        finally { VeldeVel.VeldeVelPlugin.InstantMenu.Value = true; }
+    }
 }

@@ -68,6 +68,30 @@ public class MenuPagesTests
         Close();
     }
 
+    // I15: with CompendiumInPanel on, the compendium's frame moves into the crafting panel's place
+    // while it is open, and goes back into its own window when the crafting tab is picked.
+    [Fact]
+    public void TheCompendiumDocksInTheCraftingPanelAndGoesHomeAfter()
+    {
+        Started.Up();
+        VeldeVelPlugin.CompendiumInPanel.Value = true;
+        try
+        {
+            Open();
+            var gui = InventoryGui.instance;
+            var frame = Named("Texts_frame");
+            Click(Tabs.Find("Texts"));
+            Assert.True(frame.gameObject.activeInHierarchy);
+            Assert.Equal(gui.m_crafting.parent, frame.parent);
+            Assert.Equal(World(gui.m_crafting).ToString("0"), World(frame).ToString("0"));
+            Assert.Equal(0f, gui.m_crafting.GetComponent<CanvasGroup>().alpha);
+            Close();
+            Assert.Equal(gui.m_textsDialog.transform, frame.parent);
+            Assert.False(gui.m_textsDialog.activeSelf);
+        }
+        finally { VeldeVelPlugin.CompendiumInPanel.Value = false; }
+    }
+
     [Fact]
     public void AMatesVitalsArriveOverTheRpcAndDuiPartyAddsExamplePlayers()
     {
@@ -139,21 +163,27 @@ public class MenuPagesTests
     }
 
     [Fact]
-    public void TrophiesLayOutInGridColumnsColumns()
+    public void TrophiesAndAchievementsLayOutInGridColumnsColumns()
     {
         Started.Up();
         var items = Enumerable.Range(0, 7).Select(i => GameScene.Craft.Item("TrophyTest" + i, "$trophy_test" + i, ItemDrop.ItemData.ItemType.Trophy)).ToList();
         foreach (var it in items) Player.m_localPlayer.AddTrophy(it.m_itemData);
+        var earned = Player.m_localPlayer.m_achievements;
+        earned.AddRange(Enumerable.Range(0, 7).Select(i => new Player.Achievement { m_name = "Feat " + i, m_description = "Did " + i }));
         Open();
-        Click(Tabs.Find("Trophies"));
-        var cells = InventoryGui.instance.m_trophieListRoot.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(World).ToList();
-        Assert.Equal(7, cells.Count);
         int cols = VeldeVelPlugin.GridColumns.Value;
-        Assert.All(cells.Take(cols), c => Assert.Equal(cells[0].y, c.y, 1));
-        Assert.True(cells[cols].y < cells[0].y - 1f);
-        Assert.Equal(cells[0].x, cells[cols].x, 1);
-        Assert.True(cells[1].x > cells[0].x + 1f);
+        foreach (var (tab, root) in new[] { ("Trophies", InventoryGui.instance.m_trophieListRoot), ("Achievements", InventoryGui.instance.m_achievementsListRoot) })
+        {
+            Click(Tabs.Find(tab));
+            var cells = root.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(World).ToList();
+            Assert.Equal(7, cells.Count);
+            Assert.All(cells.Take(cols), c => Assert.Equal(cells[0].y, c.y, 1));
+            Assert.True(cells[cols].y < cells[0].y - 1f);
+            Assert.Equal(cells[0].x, cells[cols].x, 1);
+            Assert.True(cells[1].x > cells[0].x + 1f);
+        }
         Close();
+        earned.Clear();
         GameScene.Craft.Remove(items.ToArray());
     }
 

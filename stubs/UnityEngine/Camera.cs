@@ -1,7 +1,8 @@
 // Stand-in of Unity's Camera, Light, Renderer and the other scene components the mod touches (Animator, Rigidbody,
-// Collider, AudioSource): settings objects; a camera projects points and rays but renders nothing
+// Collider, AudioSource): settings objects, an animator playing one state per layer; a camera projects points and rays but renders nothing
 // (Render only raises Camera.onPreCull for it, as Unity does before culling).
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -83,11 +84,56 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer { }
 
     public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
+    public struct AnimatorStateInfo
+    {
+        internal int m_Hash; internal float m_Time;
+        public int fullPathHash => m_Hash;
+        public float normalizedTime => m_Time;
+    }
+
+    // Plays one state per layer (no blending or transitions: Play jumps); the player loop advances each enabled one
+    // after Update, as Unity evaluates animators before LateUpdate.
     public sealed class Animator : Behaviour
     {
+        static readonly List<Animator> s_All = new List<Animator>();
+        readonly List<AnimatorStateInfo> m_Layers = new List<AnimatorStateInfo> { default };
+        /// <summary>Stand-in hook: the controller's state lengths in seconds by hash (a state not listed lasts 1 s).</summary>
+        public readonly Dictionary<int, float> stateLengths = new Dictionary<int, float>();
+
+        public Animator() { s_All.Add(this); }
         public AnimatorUpdateMode updateMode { get; set; }
-        // Advances the animation by deltaTime (the stand-in has no animation to advance).
-        public void Update(float deltaTime) { }
+        public int layerCount => m_Layers.Count;
+
+        public static int StringToHash(string name) { unchecked { int h = (int)2166136261; foreach (var c in name) h = (h ^ c) * 16777619; return h; } }
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => m_Layers[layerIndex];
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
+        public bool IsInTransition(int layerIndex) => false;
+
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        {
+            if (layer < 0) layer = 0;
+            while (m_Layers.Count <= layer) m_Layers.Add(default);
+            m_Layers[layer] = new AnimatorStateInfo { m_Hash = stateNameHash, m_Time = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime };
+        }
+
+        // Advances every layer's state by deltaTime.
+        public void Update(float deltaTime)
+        {
+            for (int l = 0; l < m_Layers.Count; l++)
+            {
+                var s = m_Layers[l];
+                if (s.m_Hash == 0) continue;
+                s.m_Time += deltaTime / (stateLengths.TryGetValue(s.m_Hash, out var len) ? len : 1f);
+                m_Layers[l] = s;
+            }
+        }
+
+        internal static void Advance()
+        {
+            s_All.RemoveAll(a => a.IsDead);
+            foreach (var a in s_All.ToArray())
+                if (a.isActiveAndEnabled) a.Update(a.updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
+        }
     }
 
     public class Collider : Component

@@ -1,5 +1,5 @@
 // Stand-in of Unity's player loop, driven by the host: Frames.Tick runs one frame (Time, input edges, Start, Update,
-// LateUpdate, OnRectTransformDimensionsChange, Canvas.willRenderCanvases, then the frame's deferred Destroy calls).
+// animators, LateUpdate, OnRectTransformDimensionsChange, Canvas.willRenderCanvases, then the frame's deferred Destroy calls).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -28,6 +28,7 @@ namespace UnityEngine
                 var now = s_Behaviours.ToArray();
                 foreach (var b in now) if (!b.m_Started && Runs(b)) { b.m_Started = true; Messages.Send(b, "Start"); }
                 foreach (var b in now) if (b.m_Started && Runs(b)) Messages.Send(b, "Update");
+                Animator.Advance();
                 foreach (var b in now) if (b.m_Started && Runs(b)) Messages.Send(b, "LateUpdate");
                 RectsChanged();
                 Canvas.RaiseWillRender();

@@ -1,4 +1,4 @@
-// Stand-in only: the menu's pages as the game's scene holds them (skills, compendium, trophies, achievements: each a framed box on the screen), the icon row that opens them (one button per page, wired in the editor to the InventoryGui method that opens it, and the PvP toggle), and the trophy element prefab.
+// Stand-in only: the menu's pages as the game's scene holds them (skills, compendium, trophies, achievements: each a framed box on the screen), the icon row that opens them (one button per page, wired in the editor to the InventoryGui method that opens it, and the PvP toggle), and the trophy and achievement element prefabs.
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -52,6 +52,11 @@ public static partial class GameScene
         Text("name", ert, "", 126f, 30f).rectTransform.anchoredPosition = new Vector2(0f, -50f);
         Text("description", ert, "", 126f, 60f);
         inv.m_trophieElementPrefab = el;
+        var ach = Template("AchievementElement", inv.m_achievementsPanel.transform, 130f, 136f, out var art);
+        Img("icon", art, 80f, 80f);
+        Text("name", art, "", 126f, 30f).rectTransform.anchoredPosition = new Vector2(0f, -50f);
+        Text("description", art, "", 126f, 60f);
+        inv.m_achievementElementPrefab = ach;
 
         // The icon row over the character panel.
         var row = Rect("Tabs", inv.m_player, 420f, 60f);

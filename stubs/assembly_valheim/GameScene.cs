@@ -215,6 +215,9 @@ public static partial class GameScene
         var go = screen.gameObject;
         go.SetActive(false);
         var inv = go.AddComponent<InventoryGui>();
+        var anim = go.AddComponent<Animator>();   // the menu's opening animation, a quarter second on unscaled time
+        anim.updateMode = AnimatorUpdateMode.UnscaledTime;
+        anim.stateLengths[InventoryGui.OpenState] = 0.25f;
         var root = Rect("root", screen, Screen.width, Screen.height);
         inv.m_inventoryRoot = root.gameObject;
 

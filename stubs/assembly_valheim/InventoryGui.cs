@@ -56,9 +56,12 @@ public class InventoryGui : MonoBehaviour
     private List<GameObject> m_trophyList = new List<GameObject>();
     public GameObject m_achievementsPanel;
     public RectTransform m_achievementsListRoot;
+    public GameObject m_achievementElementPrefab;
+    private List<GameObject> m_achievementList = new List<GameObject>();
     public float m_craftDuration = 2f;
 
     private Animator m_animator;
+    internal static readonly int OpenState = Animator.StringToHash("Base Layer.Open");
     private float m_recipeListBaseSize;
     private List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
     private RecipeDataPair m_selectedRecipe;
@@ -98,6 +101,7 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer = container;
         if (m_inventoryRoot != null) m_inventoryRoot.SetActive(true);
         if (m_container != null) m_container.gameObject.SetActive(container != null);
+        if (m_animator != null) m_animator.Play(OpenState, 0, 0f);   // the controller's opening state, entered as the menu shows
         UpdateCraftingPanel(false);
     }
 
@@ -373,7 +377,25 @@ public class InventoryGui : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateAchievementsList() { if (m_achievementsPanel != null) m_achievementsPanel.SetActive(true); }
+    private void UpdateAchievementsList()
+    {
+        // The page opens with one element per achievement the player has earned, listed down the page: its icon, name and description.
+        if (m_achievementsPanel != null) m_achievementsPanel.SetActive(true);
+        foreach (var go in m_achievementList) Destroy(go);
+        m_achievementList.Clear();
+        var player = Player.m_localPlayer;
+        if (player == null || m_achievementElementPrefab == null || m_achievementsListRoot == null) return;
+        foreach (var a in player.GetAchievements())
+        {
+            var el = Instantiate(m_achievementElementPrefab, m_achievementsListRoot);
+            el.SetActive(true);
+            ((RectTransform)el.transform).anchoredPosition = new Vector2(0f, -m_achievementList.Count * 140f);
+            el.transform.Find("icon").GetComponent<Image>().sprite = a.m_icon;
+            el.transform.Find("name").GetComponent<TMP_Text>().text = a.m_name;
+            el.transform.Find("description").GetComponent<TMP_Text>().text = a.m_description;
+            m_achievementList.Add(el);
+        }
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnOpenSkills() { if (m_skillsDialog != null) { m_skillsDialog.SetActive(true); m_skillsDialog.GetComponent<SkillsDialog>()?.Setup(Player.m_localPlayer); } }

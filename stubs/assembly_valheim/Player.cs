@@ -113,6 +113,10 @@ public partial class Player : Humanoid
     /// <summary>A trophy picked up is remembered by its prefab name for the trophies page.</summary>
     public void AddTrophy(ItemDrop.ItemData item) { if (item.m_dropPrefab != null) m_trophies.Add(item.m_dropPrefab.name); }
     public List<string> GetTrophies() => new List<string>(m_trophies);
+    /// <summary>An achievement earned: its name, description and icon, as the achievements page lists it.</summary>
+    public class Achievement { public string m_name, m_description; public Sprite m_icon; }
+    public readonly List<Achievement> m_achievements = new List<Achievement>();
+    public List<Achievement> GetAchievements() => new List<Achievement>(m_achievements);
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public void AddKnownItem(ItemDrop.ItemData item) => m_knownMaterial.Add(item.m_shared.m_name);
 
