@@ -7,14 +7,7 @@ using Xunit;
 
 public class BuildBoatTests
 {
-    private static void Click(Vector3 at, int button = 0)
-    {
-        Input.mousePosition = at;
-        Input.SetMouseButton(button, true);
-        Host.Run(1);
-        Input.SetMouseButton(button, false);
-        Host.Run(1);
-    }
+    private static void Click(Vector3 at, int button = 0) => Started.Click(at, button);
 
     private static Image Child(Transform t, string name) => t.Find(name).GetComponent<Image>();
 
@@ -59,7 +52,7 @@ public class BuildBoatTests
                 Assert.Equal(0f, b.GetComponent<Image>().color.a);
                 Assert.True(Child(b.transform, "RH_EmptyBorder").enabled);
             });
-            Click(buttons[2].transform.TransformPoint(((RectTransform)buttons[2].transform).rect.center));
+            Click(Started.Centre(buttons[2].transform));
             Host.Run(4);
             Assert.Same(hammer.m_pieces[2].GetComponent<Piece>(), player.GetSelectedPiece());
             Assert.Equal(0.24f, Child(buttons[2].transform, "RH_SlotFill").color.a, 3);

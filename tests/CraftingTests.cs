@@ -27,17 +27,9 @@ public class CraftingTests
     static int Amount => (int)AccessTools.Field(typeof(InventoryGui), "m_multiCraftAmount").GetValue(Gui);
 
     internal static void Point(Transform t)
-    {
-        var rt = (RectTransform)t;
-        Input.mousePosition = rt.TransformPoint(rt.rect.center);
-    }
+        => Input.mousePosition = Started.Centre(t);
 
-    internal static void Click(Transform t)
-    {
-        Point(t);
-        Input.SetMouseButton(0, true); Host.Run(1);
-        Input.SetMouseButton(0, false); Host.Run(1);
-    }
+    internal static void Click(Transform t) => Started.Click(Started.Centre(t));
 
     static Transform Made(string name) => Gui.transform.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 

@@ -10,20 +10,10 @@ public class InventoryItemTests
     static void OpenMenu() { if (!InventoryGui.IsVisible()) Tap(KeyCode.Tab); Host.Run(10); }
     static void CloseMenu() { if (InventoryGui.IsVisible()) Tap(KeyCode.Tab); }
 
-    static Vector3 Centre(Transform t)
-    {
-        var c = new Vector3[4];
-        ((RectTransform)t).GetWorldCorners(c);
-        return (c[0] + c[2]) * 0.5f;
-    }
+    static Vector3 Centre(Transform t) => Started.Centre(t);
 
-    static void Click(Transform t, int button = 0)
-    {
-        Input.mousePosition = Centre(t);
-        Host.Run(1);
-        Input.SetMouseButton(button, true); Host.Run(1); Input.SetMouseButton(button, false);
-        Host.Run(8);   // the menu's layout runs ten times a second
-    }
+    // The menu's layout runs ten times a second.
+    static void Click(Transform t, int button = 0) => Started.Click(Centre(t), button, 8);
 
     static Transform Find(string name) =>
         Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name && t.gameObject.activeInHierarchy)

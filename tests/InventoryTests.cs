@@ -15,13 +15,7 @@ public class InventoryTests
 
     static Transform Shown(string name) => InventoryGui.instance.GetComponentsInChildren<Transform>(true).First(t => t.name == name && t.gameObject.activeInHierarchy);
 
-    static void Click(int button, Vector3 at)
-    {
-        Input.mousePosition = at;
-        Host.Run(1);
-        Input.SetMouseButton(button, true); Host.Run(1);
-        Input.SetMouseButton(button, false); Host.Run(1);
-    }
+    static void Click(int button, Vector3 at) => Started.Click(at, button);
 
     static Vector3 Cell(ItemDrop.ItemData item)
     {

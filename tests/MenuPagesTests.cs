@@ -20,14 +20,8 @@ public class MenuPagesTests
         Host.Run(5);
     }
 
-    static void Click(Transform t)
-    {
-        var rt = (RectTransform)t;
-        Input.mousePosition = rt.TransformPoint(rt.rect.center);
-        Host.Run(1);
-        Input.SetMouseButton(0, true); Host.Run(1);
-        Input.SetMouseButton(0, false); Host.Run(10); // the menu is laid out at 10 Hz
-    }
+    // The menu is laid out at 10 Hz.
+    static void Click(Transform t) => Started.Click(Started.Centre(t), 0, 10);
 
     static Rect World(Transform t)
     {

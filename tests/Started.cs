@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Logging;
+using UnityEngine;
 using Xunit;
 
 // One game for the whole run, as the plugin is loaded once per process: started through the
@@ -21,5 +22,22 @@ public static class Started
         ManualLogSource.LogWritten += line => { lock (Log) Log.Add(line); };
         Host.Start();
         Host.Run(10);
+    }
+
+    /// <summary>The centre of a UI element on the screen.</summary>
+    public static Vector3 Centre(Transform t)
+    {
+        var rt = (RectTransform)t;
+        return rt.TransformPoint(rt.rect.center);
+    }
+
+    /// <summary>A click at a screen point: the pointer rests there a frame, the button goes down
+    /// and up, and `after` frames follow.</summary>
+    public static void Click(Vector3 at, int button = 0, int after = 1)
+    {
+        Input.mousePosition = at;
+        Host.Run(1);
+        Input.SetMouseButton(button, true); Host.Run(1);
+        Input.SetMouseButton(button, false); Host.Run(after);
     }
 }
