@@ -242,26 +242,26 @@ public static partial class GameScene
         inv.m_takeAllButton = Img("TakeAll", inv.m_container, 120f, 40f).gameObject.AddComponent<Button>();
         inv.m_stackAllButton = Rect("StackAll", inv.m_container, 120f, 40f).gameObject.AddComponent<Button>();
 
-        inv.m_crafting = Rect("Crafting", root, 700f, 500f);
-        inv.m_crafting.anchoredPosition = new Vector2(450f, 100f);
-        inv.m_tabCraft = Pressable("TabCraft", inv.m_crafting, 120f, 40f, new Vector2(-280f, 225f));
-        inv.m_tabUpgrade = Pressable("TabUpgrade", inv.m_crafting, 120f, 40f, new Vector2(-150f, 225f));
-        var list = Rect("RecipeList", inv.m_crafting, 300f, 400f);
-        list.anchoredPosition = new Vector2(-190f, -20f);
-        inv.m_recipeListRoot = Rect("Recipes", list, 300f, 400f);
-        var recipe = Template("RecipeElement", inv.m_crafting, 300f, 30f, out var rrt);
+        inv.m_crafting = Rect("Crafting", root, 560f, 500f);
+        inv.m_crafting.anchoredPosition = new Vector2(620f, 100f);
+        inv.m_tabCraft = Pressable("TabCraft", inv.m_crafting, 120f, 40f, new Vector2(-220f, 225f));
+        inv.m_tabUpgrade = Pressable("TabUpgrade", inv.m_crafting, 120f, 40f, new Vector2(-90f, 225f));
+        var list = Rect("RecipeList", inv.m_crafting, 240f, 400f);
+        list.anchoredPosition = new Vector2(-150f, -20f);
+        inv.m_recipeListRoot = Rect("Recipes", list, 240f, 400f);
+        var recipe = Template("RecipeElement", inv.m_crafting, 240f, 30f, out var rrt);
         rrt.gameObject.AddComponent<Image>();
         rrt.gameObject.AddComponent<Button>();
         Img("icon", rrt, 28f, 28f);
-        Text("name", rrt, "", 260f, 28f);
-        Img("selected", rrt, 300f, 30f).gameObject.SetActive(false);
+        Text("name", rrt, "", 200f, 28f);
+        Img("selected", rrt, 240f, 30f).gameObject.SetActive(false);
         inv.m_recipeElementPrefab = recipe;
-        var desc = Rect("Decription", inv.m_crafting, 360f, 400f);
-        desc.anchoredPosition = new Vector2(170f, -20f);
+        var desc = Rect("Decription", inv.m_crafting, 280f, 400f);
+        desc.anchoredPosition = new Vector2(130f, -20f);
         inv.m_recipeIcon = Img("icon", desc, 64f, 64f);
         inv.m_recipeName = Text("name", desc);
-        inv.m_recipeDecription = Text("Description", desc, "", 340f, 200f);
-        var reqs = Rect("Requirements", desc, 360f, 80f);
+        inv.m_recipeDecription = Text("Description", desc, "", 260f, 200f);
+        var reqs = Rect("Requirements", desc, 280f, 80f);
         var slots = new List<GameObject>();
         for (int i = 0; i < 4; i++)
         {
@@ -276,10 +276,10 @@ public static partial class GameScene
         inv.m_recipeRequirementList = slots.ToArray();
         inv.m_craftButton = Pressable("CraftButton", desc, 160f, 40f, new Vector2(0f, -175f));
         inv.m_repairPanel = Rect("RepairSimple", inv.m_crafting, 60f, 60f);
-        inv.m_repairPanel.anchoredPosition = new Vector2(310f, 215f);
+        inv.m_repairPanel.anchoredPosition = new Vector2(250f, 215f);
         inv.m_repairButton = Pressable("RepairButton", inv.m_repairPanel, 60f, 60f, Vector2.zero);
-        var station = Rect("StationInfo", inv.m_crafting, 300f, 40f);
-        station.anchoredPosition = new Vector2(100f, 225f);
+        var station = Rect("StationInfo", inv.m_crafting, 240f, 40f);
+        station.anchoredPosition = new Vector2(110f, 225f);
         inv.m_craftingStationName = Text("StationName", station);
         inv.m_craftingStationLevelRoot = Rect("StationLevel", station, 40f, 40f);
 
@@ -303,6 +303,9 @@ public static partial class GameScene
         var grid = rt.gameObject.AddComponent<InventoryGrid>();
         grid.m_gridRoot = Rect("Root", rt, 560f, 280f);
         grid.m_elementPrefab = SlotPrefab("InventoryElement", rt, true);
+        // As in the game, the cells are laid from the root's top-left, and the root from the grid's.
+        var el = (RectTransform)grid.m_elementPrefab.transform;
+        grid.m_gridRoot.anchorMin = grid.m_gridRoot.anchorMax = grid.m_gridRoot.pivot = el.anchorMin = el.anchorMax = new Vector2(0f, 1f);
         return grid;
     }
 

@@ -49,7 +49,7 @@ public class InventoryGrid : MonoBehaviour
                 {
                     var go = Instantiate(m_elementPrefab, m_gridRoot);
                     go.SetActive(true);
-                    ((RectTransform)go.transform).anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
+                    ((RectTransform)go.transform).anchoredPosition = new Vector2((x + 0.5f) * m_elementSpace, -(y + 0.5f) * m_elementSpace);
                     var el = go.GetComponent<InventoryElement>();
                     el.m_grid = this;
                     el.m_pos = new Vector2i(x, y);

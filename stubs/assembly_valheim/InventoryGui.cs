@@ -213,9 +213,8 @@ public class InventoryGui : MonoBehaviour
             if (icon != null) { icon.sprite = recipe.m_item.m_itemData.GetIcon(); icon.color = canCraft ? Color.white : new Color(1f, 0f, 1f, 0f); }
             var name = el.transform.Find("name")?.GetComponent<TMP_Text>();
             if (name != null) { name.text = recipe.m_item.m_itemData.m_shared.m_name + (recipe.m_amount > 1 ? " x" + recipe.m_amount : ""); name.color = canCraft ? Color.white : new Color(0.5f, 0.5f, 0.5f, 1f); }
-            int index = m_availableRecipes.Count;
             var button = el.GetComponent<Button>();
-            if (button != null) button.onClick.AddListener(() => SetRecipe(index, false));
+            if (button != null) button.onClick.AddListener(() => SetRecipe(m_availableRecipes.FindIndex(p => p.InterfaceElement == el), false));
         }
         m_availableRecipes.Add(new RecipeDataPair(recipe, item, el, canCraft));
     }
