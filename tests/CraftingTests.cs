@@ -24,6 +24,12 @@ public class CraftingTests
             .Select(e => e.transform.Find("name").GetComponent<TMP_Text>().text).ToList();
     }
 
+    static Transform Row(string name)
+        => ((IList)AccessTools.Field(typeof(InventoryGui), "m_availableRecipes").GetValue(Gui)).Cast<InventoryGui.RecipeDataPair>()
+            .Select(p => p.InterfaceElement.transform).First(e => e.Find("name").GetComponent<TMP_Text>().text == name);
+
+    static Recipe Selected => ((InventoryGui.RecipeDataPair)AccessTools.Field(typeof(InventoryGui), "m_selectedRecipe").GetValue(Gui)).Recipe;
+
     static int Amount => (int)AccessTools.Field(typeof(InventoryGui), "m_multiCraftAmount").GetValue(Gui);
 
     internal static void Point(Transform t)
@@ -58,6 +64,8 @@ public class CraftingTests
             bench.Interact(P, false, false);
             Host.Run(3);
             Assert.Equal(new[] { "Black metal sword", "Bronze sword", "Iron sword" }, ShownRows());
+            Click(Row("Bronze sword"));
+            Assert.Equal(rb, Selected);
             Assert.Contains("<align=left>Weight<line-height=0>\n<align=right>", Gui.m_recipeDecription.text);
             // The level marker sits just right of the inked end of "Workbench", at its height.
             var name = Gui.m_craftingStationName;
@@ -85,6 +93,12 @@ public class CraftingTests
             Assert.Equal(new[] { "Bronze helmet", "Bronze sword" }, ShownRows());
             Click(Made("RH_Cat_Helmets"));
             Assert.Equal(new[] { "Bronze sword" }, ShownRows());
+            // On a gamepad, a step up onto the folded helmet goes back to the sword.
+            Click(Row("Bronze sword"));
+            ZInput.GamepadActive = true;
+            Input.SetKey(KeyCode.UpArrow, true); Host.Run(1); Input.SetKey(KeyCode.UpArrow, false); Host.Run(1);
+            ZInput.GamepadActive = false;
+            Assert.Equal(rs, Selected);
             Click(Made("RH_Cat_Helmets"));
             Assert.Equal(new[] { "Bronze helmet", "Bronze sword" }, ShownRows());
         }

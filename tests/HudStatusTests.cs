@@ -94,6 +94,22 @@ public class HudStatusTests
     // H8, action chip: gear that takes time to put on shows as a chip with its icon, the progress as
     // the ring and the action's name under the row, in place of the game's action bar.
     [Fact]
+    public void AChipsTimerRingRunsDownAndTheChipGoesWhenItsEffectEnds()
+    {
+        Started.Up();
+        var wet = ScriptableObject.CreateInstance<StatusEffect>();
+        wet.name = "Wet";
+        wet.m_name = "$se_wet";
+        wet.m_icon = Icon("wet");
+        wet.m_ttl = 20f;
+        Player.m_localPlayer.GetSEMan().AddStatusEffect(wet);
+        Host.Run(600);
+        Assert.Equal(0.5f, Under(ChipOf(wet.m_icon), "Timer").GetComponent<Image>().fillAmount, 2);
+        Host.Run(660);
+        Assert.Null(ChipOf(wet.m_icon));
+    }
+
+    [Fact]
     public void AnEquipActionInProgressShowsAsAChip()
     {
         Started.Up();
@@ -326,6 +342,7 @@ public class HudStatusTests
             Assert.Equal("Greyling", pill.parent.parent.Find("Name").GetComponent<TMP_Text>().text);
             var fill = (RectTransform)pill.Find("Fill");
             Assert.Equal((pill.sizeDelta.x - 2f) * 0.5f, fill.sizeDelta.x, 1);
+            Assert.Equal(EnemyBars.FoeColour(0.5f), fill.GetComponent<Image>().color); // not tamed: the foe colour
             var num = pill.GetComponentsInChildren<TMP_Text>(true).Single();
             Assert.True(num.gameObject.activeInHierarchy, "number hidden; text " + num.text);
             Assert.Equal("40/80", num.text);

@@ -48,6 +48,7 @@ public class HudTests
         try
         {
             Assert.Equal(0.5f, Drawn(Ring("Stamina")), 2);
+            Assert.True(new Rect(0f, 0f, Screen.width, Screen.height).Contains(Ring("Stamina").position));
             var number = Mod.Find("HealthBar/Number").GetComponent<DigitText>();
             Assert.Equal("30", Shown(number));
             // The blood reaches a quarter of the tube, measured on the vial's own 25 hp dividers.
@@ -168,7 +169,7 @@ public class HudTests
         Started.Up();
         var p = Player.m_localPlayer;
         var inv = p.GetInventory();
-        VeldeVelPlugin.PotionBeltOn.Value = false; // with the belt on, the belt's circles own the row
+        PotionBelt.Mode = PotionBelt.HudMode.Eaten; // the circles' first mode leaves the row to the foods eaten
         try
         {
             foreach (var name in new[] { "$item_bread", "$item_stew" }) { var f = Item(name, food: 30f); inv.AddItem(f); p.UseItem(inv, f, false); }
@@ -182,7 +183,7 @@ public class HudTests
             Assert.Equal("20m", Shown(slots[1].Find("VikingTimer").GetComponent<DigitText>()));
             Assert.False(slots[2].GetComponent<Image>().enabled); // no third food, no third backing
         }
-        finally { VeldeVelPlugin.PotionBeltOn.Value = true; p.ClearFood(); Host.Run(2); }
+        finally { p.ClearFood(); Host.Run(2); }
     }
 
     [Fact]
@@ -236,5 +237,29 @@ public class HudTests
             Assert.Equal(0, inv.CountItems("$item_bread"));
         }
         finally { VeldeVelPlugin.FoodKey.Value = KeyCode.None; p.ClearFood(); inv.RemoveItem(bread); Host.Run(1); }
+    }
+
+    [Fact]
+    public void HoldingTheFoodKeyOpensARingAtTheScreensCentreAndLettingGoOverAWedgeEatsItsFood()
+    {
+        Started.Up();
+        var p = Player.m_localPlayer;
+        var inv = p.GetInventory();
+        var bread = Item("$item_bread", food: 30f);
+        var stew = Item("$item_stew", food: 30f);
+        inv.AddItem(bread); inv.AddItem(stew);
+        VeldeVelPlugin.FoodKey.Value = KeyCode.G;
+        try
+        {
+            Input.SetKey(KeyCode.G, true);
+            Host.Run(Mathf.CeilToInt(VeldeVelPlugin.FoodRadialHold.Value * 60f) + 2);
+            // Two foods A-Z: bread's wedge points up from the centre, stew's down.
+            Input.mousePosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f - 100f);
+            Host.Run(1);
+            Input.SetKey(KeyCode.G, false);
+            Host.Run(1);
+            Assert.Equal("$item_stew", p.GetFoods().Single().m_item.m_shared.m_name);
+        }
+        finally { Input.SetKey(KeyCode.G, false); VeldeVelPlugin.FoodKey.Value = KeyCode.None; p.ClearFood(); inv.RemoveItem(bread); inv.RemoveItem(stew); Host.Run(1); }
     }
 }

@@ -108,6 +108,7 @@ public class InventoryItemTests
         OpenMenu();
         try
         {
+            Assert.Contains("APPEARANCE", Find("RH_LookTab1").GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text));
             Click(Find("RH_LookTab1"));
             Click(Find("Look2"));
             var picker = Find("RH_LookPicker");

@@ -5,22 +5,27 @@ using Xunit;
 public class MapPinsTests
 {
     [Fact]
-    public void AnExtraKindChosenInThePinListIsPlacedWithItsPicture()
+    public void EachExtraKindChosenInThePinListIsPlacedWithThePictureItsButtonShows()
     {
         Started.Up();
         var mm = Minimap.instance;
         mm.SetMapMode(Minimap.MapMode.Large);
         Host.Run(2);
         var list = mm.m_selectedIcon3.GetComponentInParent<UnityEngine.UI.Button>(true).transform.parent;
-        CraftingTests.Click(list.Find("RH_Pin_cave"));
-        CraftingTests.Click(mm.m_mapImageLarge.transform);
-        CraftingTests.Click(mm.m_mapImageLarge.transform);
-        var pin = mm.GetPins().Last();
-        mm.RemovePin(pin);
+        var kinds = new[] { "oilwell", "water", "pickaxe", "cave" };
+        for (int i = 0; i < kinds.Length; i++)
+        {
+            var button = list.Find("RH_Pin_" + kinds[i]);
+            CraftingTests.Click(button);
+            CraftingTests.Click(mm.m_mapImageLarge.transform);
+            CraftingTests.Click(mm.m_mapImageLarge.transform);
+            var pin = mm.GetPins().Last();
+            mm.RemovePin(pin);
+            Assert.Equal(100 + i, (int)pin.m_type);
+            Assert.Equal(button.Find("Icon").GetComponent<UnityEngine.UI.Image>().sprite, pin.m_icon);
+        }
         mm.SetMapMode(Minimap.MapMode.Small);
         Host.Run(1);
-        Assert.Equal(103, (int)pin.m_type);
-        Assert.Equal("cave", pin.m_icon.name);
     }
 
     [Fact]

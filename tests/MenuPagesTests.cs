@@ -114,6 +114,7 @@ public class MenuPagesTests
     [Fact]
     public void TheStatsPageListsTheProfilesNumbers()
     {
+        Started.Up();
         var stats = Game.instance.GetPlayerProfile().m_playerStats;
         stats[PlayerStatType.EnemyKills] = 1234;
         stats[PlayerStatType.DistanceTraveled] = 2500;
@@ -133,6 +134,7 @@ public class MenuPagesTests
     [Fact]
     public void TheSkillRowsAreSortedGivenTheirLevelFigureAndLightUpUnderThePointer()
     {
+        Started.Up();
         var skills = Player.m_localPlayer.GetSkills();
         skills.GetSkill(Skills.SkillType.Swords).m_level = 25;
         skills.GetSkill(Skills.SkillType.Axes).m_level = 7;
@@ -184,6 +186,7 @@ public class MenuPagesTests
     [Fact]
     public void TheRoundPvpButtonSwitchesPvp()
     {
+        Started.Up();
         VeldeVelPlugin.PvpOnSheet.Value = true;
         Open();
         var p = Player.m_localPlayer;

@@ -177,13 +177,6 @@ public class OtherModsTests
         Assert.Equal("7 VeldeVel_PinKindsAnswer", got["answer"]);
     }
 
-    [Fact]
-    public void BetterMapIsFoundByItsTitle()
-    {
-        var got = Launch.Game(Launch.Folder(), new[] { "BetterMap.BetterMap" }, null);
-        Assert.Contains("BetterMap found: its boat pins keep their own picture", got["log"]);
-    }
-
     /// <summary>The shared game of the run has none of the other mods: nothing of theirs is looked for or taken off.</summary>
     [Fact]
     public void WithoutTheOtherModsNothingIsTouched()

@@ -443,7 +443,7 @@ namespace VeldeVel
                 }
                 // Scale shrinks the rect around its pivot: the slot keeps its layout place.
                 float scl = VeldeVelPlugin.FoodSlotScale.Value;
-                if (PotionBelt.On)
+                if (PotionBelt.On && PotionBelt.Mode != PotionBelt.HudMode.Eaten)
                 {
                     // The belt owns the food row: the vanilla slots are shrunk away.
                     scl = 0.0001f;
@@ -528,7 +528,7 @@ namespace VeldeVel
             {
                 // The belt needs at least one shown slot as its reference. Its three positions use
                 // the same formula as the slots.
-                if (moved != null && _canvas != null && PotionBelt.On)
+                if (moved != null && _canvas != null && PotionBelt.On && PotionBelt.Mode != PotionBelt.HudMode.Eaten)
                 {
                     var ats = _beltAt;
                     float scl = scale, sp = spacing, raise = icons;

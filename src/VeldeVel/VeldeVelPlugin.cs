@@ -808,7 +808,7 @@ namespace VeldeVel
             BuildInfoCorner = Config.Bind("2. Behavior", "BuildInfoTopLeft", true,
                 "The game's build panel (the chosen piece's name, picture and cost, shown while holding the hammer) in the top left corner at half size, the health bar's gap from the edges.");
             HideBuildMenuSlots = Config.Bind("2. Behavior", "HideBuildMenuSlots", false,
-                "The building menu's piece slots without the frame the other panels' slots have; their own backgrounds stay cleared and the chosen and hovered pieces still light up.");
+                "The building menu's piece slots without the frame the other panels' slots have; their own backgrounds stay cleared.");
             EaqsMode = Config.Bind("2. Behavior", "EquipmentAndQuickSlotsMode", EaqsOwner.Miberia,
                 "When the Equipment and Quick Slots mod is installed, which mod owns the extra inventory rows (both cannot). Miberia: that mod's patches are taken off at start, so this mod's armor slots, potion belt, food slots and quiver column work as normal. EquipmentAndQuickSlots: that mod runs and this mod's row features are off. Takes effect after a restart.");
             UnlockCorner = Config.Bind("2. Behavior", "UnlockPopupsTopLeft", true,

@@ -80,8 +80,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
     }
-    public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
 
     public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
     public struct AnimatorStateInfo
@@ -141,7 +139,6 @@ namespace UnityEngine
         bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
     }
-    public class CapsuleCollider : Collider { }
     public sealed class Rigidbody : Component { }
     public sealed class AudioSource : Behaviour { }
 }

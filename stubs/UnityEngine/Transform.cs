@@ -38,6 +38,7 @@ namespace UnityEngine
             if (p == m_Parent) return;
             for (var a = p; a != null; a = a.m_Parent) if (a == this) return;
             bool wasActive = m_GameObject.activeInHierarchy;
+            var old = m_Parent;
             Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;
             m_Parent?.m_Children.Remove(this);
             m_Parent = p;
@@ -54,12 +55,19 @@ namespace UnityEngine
             else if (wasActive && !nowActive) m_GameObject.Deactivate();
             Changed();
             TellParentChanged(this);
+            TellChildrenChanged(old);
+            TellChildrenChanged(p);
         }
         internal virtual void Changed() { foreach (var ch in m_Children.ToArray()) ch.Changed(); }
         static void TellParentChanged(Transform t)
         {
             foreach (var c in t.m_GameObject.m_Components.ToArray()) if (c.m_Awoken && !(c is Transform)) Messages.Send(c, "OnTransformParentChanged");
             foreach (var ch in t.m_Children.ToArray()) TellParentChanged(ch);
+        }
+        // Unity tells a parent's components when a child came or went (a layout group lays out again).
+        static void TellChildrenChanged(Transform t)
+        {
+            if (t != null) foreach (var c in t.m_GameObject.m_Components.ToArray()) if (c.m_Awoken && !(c is Transform)) Messages.Send(c, "OnTransformChildrenChanged");
         }
         static float Div(float a, float b) => b == 0 ? a : a / b;
 

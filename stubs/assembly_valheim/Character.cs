@@ -27,6 +27,9 @@ public class Character : MonoBehaviour
 
     protected virtual void OnDestroy() { s_characters.Remove(this); }
 
+    // The game ticks every character's status effects each frame: their times run down, and one whose time is over ends.
+    protected virtual void Update() => GetSEMan().Update(Time.deltaTime);
+
     public static List<Character> GetAllCharacters() => s_characters;
     public virtual bool IsPlayer() => false;
     public bool IsBoss() => m_boss;

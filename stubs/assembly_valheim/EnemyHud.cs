@@ -47,6 +47,9 @@ public class EnemyHud : MonoBehaviour
         hd.m_healthFast = go.transform.Find("Health/health_fast")?.GetComponent<GuiBar>();
         hd.m_healthFastFriendly = go.transform.Find("Health/health_fast_friendly")?.GetComponent<GuiBar>();
         hd.m_healthSlow = go.transform.Find("Health/health_slow")?.GetComponent<GuiBar>();
+        // A tamed creature shows the friendly fill, any other the foe fill.
+        hd.m_healthFast?.gameObject.SetActive(!c.IsTamed());
+        hd.m_healthFastFriendly?.gameObject.SetActive(c.IsTamed());
         hd.m_healthText = go.transform.Find("Health/HealthText")?.GetComponent<TextMeshProUGUI>();
         hd.m_name = go.transform.Find("Name")?.GetComponent<TextMeshProUGUI>();
         if (hd.m_name != null) hd.m_name.text = c.m_name;

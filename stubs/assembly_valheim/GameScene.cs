@@ -245,6 +245,7 @@ public static partial class GameScene
         inv.m_crafting = Rect("Crafting", root, 560f, 500f);
         inv.m_crafting.anchoredPosition = new Vector2(620f, 100f);
         inv.m_tabCraft = Pressable("TabCraft", inv.m_crafting, 120f, 40f, new Vector2(-220f, 225f));
+        Text("Text", inv.m_tabCraft.transform, "Craft", 120f, 40f);
         inv.m_tabUpgrade = Pressable("TabUpgrade", inv.m_crafting, 120f, 40f, new Vector2(-90f, 225f));
         var list = Rect("RecipeList", inv.m_crafting, 240f, 400f);
         list.anchoredPosition = new Vector2(-150f, -20f);
@@ -346,11 +347,13 @@ public static partial class GameScene
         var presses = new UnityEngine.Events.UnityAction[] { mm.OnPressedIcon0, mm.OnPressedIcon1, mm.OnPressedIcon2, mm.OnPressedIcon3, mm.OnPressedIcon4 };
         var panel = Rect("IconPanel", large, 300f, 50f);
         panel.anchoredPosition = new Vector2(0f, -470f); // along the big map's bottom edge
+        var row = panel.gameObject.AddComponent<HorizontalLayoutGroup>(); // the buttons side by side, added ones after
+        row.spacing = 4f;
+        row.childControlWidth = row.childControlHeight = row.childForceExpandWidth = row.childForceExpandHeight = false;
         var frames = new Image[kinds.Length];
         for (int i = 0; i < kinds.Length; i++)
         {
             var b = Rect("Icon" + i, panel, 48f, 48f);
-            b.anchoredPosition = new Vector2(i * 52f, 0f);
             b.gameObject.AddComponent<Image>();
             b.gameObject.AddComponent<Button>().onClick.AddListener(presses[i]);
             Img("Icon", b, 40f, 40f).sprite = mm.m_icons[(int)kinds[i]].m_icon;
@@ -430,7 +433,6 @@ public static partial class GameScene
         msg.m_messageText = Text("TopLeftMessage", mh, "", 600f, 40f);
         msg.m_messageCenterText = Text("CenterMessage", mh, "", 800f, 40f);
         msg.m_messageText.raycastTarget = msg.m_messageCenterText.raycastTarget = false; // messages don't catch clicks
-        msg.m_messageText.raycastTarget = msg.m_messageCenterText.raycastTarget = false; // messages never catch the pointer
         var unlock = Template("UnlockMessage", mh, 300f, 100f, out var um);
         Img("Icon", um, 64f, 64f);
         Text("Topic", um);

@@ -22,8 +22,9 @@ public partial class Player
         m_actionQueue.Add(new MinorActionData { m_item = item, m_duration = item.m_shared.m_equipDuration, m_progressText = "$hud_equipping " + item.m_shared.m_name });
     }
 
-    private void Update()
+    protected override void Update()
     {
+        base.Update();
         if (m_actionQueue.Count == 0) return;
         var a = m_actionQueue[0];
         a.m_time += Time.deltaTime;

@@ -165,7 +165,9 @@ public class ZInput
     };
 
     public static Vector3 pointerPosition => Input.mousePosition;
-    public static bool IsGamepadActive() => false;
+    /// <summary>Host hook: whether the player plays with a gamepad (false by default).</summary>
+    public static bool GamepadActive;
+    public static bool IsGamepadActive() => GamepadActive;
 
     public void Setbutton(string name, KeyCode key) => m_buttons[name] = key;
     private static bool Bound(string name, out KeyCode key) => instance.m_buttons.TryGetValue(name, out key);
