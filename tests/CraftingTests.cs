@@ -15,18 +15,18 @@ public class CraftingTests
     static InventoryGui Gui => InventoryGui.instance;
     static Player P => Player.m_localPlayer;
 
+    // The recipe rows' elements, in the list's order.
+    static IEnumerable<GameObject> Elements
+        => ((IList)AccessTools.Field(typeof(InventoryGui), "m_availableRecipes").GetValue(Gui)).Cast<InventoryGui.RecipeDataPair>().Select(p => p.InterfaceElement);
+
+    static string NameOf(GameObject row) => row.transform.Find("name").GetComponent<TMP_Text>().text;
+
     // The rows of the crafting list as the menu shows them, top to bottom.
     static List<string> ShownRows()
-    {
-        var list = (IList)AccessTools.Field(typeof(InventoryGui), "m_availableRecipes").GetValue(Gui);
-        return list.Cast<InventoryGui.RecipeDataPair>().Select(p => p.InterfaceElement).Where(e => e != null && e.activeInHierarchy)
-            .OrderByDescending(e => ((RectTransform)e.transform).anchoredPosition.y)
-            .Select(e => e.transform.Find("name").GetComponent<TMP_Text>().text).ToList();
-    }
+        => Elements.Where(e => e != null && e.activeInHierarchy)
+            .OrderByDescending(e => ((RectTransform)e.transform).anchoredPosition.y).Select(NameOf).ToList();
 
-    static Transform Row(string name)
-        => ((IList)AccessTools.Field(typeof(InventoryGui), "m_availableRecipes").GetValue(Gui)).Cast<InventoryGui.RecipeDataPair>()
-            .Select(p => p.InterfaceElement.transform).First(e => e.Find("name").GetComponent<TMP_Text>().text == name);
+    static Transform Row(string name) => Elements.First(e => NameOf(e) == name).transform;
 
     static Recipe Selected => ((InventoryGui.RecipeDataPair)AccessTools.Field(typeof(InventoryGui), "m_selectedRecipe").GetValue(Gui)).Recipe;
 

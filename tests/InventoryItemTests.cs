@@ -25,16 +25,9 @@ public class InventoryItemTests
     static (int, int) FreeCell()
     {
         var inv = Player.m_localPlayer.GetInventory();
-        var es = UnityEngine.EventSystems.EventSystem.current;
-        var hits = new System.Collections.Generic.List<UnityEngine.EventSystems.RaycastResult>();
         for (int y = 1; y < 4; y++)
             for (int x = 0; x < inv.GetWidth(); x++)
-            {
-                if (inv.GetItemAt(x, y) != null) continue;
-                hits.Clear();
-                es.RaycastAll(new UnityEngine.EventSystems.PointerEventData(es) { position = Centre(Cell(x, y)) }, hits);
-                if (hits.Count > 0 && hits[0].gameObject.transform.IsChildOf(Cell(x, y))) return (x, y);
-            }
+                if (inv.GetItemAt(x, y) == null && Started.TakesClick(Cell(x, y))) return (x, y);
         throw new Xunit.Sdk.XunitException("no backpack cell can be clicked");
     }
 

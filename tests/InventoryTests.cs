@@ -79,20 +79,13 @@ public class InventoryTests
         Ready();
         InventoryGui.instance.Show(null);
         Host.Run(60);
-        var es = UnityEngine.EventSystems.EventSystem.current;
-        bool Takes(Transform t)
-        {
-            var hits = new System.Collections.Generic.List<UnityEngine.EventSystems.RaycastResult>();
-            es.RaycastAll(new UnityEngine.EventSystems.PointerEventData(es) { position = Started.Centre(t) }, hits);
-            return hits.Count > 0 && hits[0].gameObject.transform.IsChildOf(t);
-        }
         try
         {
             var grid = InventoryGui.instance.m_playerGrid;
             int w = grid.GetInventory().GetWidth();
             for (int y = 0; y < 4; y++)
-                for (int x = 0; x < w; x++) Assert.True(Takes(grid.GetElement(x, y, w).transform), "cell " + x + "," + y);
-            for (int i = 0; i < 8; i++) Assert.True(Takes(Shown("Slot" + i)), "Slot" + i);
+                for (int x = 0; x < w; x++) Assert.True(Started.TakesClick(grid.GetElement(x, y, w).transform), "cell " + x + "," + y);
+            for (int i = 0; i < 8; i++) Assert.True(Started.TakesClick(Shown("Slot" + i)), "Slot" + i);
         }
         finally { InventoryGui.instance.Hide(); Host.Run(5); }
     }

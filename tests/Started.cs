@@ -31,6 +31,15 @@ public static class Started
         return rt.TransformPoint(rt.rect.center);
     }
 
+    /// <summary>Whether a click at the centre of t reaches t: the first thing the pointer hits there is t or lies under it.</summary>
+    public static bool TakesClick(Transform t)
+    {
+        var es = UnityEngine.EventSystems.EventSystem.current;
+        var hits = new List<UnityEngine.EventSystems.RaycastResult>();
+        es.RaycastAll(new UnityEngine.EventSystems.PointerEventData(es) { position = Centre(t) }, hits);
+        return hits.Count > 0 && hits[0].gameObject.transform.IsChildOf(t);
+    }
+
     /// <summary>A click at a screen point: the pointer rests there a frame, the button goes down
     /// and up, and `after` frames follow.</summary>
     public static void Click(Vector3 at, int button = 0, int after = 1)
