@@ -46,6 +46,7 @@ namespace RingHUD
                     pg.Root = null;
                     pg.Box = null;
                     pg.Moved = false;
+                    pg.Stretched = false;
                 }
             }
             try
@@ -732,7 +733,7 @@ namespace RingHUD
                 if (ch != g.transform && ch.name.StartsWith("RH_")) UnityEngine.Object.Destroy(ch.gameObject);
             // The clone's tooltip named the source tab.
             Component tip = g.GetComponent("UITooltip");
-            if (tip != null) UnityEngine.Object.Destroy(tip);
+            if (tip != null) UnityEngine.Object.DestroyImmediate(tip);
 
             Button cb = g.GetComponent<Button>();
             cb.onClick = new Button.ButtonClickedEvent();
