@@ -206,6 +206,7 @@ namespace RingHUD
                 Tx.Active(row.Label.gameObject, used);
                 Tx.Active(row.Value.gameObject, used);
                 Tx.Active(row.Line.gameObject, used);
+                Tx.Active(row.Hit.gameObject, used);
                 if (!used) continue;
                 float y = startY - n * pitch;
                 n++;
