@@ -42,6 +42,7 @@ namespace RingHUD
         private static readonly bool[] GhostSearched = new bool[6];
 
         private static float _ghostTry;
+        private static readonly float[] GhostRetry = new float[6];
 
         private static Image _bpBack;     // the backpack grid element's image, fetched once
 
@@ -69,7 +70,7 @@ namespace RingHUD
         {
             if (i < 0 || i >= Ghosts.Length) return null;
             if (Ghosts[i] != null) return Ghosts[i];
-            if (Time.unscaledTime < _ghostTry) return null;
+            if (Time.unscaledTime < _ghostTry || Time.unscaledTime < GhostRetry[i]) return null;
 
             ObjectDB db = ObjectDB.instance;
             if (db == null || db.m_items == null || db.m_items.Count == 0)
@@ -102,7 +103,7 @@ namespace RingHUD
                     pickIcon = icon;
                 }
             }
-            if (pickIcon == null) _ghostTry = Time.unscaledTime + 10f;  // nothing cached, so re-search later
+            if (pickIcon == null) GhostRetry[i] = Time.unscaledTime + 10f;  // nothing cached, so re-search later
             if (pickIcon == null && !GhostSearched[i])
                 RingHUDPlugin.Log.LogInfo($"VeldeVel: no item found to outline the {Equipment.Labels[i]} slot; its name shows instead.");
             GhostSearched[i] = true;
