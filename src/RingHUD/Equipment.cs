@@ -15,6 +15,7 @@ namespace RingHUD
         internal static Player SizedFor;
         private static float _localSince;
         private static Player _lastLocal;
+        internal static Inventory Grown;
 
         /// <summary>
         /// Private inventory members, reached by reflection.
@@ -241,7 +242,19 @@ namespace RingHUD
         {
             if (!RingHUDPlugin.EquipmentSlots.Value) return;
             Inventory inv = __instance.GetInventory();
-            if (inv != null && Equipment.Height(inv) == Equipment.Rows) Equipment.SetHeight(inv, Equipment.Rows + 1);
+            if (inv != null && Equipment.Height(inv) == Equipment.Rows) { Equipment.SetHeight(inv, Equipment.Rows + 1); Equipment.Grown = inv; }
+        }
+    }
+
+    /// <summary>
+    /// A resize sets the backpack's own height, so the extra row is no longer counted in it.
+    /// </summary>
+    [HarmonyPatch(typeof(Player), "SetInventorySize")]
+    internal static class Player_SetInventorySize_Equipment
+    {
+        private static void Prefix(Player __instance)
+        {
+            if (Equipment.Grown == __instance.GetInventory()) Equipment.Grown = null;
         }
     }
 
@@ -253,6 +266,7 @@ namespace RingHUD
             if (y < Equipment.Height(__instance) || y > 12) return;
             if (__instance.GetName() != "Inventory") return;
             Equipment.SetHeight(__instance, y + 1);
+            Equipment.Grown = __instance;
             RingHUDPlugin.Log.LogInfo("Equipment slots: an item saved in the equipment row was loaded; the extra row was added so it is kept.");
         }
     }
@@ -274,10 +288,12 @@ namespace RingHUD
             try
             {
                 int h = Equipment.Height(inv);
+                if (inv == Equipment.Grown) h--;
                 if (h < 1 || h > 12) return;
                 Equipment.Rows = h;
                 Equipment.SizedFor = player;
                 Equipment.SetHeight(inv, h + 1);
+                Equipment.Grown = inv;
                 foreach (ItemDrop.ItemData it in new List<ItemDrop.ItemData>(inv.GetAllItems()))
                 {
                     int x, y;
