@@ -219,6 +219,7 @@ namespace RingHUD
         {
             if (!d) return;
             foreach (Image r in Rings.Values) if (r != null) Tx.Enabled(r, false);
+            foreach (Image gl in Glows.Values) if (gl != null) Tx.Enabled(gl, false);
             foreach (DigitText t in Timers.Values) if (t != null) Tx.Enabled(t, false);
             for (int i = 0; i < VanillaTimers.Count; i++) if (VanillaTimers[i] != null) Tx.Enabled(VanillaTimers[i], true);
         }
@@ -340,21 +341,25 @@ namespace RingHUD
             return Mathf.Min(show, available);
         }
 
-        /// <summary>Hide the plate and timer ring of a slot beyond the number to show.</summary>
+        /// <summary>Hide the plate, timer ring, glow and digits of a slot beyond the number to show.</summary>
         private static void HideSpareSlot(RectTransform slot)
         {
             Image plate = slot.GetComponent<Image>();
             if (plate != null) Tx.Enabled(plate, false);
             Image ring;
             if (Rings.TryGetValue(slot.GetInstanceID(), out ring) && ring != null) Tx.Enabled(ring, false);
+            Image glow;
+            if (Glows.TryGetValue(slot.GetInstanceID(), out glow) && glow != null) Tx.Enabled(glow, false);
+            DigitText digits;
+            if (Timers.TryGetValue(slot.GetInstanceID(), out digits) && digits != null) Tx.Enabled(digits, false);
         }
 
         public static void Apply(Hud hud)
         {
             if (Bisect.FoodOff) { SetDisabled(true); return; }
+            if (!RingHUDPlugin.MoveFood.Value) { SetDisabled(true); return; }
+            if (RingHUDPlugin.HealthMode.Value == HealthDisplay.Ring) { SetDisabled(true); return; }
             ApplyTimers(hud);
-            if (!RingHUDPlugin.MoveFood.Value) return;
-            if (RingHUDPlugin.HealthMode.Value == HealthDisplay.Ring) return;
             string nm = RingHUDPlugin.FoodField.Value;
             if (nm != _name)
             {
@@ -381,6 +386,7 @@ namespace RingHUD
                 if (rt == null || rt.parent == null) continue;
                 if (i < SlotRts.Length) SlotRts[i] = i < show ? rt : null;
                 if (i >= show) { HideSpareSlot(rt); continue; }
+                Image slotPlate = rt.GetComponent<Image>(); if (slotPlate != null) Tx.Enabled(slotPlate, true);
                 if (RingHUDPlugin.RoundFood.Value) RoundSlot(rt);
                 float cs = RingHUDPlugin.FoodSlotScale.Value;
                 Tx.Scale(rt, new Vector3(cs, cs, 1));
