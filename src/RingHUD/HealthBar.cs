@@ -208,6 +208,7 @@ namespace RingHUD
                 ? new Color(ring.r * 0.2f, ring.g * 0.2f, ring.b * 0.2f, 0.92f)
                 : RingHUDPlugin.TrackColor.Value;
             _track.Set(x0, my - h * 0.5f, len, h, track, null, 1f, grit, 0f, 0f);
+            Tx.Enabled(_trail, true);
             _trail.Set(x0, my - h * 0.5f, len * trail, h, RingHUDPlugin.HealthTrailColor.Value,
                 null, 1f, grit, 0f, 0f);
 
