@@ -40,6 +40,8 @@ namespace RingHUD
             public RectTransform Durability;
             public Vector2 DurSize;
             public bool DurDone;
+            public Vector2 DurMin, DurMax, DurPivot, DurDelta, DurPos;
+            public Vector3 DurScale;
             public float IconW;
             public bool Low;
             public Graphic[] DurFill;
@@ -244,7 +246,7 @@ namespace RingHUD
 
         private static readonly Dictionary<int, bool[]> LowFlags = new Dictionary<int, bool[]>();
         private static readonly Dictionary<int, float[]> Fracs = new Dictionary<int, float[]>();
-        private static float _nextLowScan;
+        private static readonly Dictionary<int, float> NextLowScan = new Dictionary<int, float>();
 
         // Rescanned four times a second: which slots are worn below the warning
         // level, and how worn each slot is.
@@ -255,11 +257,11 @@ namespace RingHUD
             {
                 low = new bool[16];
                 LowFlags[id] = low;
-                _nextLowScan = 0f;
+                NextLowScan[id] = 0f;
             }
-            if (Time.unscaledTime >= _nextLowScan)
+            if (!NextLowScan.TryGetValue(id, out float due) || Time.unscaledTime >= due)
             {
-                _nextLowScan = Time.unscaledTime + 0.25f;
+                NextLowScan[id] = Time.unscaledTime + 0.25f;
                 Array.Clear(low, 0, low.Length);
                 if (!Fracs.TryGetValue(id, out float[] fracs))
                 {
@@ -429,6 +431,12 @@ namespace RingHUD
                 if (!d.DurDone)
                 {
                     d.DurDone = true;
+                    d.DurMin = dur.anchorMin;
+                    d.DurMax = dur.anchorMax;
+                    d.DurPivot = dur.pivot;
+                    d.DurDelta = dur.sizeDelta;
+                    d.DurPos = dur.anchoredPosition;
+                    d.DurScale = dur.localScale;
                     dur.anchorMin = dur.anchorMax = new Vector2(0.5f, 0f);
                     dur.pivot = new Vector2(0.5f, 0f);
                     dur.sizeDelta = d.DurSize;
@@ -437,6 +445,15 @@ namespace RingHUD
                 float width = d.IconW > 1f ? d.IconW : d.Rt.rect.width;
                 float length = RingHUDPlugin.DurabilityLength.Value * width / Mathf.Max(1f, d.DurSize.x);
                 Tx.Scale(dur, new Vector3(length, RingHUDPlugin.DurabilityHeight.Value, 1f));
+            }
+            else if (d.DurDone && d.Durability != null)
+            {
+                RectTransform dur = d.Durability;
+                d.DurDone = false;
+                Tx.Anchors(dur, d.DurMin, d.DurMax, d.DurPivot);
+                dur.sizeDelta = d.DurDelta;
+                Tx.Anchored(dur, d.DurPos);
+                Tx.Scale(dur, d.DurScale);
             }
 
             bool hideBackground = RingHUDPlugin.HideSlotBackground.Value && !home;
