@@ -659,7 +659,7 @@ namespace RingHUD
                 }
             }
             RectTransform ownRoot = gui.m_playerGrid != null ? gui.m_playerGrid.m_gridRoot : null;
-            Image best = null; float bestScore = -1f;
+            Image best = null; float bestScore = -1f; bool bestHit = false;
             foreach (var im in cand)
             {
                 if (ownRoot != null && im.transform.IsChildOf(ownRoot)) continue;
@@ -671,9 +671,9 @@ namespace RingHUD
                 bool hit = im.sprite != null && im.color.a >= 0.5f && im.enabled && im.gameObject.activeInHierarchy && !soft;
                 float score = (hit ? 1000000f : 0f) - r.width * r.height * 0.001f; // qualifying ones first, the smaller one breaking ties
                 Picks.Add(im.name + " sprite=" + (im.sprite != null ? im.sprite.name : "none") + " a=" + im.color.a.ToString("0.00") + " size=" + r.size.ToString() + (hit ? "" : " (skipped)"));
-                if (score > bestScore) { bestScore = score; best = im; }
+                if (score > bestScore) { bestScore = score; best = im; bestHit = hit; }
             }
-            if (bestScore < 1000000f) best = null;
+            if (!bestHit) best = null;
             foreach (var k in Faded.Keys)
             {
                 if (k != best) continue;
