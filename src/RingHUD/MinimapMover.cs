@@ -42,6 +42,7 @@ namespace RingHUD {
 		static Vector2 _aMax;
 		static Vector2 _pivot;
 		static Vector2 _pos;
+		static Vector3 _scale;
 
 		// the bronze rim, once — feathered edges and radial bands; when the style is aged,
 		// verdigris patches and dark cracks as well (sprite is 256x256, pivot in the centre,
@@ -161,6 +162,11 @@ namespace RingHUD {
 			} else {
 				// above the map, without a plate
 				if (_biomePlate != null) Tx.Enabled(_biomePlate, false);
+				if (_biome.transform.parent != root) {
+					_biome.transform.SetParent(root, false);
+					RectTransform brt = _biome.rectTransform;
+					brt.anchorMax = brt.anchorMin = new Vector2(0.5f, 1f);
+				}
 				Tx.Last(_biome.transform);
 				Tx.Anchored(_biome.rectTransform, new Vector2(0,
 					RingHUDPlugin.BiomeRaise.Value + bh * 0.5f));
@@ -212,6 +218,10 @@ namespace RingHUD {
 				Tx.Last(_wind);
 				return;
 			} else {
+				if (_wind.parent != root) {
+					_wind.SetParent(root, false);
+					_wind.anchorMin = _wind.anchorMax = new Vector2(0.5f, 1f);
+				}
 				float ws = RingHUDPlugin.WindSize.Value;
 				float y = RingHUDPlugin.BiomeAtBottom.Value && _rimGo != null
 					? RingHUDPlugin.BiomeRaise.Value + RingHUDPlugin.BiomeSize.Value * 0.5f
@@ -228,6 +238,7 @@ namespace RingHUD {
 		// everything parented to it — and the backdrop gets the game's sprite back.
 		// They come back as they were (the sprite cache makes the rim free).
 		public static void SetDisabled(bool d) {
+			if (!d && _windImage != null) Tx.Enabled(_windImage, true);
 			if (!_rounded) return;
 			if (_clip != null) Tx.Enabled(_clip, !d);
 			if (_rootImage != null) {
@@ -354,7 +365,7 @@ namespace RingHUD {
 				if (_windImage != null) Tx.Enabled(_windImage, false);
 			}
 
-			if (!_saved) { _aMin = rt.anchorMin; _aMax = rt.anchorMax; _pivot = rt.pivot; _pos = rt.anchoredPosition; _saved = true; }
+			if (!_saved) { _aMin = rt.anchorMin; _aMax = rt.anchorMax; _pivot = rt.pivot; _pos = rt.anchoredPosition; _scale = rt.localScale; _saved = true; }
 
 			if (RingHUDPlugin.MoveMinimap.Value && !Bisect.MinimapHome) {
 				// bottom-right corner, scaled
@@ -372,6 +383,7 @@ namespace RingHUD {
 				rt.anchorMin = _aMin; rt.anchorMax = _aMax; rt.pivot = _pivot;
 				rt.sizeDelta = size;
 				rt.anchoredPosition = _pos;
+				rt.localScale = _scale;
 			}
 		}
 	}
