@@ -78,6 +78,7 @@ namespace RingHUD
         private readonly float _shineDelay;
         float[] _rims;
         float _rimsE;
+        bool _rimsAged;
         float[] _vialRims;
         float _vialRimsE = -1f;
         readonly float _thickScale;
@@ -154,7 +155,7 @@ namespace RingHUD
                 {
                     // rims scale with the frame's share of the whole band width; cached until that changes
                     float ow = frameWidth / Mathf.Max(0.01f, thick + frameWidth * 2f);
-                    if (_rims == null || !Mathf.Approximately(ow, _rimsE)) { _rims = StylePreset.PolishedRims(ow, style.Aged ? 1.12f : 1.6f); _rimsE = ow; }
+                    if (_rims == null || !Mathf.Approximately(ow, _rimsE) || _rimsAged != style.Aged) { _rims = StylePreset.PolishedRims(ow, style.Aged ? 1.12f : 1.6f); _rimsE = ow; _rimsAged = style.Aged; }
                     rims = _rims;
                     if (VialBronze)
                     {
