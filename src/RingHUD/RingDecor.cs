@@ -42,6 +42,10 @@ namespace RingHUD
                               || !Mathf.Approximately(center, _center)
                               || !Mathf.Approximately(arc, _arc)
                               || style.Cap != _style.Cap
+                              || style.Studs != _style.Studs
+                              || style.Polished != _style.Polished
+                              || style.Accent != _style.Accent
+                              || style.Inner != _style.Inner
                               || style.Rope != _style.Rope
                               || style.Frame != _style.Frame
                               || style.Aged != _style.Aged
@@ -69,7 +73,7 @@ namespace RingHUD
 
             s_gritUv = Gritty;
             if (_style.Rope) AddRope(vh, half);
-            if (_style.Aged && _style.Weather.a <= 0f) AddWeathering(vh, half);
+            if (_style.Aged) AddWeathering(vh, half);
             if (_style.Studs) AddStuds(vh, half);
             if (_arc < 359f && _style.Cap != CapShape.None)
             {
