@@ -302,7 +302,7 @@ namespace VeldeVel
             float every = VeldeVelPlugin.ShowTicks.Value
                 ? VeldeVelPlugin.TickInterval.Value : 0f;
             _ticks.Set(k0, k1 - k0, tankH, max, every, 0.9f * scale, VeldeVelPlugin.TickColor.Value, 0f);
-            _flaskTicks.Set(k0 + FlaskCx * scale, k1 - k0, FlaskH * scale, 0f, every,
+            _flaskTicks.Set(k0 + FlaskCx * scale, k1 - k0, FlaskH * scale, max, every,
                 0.9f * scale, VeldeVelPlugin.TickColor.Value, 0f);
 
             Tx.Anchored(_studs, new Vector2(mx, my));
@@ -331,7 +331,7 @@ namespace VeldeVel
             if ((ends.Count == 0 || ends[0] - a > 6 * k))
                 xs.Add(a);
             xs.AddRange(ends);
-            if (ends.Count == 0) xs.Add(b);
+            if (ends.Count == 0 || b - ends[ends.Count - 1] > 6 * k) xs.Add(b);
             for (int i = 0; i < xs.Count; i++)
             {
                 _rivetX.Add(xs[i]);
