@@ -141,7 +141,7 @@ internal class BarDecor : MaskableGraphic
             || !Mathf.Approximately(h, _h) || !Mathf.Approximately(fw, _fw)
             || !Mathf.Approximately(max, _max) || !Mathf.Approximately(interval, _interval)
             || framed != _framed || style.Frame != _style.Frame || style.Aged != _style.Aged
-            || style.Studs != _style.Studs;
+            || style.Studs != _style.Studs || style.Inner != _style.Inner;
         _mx = mx; _my = my; _x0 = x0; _len = len; _h = h; _fw = fw;
         _max = max; _interval = interval; _framed = framed; _style = style; _has = true;
         if (changed) SetVerticesDirty();
