@@ -96,6 +96,12 @@ namespace RingHUD
         {
             SlotEdge e = RingHUDPlugin.SlotBorderStyle.Value;
             if (_sprite != null && _spriteStyle == e) return _sprite;
+            if (_sprite != null)
+            {
+                UnityEngine.Object.Destroy(_sprite.texture);
+                UnityEngine.Object.Destroy(_sprite);
+                _sprite = null;
+            }
             _spriteStyle = e;
 
             const int N = 40, corner = 13;
