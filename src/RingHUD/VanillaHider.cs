@@ -24,6 +24,12 @@ namespace RingHUD
             if (spec != _cachedSpec)
             {
                 _cachedSpec = spec;
+                if (_wasHiding)
+                    foreach (var old in Fields)
+                    {
+                        var otr = GetTransform(old.GetValue(hud));
+                        if (otr != null) Tx.Scale(otr, Vector3.one);
+                    }
                 Fields.Clear();
                 foreach (var token in spec.Split(','))
                 {
