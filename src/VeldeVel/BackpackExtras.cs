@@ -1155,21 +1155,23 @@ internal static partial class BackpackExtras
     // Plate sprites.
 
     private static Sprite _tipSprite;
+    private static VeldeVelPlugin.CornerStyle _tipStyle;
     private static readonly Dictionary<VeldeVelPlugin.CornerStyle, Sprite> Plates = new Dictionary<VeldeVelPlugin.CornerStyle, Sprite>();
 
     internal static Sprite TipSprite()
     {
         // Built once with the corner style set at that time and then kept.
         if (_tipSprite != null) return _tipSprite;
-        _tipSprite = Plate(VeldeVelPlugin.TooltipCorners.Value);
+        _tipStyle = VeldeVelPlugin.TooltipCorners.Value;
+        _tipSprite = Plate(_tipStyle);
         return _tipSprite;
     }
 
     internal static Sprite PlateSprite(VeldeVelPlugin.CornerStyle style)
     {
-        // The current style shares the tooltip sprite. Other styles are built once each and
-        // cached.
-        if (style == VeldeVelPlugin.TooltipCorners.Value) return TipSprite();
+        // The current style shares the tooltip sprite when that sprite was built with it. Other
+        // styles are built once each and cached.
+        if (style == VeldeVelPlugin.TooltipCorners.Value && (_tipSprite == null || _tipStyle == style)) return TipSprite();
         if (!Plates.TryGetValue(style, out var s) || s == null) Plates[style] = s = Plate(style);
         return s;
     }
