@@ -141,9 +141,9 @@ namespace VeldeVel
             if (Mathf.Abs(craftRt.rect.width - w) > 0.5f)
             {
                 craftRt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, w);
-                // Shifts by addW * (1 - pivot.x) so the left edge stays put. With pivot 0.5 and
+                // Shifts by addW * pivot.x so the left edge stays put. With pivot 0.5 and
                 // addW 30.4 it moves 15.2 left, and the right edge pulls in by 30.4.
-                craftRt.anchoredPosition = new Vector2(_origPos.x - addW * (1f - craftRt.pivot.x), _origPos.y);
+                craftRt.anchoredPosition = new Vector2(_origPos.x - addW * craftRt.pivot.x, _origPos.y);
             }
 
             if (!show) {
@@ -153,7 +153,10 @@ namespace VeldeVel
                 if (_fTimer == null) _fTimer = AccessTools.Field(typeof(InventoryGui), "m_craftTimer");
                 // While the toggle is on and the game's craft timer is not negative, a count above
                 // 1 is kept rather than dropped back to the default.
-                SetAmount(gui, (on && _count > 1 && _fTimer != null && _fTimer.GetValue(gui) is float ft && ft >= 0) ? _count : _defaultAmount);
+                bool keep = on && _count > 1 && _fTimer != null && _fTimer.GetValue(gui) is float ft && ft >= 0;
+                SetAmount(gui, keep ? _count : _defaultAmount);
+                // The multi-craft flag follows whether a count above 1 is kept.
+                SetTouch(gui, keep);
                 return;
             }
 
