@@ -289,7 +289,7 @@ namespace VeldeVel {
             var anchorPoint = new Vector2(m, Screen.height - bottomMargin);
             Vector2 sp = RectTransformUtility.WorldToScreenPoint(cam, new Vector3(left, top, rt.position.z));
             Vector2 move = anchorPoint - sp;
-            float height = top - bottom;
+            float height = sp.y - RectTransformUtility.WorldToScreenPoint(cam, new Vector3(left, bottom, rt.position.z)).y;
             // E.g. an anchor y of 1040 and a height of 200 give BottomY 840; it is set before the
             // early return so it stays current.
             BottomY = anchorPoint.y - height;
