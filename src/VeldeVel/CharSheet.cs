@@ -193,7 +193,7 @@ namespace VeldeVel
                 float fqs = BeltSlot > 1f ? BeltSlot : es;
                 // The food column comes after whichever of belt and quiver are shown. Example with
                 // both shown: its centre is at x1 - 2.5 slots - 2 gaps.
-                float fx = qv ? x1 - fqs * 2.5f - gap * 2 : PotionBelt.On ? x1 - fqs * 1.5f - gap : x1 - fqs * 0.5f;
+                float fx = qv ? (PotionBelt.On ? x1 - fqs * 2.5f - gap * 2 : x1 - fqs * 1.5f - gap) : PotionBelt.On ? x1 - fqs * 1.5f - gap : x1 - fqs * 0.5f;
                 float carrierX = beltMid;
                 try { FoodColumn.Layout(_root, fx, carrierX, fqs, es + gap - fqs); }
                 catch (System.Exception ox) { if (!_beltErr) { _beltErr = true; VeldeVelPlugin.Log.LogWarning("Food slots: " + ox.Message); } }
