@@ -28,6 +28,7 @@ namespace VeldeVel
     /// _panelField then stays null and only the name search runs.
     /// </summary>
     private static bool _looked;
+    private static bool _hidden;
     private static Transform _panel;
     private static string _spec;
     private static Canvas _canvas;
@@ -72,7 +73,7 @@ namespace VeldeVel
         {
             bool move = VeldeVelPlugin.MoveCornerIcons.Value;
             bool hide = VeldeVelPlugin.HideCornerIcons.Value;
-            if ((!move && !hide) || Bisect.FoodOff)
+            if ((!move && !hide && !_hidden) || Bisect.FoodOff)
             {
                 return;
             }
@@ -132,6 +133,8 @@ namespace VeldeVel
                     Tx.Active(Icons[i].gameObject, !hide);
                 }
             }
+
+            _hidden = hide;
 
             // Hiding takes precedence: with both settings on, the icons are deactivated and never
             // positioned.
