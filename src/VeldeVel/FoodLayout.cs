@@ -322,6 +322,13 @@ namespace VeldeVel
                     Tx.Enabled(r, false);
                 }
             }
+            foreach (var gl in Glows.Values)
+            {
+                if (gl != null)
+                {
+                    Tx.Enabled(gl, false);
+                }
+            }
             foreach (var t in Timers.Values)
             {
                 if (t != null)
