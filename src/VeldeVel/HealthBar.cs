@@ -16,7 +16,7 @@ namespace VeldeVel
         private readonly Image _frameImg, _trackImg, _fillImg, _plateImg;
         public const float PlateRadius = 30f;
         Trail _trailState;
-        float[] _rims; float _rimsE;
+        float[] _rims; float _rimsE; bool _rimsAged;
         NumberText.Cache _numCache;
 
         internal static HealthBar Live;
@@ -240,9 +240,9 @@ namespace VeldeVel
                 if (style.Polished)
                 {
                     float pr = h / Mathf.Max(0.01f, innerH);
-                    // Rims are rebuilt only when the h to innerH ratio changes.
-                    if (_rims == null || !Mathf.Approximately(pr, _rimsE))
-                        { _rims = StylePreset.PolishedRims(pr, style.Aged ? 1.12f : 1.6f); _rimsE = pr; }
+                    // Rims are rebuilt only when the h to innerH ratio or the aged setting changes.
+                    if (_rims == null || !Mathf.Approximately(pr, _rimsE) || style.Aged != _rimsAged)
+                        { _rims = StylePreset.PolishedRims(pr, style.Aged ? 1.12f : 1.6f); _rimsE = pr; _rimsAged = style.Aged; }
                     rims = _rims;
                 }
                 _frame.Set(x0 - 2f, my - innerH * 0.5f, len + h + 2f, innerH, style.Frame, rims, 0.5f, grit, 0f, 0f);
@@ -251,6 +251,7 @@ namespace VeldeVel
             // (0.2,0,0).
             Color track = plain ? new Color(fillCol.r * 0.2f, fillCol.g * 0.2f, fillCol.b * 0.2f, 0.92f) : VeldeVelPlugin.TrackColor.Value;
             _track.Set(x0, my - h * 0.5f, len, h, track, null, 1f, grit, 0f, 0f);
+            Tx.Enabled(_trail, true);
             _trail.Set(x0, my - h * 0.5f, len * trail, h, VeldeVelPlugin.HealthTrailColor.Value, null, 1f, grit, 0f, 0f);
             Color flesh = fillCol;
             float gfl = VeldeVelPlugin.LowHealthPulse.Value;
