@@ -295,22 +295,23 @@ namespace VeldeVel
         // second rather than every frame. Sized a little past the game's own row.
         private static readonly Dictionary<int, bool[]> LowFlags = new Dictionary<int, bool[]>();
         private static readonly Dictionary<int, float[]> Fracs = new Dictionary<int, float[]>();
-        private static float _nextLowScan;
+        private static readonly Dictionary<int, float> NextLowScan = new Dictionary<int, float>();
         private static readonly FieldInfo ItemsField = AccessTools.Field(typeof(HotkeyBar), "m_items");
 
         private static bool LowSlot(HotkeyBar bar, int i)
         {
             int id = bar.GetInstanceID();
-            // The scan timer is shared by all bars, so a bar seen for the first time resets it.
+            // Each bar has its own scan timer, so a bar seen for the first time is scanned at once.
             if (!LowFlags.TryGetValue(id, out bool[] low))
             {
                 low = new bool[16];
                 LowFlags[id] = low;
-                _nextLowScan = 0f;              // force a rescan for the new bar
+                NextLowScan[id] = 0f;           // force a rescan for the new bar
             }
-            if (Time.unscaledTime >= _nextLowScan)
+            NextLowScan.TryGetValue(id, out float nextLowScan);
+            if (Time.unscaledTime >= nextLowScan)
             {
-                _nextLowScan = Time.unscaledTime + 0.25f;
+                NextLowScan[id] = Time.unscaledTime + 0.25f;
                 Array.Clear(low, 0, low.Length);
                 if (!Fracs.TryGetValue(id, out float[] fr)) { fr = new float[16]; Fracs[id] = fr; }
                 // -1 marks a slot with no durability item. SlotFrac hands this value on as
