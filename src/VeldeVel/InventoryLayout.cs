@@ -60,7 +60,7 @@ namespace VeldeVel
         static Image _contPanel;
         static readonly Dictionary<Image, float> ContFaded = new Dictionary<Image, float>();
         static bool _contErr, _contLogged, _contScaled;
-        static Vector3 _contScale0;
+        static Vector3 _contScale0, _contMoved;
         static float _contNext;
         static RectTransform _contLast;
         static bool _contPanelUp;
@@ -199,6 +199,7 @@ namespace VeldeVel
             {
                 _contPanelUp = false;
                 if (_contPanel != null) Tx.Active(_contPanel.gameObject, false);
+                if (!VeldeVelPlugin.ChestPanel.Value && cont != null) UndressContainer(cont);
                 return;
             }
             InventoryGrid grid = InventoryReflection.Gui("m_containerGrid")?.GetValue(gui) as InventoryGrid;
@@ -348,6 +349,7 @@ namespace VeldeVel
                         // `area` below, so it is not moved with the content.
                         if (!child.name.StartsWith("RH_")) child.position += move;
                     }
+                    _contMoved += cont.InverseTransformVector(move);
                     // `slots` follows the move, so the area below is built from the new place.
                     slots = new Rect(slots.x + move.x, slots.y + move.y, slots.width, slots.height);
                 }
@@ -512,6 +514,24 @@ namespace VeldeVel
                 SlotBorder.Show(el, hideEmpty, !filled);
                 if (Mathf.Abs(backImg.color.a - target) > 0.001f)
                     backImg.color = new Color(backImg.color.r, backImg.color.g, backImg.color.b, target);
+            }
+        }
+
+        /// <summary>Gives the chest back its own backdrop alphas, scale and child places.</summary>
+        static void UndressContainer(RectTransform cont)
+        {
+            foreach (KeyValuePair<Image, float> f in ContFaded)
+                if (f.Key != null && f.Key.color.a != f.Value) f.Key.color = new Color(f.Key.color.r, f.Key.color.g, f.Key.color.b, f.Value);
+            ContFaded.Clear();
+            if (_contScaled) { cont.localScale = _contScale0; _contScaled = false; }
+            if (_contMoved != Vector3.zero)
+            {
+                for (int k = 0; k < cont.childCount; k++)
+                {
+                    Transform child = cont.GetChild(k);
+                    if (!child.name.StartsWith("RH_")) child.localPosition -= _contMoved;
+                }
+                _contMoved = Vector3.zero;
             }
         }
 
@@ -732,6 +752,7 @@ namespace VeldeVel
             _contKids = -1;
             _contPanelUp = false;
             _contScaled = false;
+            _contMoved = Vector3.zero;
             if (_panel == null) VeldeVelPlugin.Log.LogWarning("Backpack panels: the player panel was not found.");
         }
 
@@ -2003,6 +2024,11 @@ namespace VeldeVel
             if (_stats != null) Tx.Active(_stats.gameObject, false);
             if (_party != null) Tx.Active(_party.gameObject, false);
             PartyPanel.Hide();
+            CharSheet.Hide();
+            EquipSlots.Hide();
+            CharViewer.Hide();
+            if (_statsBoard != null) Tx.Active(_statsBoard.gameObject, false);
+            StatsPage.Hide();
             HideDivider();
         }
 
