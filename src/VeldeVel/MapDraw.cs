@@ -341,7 +341,7 @@ namespace VeldeVel
                 prev = c;
                 // The second active child is used as the template, or the last active child if
                 // there is only one.
-                if (src == null && i >= 1) src = c;
+                if (src == null && prior != null) src = c;
             }
             VeldeVelPlugin.Log.LogInfo(names.ToString());
             if (src == null) src = prev;
