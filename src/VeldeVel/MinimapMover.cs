@@ -155,6 +155,10 @@ namespace VeldeVel
                 {
                     Tx.Enabled(_biome, false);
                 }
+                if (_biomePlate != null)
+                {
+                    Tx.Enabled(_biomePlate, false);
+                }
                 return;
             }
 
@@ -402,7 +406,7 @@ namespace VeldeVel
             }
             if (_rootImage != null)
             {
-                Sprite sp = d ? _origSprite : FoodLayout.SharedCircle();
+                Sprite sp = d ? _origSprite : (Skin.Load("map_backdrop") ?? FoodLayout.SharedCircle());
                 if (_rootImage.sprite != sp)
                 {
                     _rootImage.sprite = sp;
@@ -631,6 +635,10 @@ namespace VeldeVel
 
             if (!Bisect.MapExtrasOff)
             {
+                if (_windImage != null)
+                {
+                    Tx.Enabled(_windImage, true);
+                }
                 UpdateBiome(small);
                 UpdateWind(small);
             }
