@@ -85,6 +85,9 @@ namespace VeldeVel
                 // right height.
                 if (!Player_SetInventorySize_Equipment.Sizing && Equipment.SizedFor == player
                     && rows == Equipment.Rows + Equipment.Extra) return;
+                // Without a resize under way the height may already include the extra rows, so the
+                // recorded vanilla height is the backpack size.
+                if (!Player_SetInventorySize_Equipment.Sizing && Equipment.Vanilla > 0) rows = Equipment.Vanilla;
                 int front = BetterArcheryCompat.QuiverRow;
                 int backpack = rows;
                 if (front > 0)
