@@ -296,6 +296,7 @@ namespace VeldeVel
                         _text = AccessTools.Property(desc.GetType(), "text");
 
                     string shown = _text?.GetValue(desc, null) as string;
+                    List<string> shownLabels = _lastLabels;
                     // Text that matches neither our own output nor the last external result was
                     // written by someone else after SetDesc. Formatting our own output again would
                     // wrap its tags twice.
@@ -318,15 +319,15 @@ namespace VeldeVel
                         try { _text.SetValue(desc, _extOut, null); }
                         catch { }
                         // The labels always follow whichever formatted text ends up shown.
-                        _lastLabels = _extLabels;
+                        shownLabels = _extLabels;
                     }
                     else if (shown == _extOut && _extLabels != null)
                     {
-                        _lastLabels = _extLabels;
+                        shownLabels = _extLabels;
                     }
 
-                    if (_lastLabels != null)
-                        StatIcons.Labels[desc.GetInstanceID()] = _lastLabels;
+                    if (shownLabels != null)
+                        StatIcons.Labels[desc.GetInstanceID()] = shownLabels;
 
                     List<string> labels;
                     StatIcons.Labels.TryGetValue(desc.GetInstanceID(), out labels);
