@@ -43,6 +43,7 @@ namespace VeldeVel
         static readonly Stopwatch Watch = Stopwatch.StartNew();
         private static long _last;
         private static int _frames;
+        private static float _windowStart;
         private static float _nextLog;
         private static float _started = -1f;
         private static float _worst;
@@ -83,6 +84,7 @@ namespace VeldeVel
         {
             // Counting goes on during the FPS test, so Bisect's closing Perf.Report averages over
             // the whole run.
+            if (_frames == 0) _windowStart = UnityEngine.Time.unscaledTime - UnityEngine.Time.unscaledDeltaTime;
             _frames++;
             float dt = UnityEngine.Time.unscaledDeltaTime * 1000f;
             if (dt > _worst) _worst = dt;
@@ -96,8 +98,8 @@ namespace VeldeVel
             // _nextLog starts at zero, so the first call logs at once, over a single frame.
             if (UnityEngine.Time.unscaledTime < _nextLog) return;
             _nextLog = UnityEngine.Time.unscaledTime + 5f;
-            // Assumes the window was five seconds: 300 frames give 60.
-            string fps = (_frames / 5f).ToString("0");
+            // Frames over the seconds since the window began: 300 frames in five seconds give 60.
+            string fps = (_frames / Mathf.Max(UnityEngine.Time.unscaledTime - _windowStart, 0.001f)).ToString("0");
             string worst = _worst.ToString("0.0");
             string worstMod = _worstMod.ToString("0.00");
             string elapsed = (UnityEngine.Time.unscaledTime - _started).ToString("0");
