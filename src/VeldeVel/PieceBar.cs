@@ -423,6 +423,15 @@ namespace VeldeVel
             }
         }
 
+        /// <summary>True when another face with a live model already stands on this slot.</summary>
+        private static bool SpotTaken(Face self, int slot)
+        {
+            Vector3 s = new Vector3(40f + 12f * slot, 6000f, 0f);
+            foreach (Face o in Faces.Values)
+                if (o != self && o.Model != null && o.Spot == s) return true;
+            return false;
+        }
+
         private static bool Make(Face f)
         {
             GameObject prefab = Game.instance != null ? Game.instance.m_playerPrefab : null;
@@ -451,8 +460,11 @@ namespace VeldeVel
             try
             {
                 // Spots are 12 apart on x across 64 slots, high above the world. For example, a
-                // _nextSpot of 65 gives slot 1 and x = 52.
-                f.Spot = new Vector3(40f + 12f * (_nextSpot++ % 64), 6000f, 0f);
+                // _nextSpot of 65 gives slot 1 and x = 52. A slot still held by a live face is
+                // skipped.
+                int slot = _nextSpot++ % 64;
+                for (int tries = 0; tries < 64 && SpotTaken(f, slot); tries++) slot = _nextSpot++ % 64;
+                f.Spot = new Vector3(40f + 12f * slot, 6000f, 0f);
                 // The flag is held only for this one Instantiate. The finally resets it even if
                 // instantiation throws, so later spawns are unaffected.
                 ZNetView.m_forceDisableInit = true;
