@@ -107,6 +107,7 @@ namespace VeldeVel
       , float gapAt = -1f, bool vertical = false) {
       if(!On) { Hide(); return; }
       if(_root == null || _root.parent != parent) {
+        if(_root != null) { UnityEngine.Object.Destroy(_root.gameObject); }
         // Anchored at the parent's pivot, with no size of its own.
         var host = new GameObject("RH_PotionBelt", typeof(RectTransform));
         host.transform.SetParent(parent, false);
