@@ -40,7 +40,7 @@ namespace VeldeVel
                 return;
             }
 
-            if (_text == null) _text = AccessTools.Property(q.GetType(), "text");
+            if (_text == null || !_text.DeclaringType.IsInstanceOfType(q)) _text = AccessTools.Property(q.GetType(), "text");
             string raw = q.enabled && q.gameObject.activeInHierarchy
                 ? (_text?.GetValue(q, null) as string ?? "").Trim() : "";
 
