@@ -54,6 +54,8 @@ namespace VeldeVel
                 || !Mathf.Approximately(fw, _fw) || !Mathf.Approximately(center, _center)
                 || !Mathf.Approximately(arc, _arc)
                 || style.Cap != _style.Cap || style.Rope != _style.Rope || style.Frame != _style.Frame
+                || style.Studs != _style.Studs || style.Inner != _style.Inner
+                || style.Accent != _style.Accent || style.Polished != _style.Polished
                 || style.Aged != _style.Aged || style.Weather != _style.Weather
                 || !Mathf.Approximately(TickMax, _tm) || !Mathf.Approximately(TickEvery, _te);
             _tm = TickMax; _te = TickEvery;
@@ -74,7 +76,7 @@ namespace VeldeVel
             // Triangles added later draw over earlier ones, so the order is rope, then weathering,
             // then studs, then caps.
             if (_style.Rope) AddRope(vh, half);
-            if (_style.Aged && _style.Weather.a <= 0f) AddWeathering(vh, half);
+            if (_style.Aged) AddWeathering(vh, half);
             if (_style.Studs) AddStuds(vh, half);
             // An arc of 359° or more counts as a closed ring, which has no ends for caps.
             if (_arc >= 359f || _style.Cap == CapShape.None) { s_gritUv = false; return; }
