@@ -97,6 +97,7 @@ namespace VeldeVel
 
         private float[] _rims;
         private float _rimsE;
+        private bool _rimsAged;
         private float[] _vialRims;
         private float _vialRimsE = -1f;
         /// <summary>This vital's own thickness scale (Health follows the ring config, Stamina/Eitr have their own).</summary>
@@ -205,8 +206,8 @@ namespace VeldeVel
                     // Frame width as a share of the whole frame arc: fw 3 with thickness 14 gives
                     // 3 / 20 = 0.15. Rims are rebuilt only when this share changes.
                     float f = fw / Mathf.Max(0.01f, thickness + fw * 2f);
-                    if (_rims == null || !Mathf.Approximately(f, _rimsE))
-                    { _rims = StylePreset.PolishedRims(f, P.Aged ? 1.12f : 1.60f); _rimsE = f; }
+                    if (_rims == null || !Mathf.Approximately(f, _rimsE) || _rimsAged != P.Aged)
+                    { _rims = StylePreset.PolishedRims(f, P.Aged ? 1.12f : 1.60f); _rimsE = f; _rimsAged = P.Aged; }
                     rims = _rims;
 
                     // Vial: its own, softer rims.
