@@ -179,9 +179,10 @@ namespace VeldeVel
             s = null;
             if (File.Exists(path))
             {
+                Texture2D tex = null;
                 try
                 {
-                    var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false)
+                    tex = new Texture2D(2, 2, TextureFormat.RGBA32, false)
                         { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
                     if (tex.LoadImage(File.ReadAllBytes(path)))
                         s = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height),
@@ -189,6 +190,7 @@ namespace VeldeVel
                     else VeldeVelPlugin.Log.LogWarning("VeldeVel textures: could not decode " + path);
                 }
                 catch (Exception e) { Quiet.Warn("VeldeVel textures: could not read " + path + ": " + e.Message); }
+                if (s == null && tex != null) UnityEngine.Object.Destroy(tex);
             }
             // With BuiltInArt off, only files in the folder count and everything else is null,
             // which leaves it to the caller's fallback.
