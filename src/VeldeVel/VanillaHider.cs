@@ -23,6 +23,13 @@ namespace VeldeVel
             if (spec != _cachedSpec)
             {
                 _cachedSpec = spec;
+                // Parts hidden under the old list are scaled back to one before the list is rebuilt.
+                if (_wasHiding)
+                    foreach (FieldInfo old in Fields)
+                    {
+                        Transform ot = GetTransform(old.GetValue(hud));
+                        if (ot != null) Tx.Scale(ot, Vector3.one);
+                    }
                 Fields.Clear();
                 foreach (string raw in spec.Split(','))
                 {
