@@ -281,6 +281,7 @@ namespace VeldeVel {
             if (bar == null || bar.Rt == null || bar.Rt.parent != shape.parent) {
                 Bar old = Make(shape.parent);
                 if (bar != null) {
+                    if (bar.Rt != null) UnityEngine.Object.Destroy(bar.Rt.gameObject);
                     for (int k = 0; k < 3; k++) {
                         old.Hid[k] = bar.Hid[k];
                         old.Groups[k] = bar.Groups[k];
