@@ -53,7 +53,7 @@ internal static partial class BackpackExtras
         // A new InventoryGui instance means new UI objects, so everything cached from the old one
         // is dropped.
         if (gui != _gui) { _gui = gui; _space0 = -1f; Plated.Clear(); CraftCleared.Clear(); _craftGroup = null; _tabsLooked = false;
-            foreach (Page p in Pages) { p.Root = null; p.Box = null; p.Moved = false; p.DlgLooked = false; } }
+            foreach (Page p in Pages) { p.Root = null; p.Box = null; p.Moved = false; p.Stretched = false; p.DlgLooked = false; } }
 
         t = Sub.Start();
         try { Tooltip(); } catch (Exception e) { Fail(e); }
@@ -1778,7 +1778,7 @@ internal static partial class BackpackExtras
         foreach (Transform ch in craft.GetComponentsInChildren<Transform>(true))
             if (ch != craft.transform && ch.name.StartsWith("RH_")) UnityEngine.Object.Destroy(ch.gameObject);
         Component tip = craft.GetComponent("UITooltip");
-        if (tip != null) UnityEngine.Object.Destroy(tip);
+        if (tip != null) UnityEngine.Object.DestroyImmediate(tip);
         var craftBtn = craft.GetComponent<Button>();
         // A fresh event drops the listeners copied from the source button, which would open its
         // page.
