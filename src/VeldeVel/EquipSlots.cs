@@ -305,10 +305,13 @@ namespace VeldeVel
         private static readonly bool[] GhostSearched = new bool[8];
 
         /// <summary>
-        /// A single retry time is shared by all slots, so one slot's miss also delays the others'
-        /// searches.
+        /// Retry time while the item database is still empty, shared by all slots.
         /// </summary>
         private static float _ghostTry;
+        /// <summary>
+        /// Each slot's own retry time after a search that found nothing.
+        /// </summary>
+        private static readonly float[] GhostRetry = new float[8];
         internal static Sprite Silhouette(int i)
         {
             if (i < 0 || i >= Ghosts.Length) return null;
@@ -316,7 +319,7 @@ namespace VeldeVel
             // The key ring has its own art; no item list is needed.
             if (i == 7) { GhostSearched[i] = true; return Ghosts[i] = KeyRingShape(); }
             // Retries later while the item database is not yet filled.
-            if (UnityEngine.Time.unscaledTime < _ghostTry) return null;
+            if (UnityEngine.Time.unscaledTime < _ghostTry || UnityEngine.Time.unscaledTime < GhostRetry[i]) return null;
             ObjectDB db = ObjectDB.instance;
             // An empty database means the game has not loaded items yet. The next attempt comes a
             // quarter second later.
@@ -347,7 +350,7 @@ namespace VeldeVel
                 if (bestName == null || string.CompareOrdinal(o.name, bestName) < 0) { bestName = o.name; best = s; }
             }
             // A miss is retried after a while, as the item list may still grow; hits are cached.
-            if (best == null) _ghostTry = UnityEngine.Time.unscaledTime + 10f;
+            if (best == null) GhostRetry[i] = UnityEngine.Time.unscaledTime + 10f;
             // The log line appears only on the first failed search of a slot, because
             // GhostSearched is set just below. Later retries stay quiet.
             if (best == null && !GhostSearched[i])
