@@ -1344,6 +1344,7 @@ namespace VeldeVel
             RectTransform grid = gui.m_playerGrid != null ? gui.m_playerGrid.m_gridRoot : null;
             Image best = null;
             float bestArea = -1f;
+            bool bestPick = false;
             foreach (Image i in cands)
             {
                 if (grid != null && i.transform.IsChildOf(grid)) continue;
@@ -1360,10 +1361,10 @@ namespace VeldeVel
                 // image win, so an outer frame loses to the panel itself.
                 float score = (pick ? 1000000f : 0f) - p.width * p.height * 0.001f;
                 Picks.Add(i.name + " sprite=" + (i.sprite != null ? i.sprite.name : "none") + " a=" + i.color.a.ToString("0.00") + " size=" + p.size + (pick ? "" : " (skipped)"));
-                if (score > bestArea) { bestArea = score; best = i; }
+                if (score > bestArea) { bestArea = score; best = i; bestPick = pick; }
             }
-            // No candidate reached a million, so none of them is taken as the panel.
-            if (bestArea < 1000000f) best = null;   // candidates exist, none of them the panel itself
+            // No usable candidate, so none of them is taken as the panel.
+            if (!bestPick) best = null;   // candidates exist, none of them the panel itself
             foreach (Image i in Faded.Keys)
             {
                 if (i != best) continue;
