@@ -169,7 +169,7 @@ namespace VeldeVel
             return bg;
         }
 
-        /// <summary>A spare or empty slot: its backing is hidden, and its ring too.</summary>
+        /// <summary>A spare or empty slot: its backing is hidden, and its ring, glow and timer too.</summary>
         static void HideSpareSlot(RectTransform slot)
         {
             var bg = SlotImage(slot);
@@ -181,6 +181,16 @@ namespace VeldeVel
             if (Rings.TryGetValue(slot.GetInstanceID(), out ring) && ring != null)
             {
                 Tx.Enabled(ring, false);
+            }
+            Image glow;
+            if (Glows.TryGetValue(slot.GetInstanceID(), out glow) && glow != null)
+            {
+                Tx.Enabled(glow, false);
+            }
+            DigitText digits;
+            if (Timers.TryGetValue(slot.GetInstanceID(), out digits) && digits != null)
+            {
+                Tx.Enabled(digits, false);
             }
         }
         static readonly Dictionary<int, DigitText> Timers = new Dictionary<int, DigitText>();
