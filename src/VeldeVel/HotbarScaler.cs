@@ -424,6 +424,8 @@ namespace VeldeVel
             public RectTransform Rt, Durability;
             public Vector2 DurSize;
             public bool DurDone;
+            public Vector2 DurMin, DurMax, DurPivot, DurDelta, DurPos;
+            public Vector3 DurScale;
             public float IconW;                  // this slot's icon width, read from its rect when the slot is dressed
             public bool Low;                     // a gear item in this slot is nearly worn out
             public Vector2 Home, Pos;
@@ -560,6 +562,12 @@ namespace VeldeVel
                 if (!d.DurDone)            // styling is once per slot; changing a pivot rewrites the rect
                 {
                     d.DurDone = true;
+                    d.DurMin = du.anchorMin;
+                    d.DurMax = du.anchorMax;
+                    d.DurPivot = du.pivot;
+                    d.DurDelta = du.sizeDelta;
+                    d.DurPos = du.anchoredPosition;
+                    d.DurScale = du.localScale;
                     du.anchorMin = du.anchorMax = new Vector2(0.5f, 0f);
                     du.pivot = new Vector2(0.5f, 0f);
                     du.sizeDelta = d.DurSize;
@@ -570,6 +578,15 @@ namespace VeldeVel
                 // 64-wide icon and a 32-wide bar give x scale 1.6, so the bar is 51.2 units long.
                 float len = VeldeVelPlugin.DurabilityLength.Value * iw / Mathf.Max(1f, d.DurSize.x);
                 Tx.Scale(du, new Vector3(len, VeldeVelPlugin.DurabilityHeight.Value, 1f));
+            }
+            else if (d.DurDone && d.Durability != null)
+            {
+                RectTransform du = d.Durability;
+                d.DurDone = false;
+                Tx.Anchors(du, d.DurMin, d.DurMax, d.DurPivot);
+                du.sizeDelta = d.DurDelta;
+                Tx.Anchored(du, d.DurPos);
+                Tx.Scale(du, d.DurScale);
             }
 
             // Hide the slot's background parts.
