@@ -310,6 +310,11 @@ namespace VeldeVel
             {
                 return _sprite;
             }
+            if (_sprite != null)
+            {
+                UnityEngine.Object.Destroy(_sprite.texture);
+                UnityEngine.Object.Destroy(_sprite);
+            }
             _spriteStyle = style;
             Color dark = new Color(0f, 0f, 0f, 0.6f);
             Color dim = new Color(1f, 0.9f, 0.74f, 0.26f);
