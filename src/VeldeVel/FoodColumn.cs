@@ -98,6 +98,7 @@ namespace VeldeVel
             // in changes.
             if (_root == null || _root.parent != parent)
             {
+                if (_root != null) UnityEngine.Object.Destroy(_root.gameObject);
                 GameObject go = new GameObject("RH_FoodBelt", typeof(RectTransform));
                 go.transform.SetParent(parent, false);
                 _root = (RectTransform)go.transform;

@@ -108,6 +108,7 @@ namespace VeldeVel
             // A changed parent means a fresh root and fresh squares; Slots is filled only here.
             if (_root == null || _root.parent != parent)
             {
+                if (_root != null) UnityEngine.Object.Destroy(_root.gameObject);
                 var root = new GameObject("RH_Quiver", typeof(RectTransform));
                 root.transform.SetParent(parent, false);
                 _root = (RectTransform)root.transform;
