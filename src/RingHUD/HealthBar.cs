@@ -16,6 +16,7 @@ namespace RingHUD
         private Trail _trailState;
         private float[] _rims;          // polished rim stack, cached per frame ratio
         private float _rimsE;
+        private bool _rimsAged;
         private NumberText.Cache _numCache;
         public const float PlateRadius = 30f;
         internal static HealthBar Live;
@@ -188,14 +189,15 @@ namespace RingHUD
             if (framed && !fSkin)
             {
                 float[] rims = null;
-                // Polished rims: cached across frames, rebuilt only when the frame ratio changes
+                // Polished rims: cached across frames, rebuilt only when the frame ratio or the aged look changes
                 if (spec.Polished)
                 {
                     float ratio = fw / Mathf.Max(0.01f, frameH);
-                    if (_rims == null || !Mathf.Approximately(ratio, _rimsE))
+                    if (_rims == null || !Mathf.Approximately(ratio, _rimsE) || _rimsAged != spec.Aged)
                     {
                         _rims = StylePreset.PolishedRims(ratio, spec.Aged ? 1.12f : 1.6f);
                         _rimsE = ratio;
+                        _rimsAged = spec.Aged;
                     }
                     rims = _rims;
                 }
