@@ -107,6 +107,7 @@ namespace RingHUD {
 			if (!digits) {
 				Tx.Enabled(_vanillaBiome, true);       // vanilla style puts it back
 				if (_biome != null) Tx.Enabled(_biome, false);
+				if (_biomePlate != null) Tx.Enabled(_biomePlate, false);
 				return;
 			}
 			if (_biome == null) {
@@ -242,7 +243,7 @@ namespace RingHUD {
 			if (!_rounded) return;
 			if (_clip != null) Tx.Enabled(_clip, !d);
 			if (_rootImage != null) {
-				Sprite s = d ? _origSprite : FoodLayout.SharedCircle();
+				Sprite s = d ? _origSprite : (Skin.Load("map_backdrop") ?? FoodLayout.SharedCircle());
 				if (_rootImage.sprite != s) {
 					_rootImage.sprite = s;
 					_rootImage.type = d ? _origType : Image.Type.Simple;
