@@ -42,7 +42,7 @@ namespace RingHUD
                 return;
             }
 
-            if (_text == null) _text = AccessTools.Property(q.GetType(), "text");
+            if (_text == null || !_text.DeclaringType.IsInstanceOfType(q)) _text = AccessTools.Property(q.GetType(), "text");
             // A disabled/detached row still holds its last quality — blank it out instead.
             string raw = !q.enabled || !q.gameObject.activeInHierarchy
                 ? ""
