@@ -36,12 +36,29 @@ namespace RingHUD
             return _fPlayer != null && _fWidth != null;
         }
 
+        // the chest's own backdrop alphas, scale and child places, given back
+        static void UndressContainer(RectTransform container)
+        {
+            foreach (var f in ContFaded)
+                if (f.Key != null && f.Key.color.a != f.Value) f.Key.color = new Color(f.Key.color.r, f.Key.color.g, f.Key.color.b, f.Value);
+            ContFaded.Clear();
+            if (_contScaled) { container.localScale = _contScale0; _contScaled = false; }
+            if (_contMoved == Vector3.zero) return;
+            for (int i = 0; i < container.childCount; i++)
+            {
+                Transform ch = container.GetChild(i);
+                if (!ch.name.StartsWith("RH_")) ch.localPosition -= _contMoved;
+            }
+            _contMoved = Vector3.zero;
+        }
+
         static void DressContainer(InventoryGui gui)
         {
             var container = AccessTools.Field(typeof(InventoryGui), "m_container")?.GetValue(gui) as RectTransform;
             if (!RingHUDPlugin.ChestPanel.Value || container == null || !container.gameObject.activeInHierarchy)
             {
                 if (_contPanel != null) Tx.Active(_contPanel.gameObject, false);
+                if (!RingHUDPlugin.ChestPanel.Value && container != null) UndressContainer(container);
                 return;
             }
             var grid = AccessTools.Field(typeof(InventoryGui), "m_containerGrid")?.GetValue(gui) as InventoryGrid;
@@ -129,6 +146,7 @@ namespace RingHUD
                         Transform ch = container.GetChild(i);
                         if (!ch.name.StartsWith("RH_")) ch.position += away;
                     }
+                    _contMoved += container.InverseTransformVector(away);
                     content = new Rect(content.x + away.x, content.y + away.y, content.width, content.height);
                 }
                 float taX = left, drX = right;
@@ -1085,6 +1103,9 @@ namespace RingHUD
             if (_top != null) Tx.Active(_top.gameObject, false);
             if (_bottom != null) Tx.Active(_bottom.gameObject, false);
             if (_stats != null) Tx.Active(_stats.gameObject, false);
+            CharSheet.Hide();
+            EquipSlots.Hide();
+            CharViewer.Hide();
         }
 
         // the crafting panel's largest plain backdrop, found once per window
@@ -1396,7 +1417,7 @@ namespace RingHUD
         static bool _contErr;
         static bool _contLogged;
         static bool _contScaled;
-        static Vector3 _contScale0;
+        static Vector3 _contScale0, _contMoved;
         static DigitText _armorText;
         static DigitText _weightText;
         static PropertyInfo _statProp;
