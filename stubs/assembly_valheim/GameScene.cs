@@ -224,7 +224,7 @@ public static partial class GameScene
         // As in the game's menu: the backpack top left of centre, a container under it, the crafting board to their right.
         inv.m_player = Rect("Player", root, 600f, 420f);
         inv.m_player.anchoredPosition = new Vector2(-300f, 250f);
-        inv.m_player.gameObject.AddComponent<Image>();
+        inv.m_player.gameObject.AddComponent<Image>().sprite = Blank("panel_bkg"); // the panel's art
         inv.m_playerGrid = Grid("PlayerGrid", inv.m_player);
         inv.m_playerName = Text("Name", inv.m_player); // the name and the armour and weight figures sit in the panel's top strip, above the grid
         inv.m_playerName.rectTransform.anchoredPosition = new Vector2(0f, 190f);
