@@ -199,9 +199,18 @@ public class HudStatusTests
             Assert.Equal(right - VeldeVelPlugin.CornerIconsGap.Value, knot.position.x, 1);
             Assert.Equal(y, fork.position.y, 1);
             Assert.Equal(y, knot.position.y, 1);
+
+            // Hidden again, then shown with moving off: the icons come back where they are.
+            VeldeVelPlugin.HideCornerIcons.Value = true;
+            Host.Run(1);
+            VeldeVelPlugin.MoveCornerIcons.Value = false;
+            VeldeVelPlugin.HideCornerIcons.Value = false;
+            Host.Run(1);
+            Assert.True(fork.gameObject.activeSelf);
         }
         finally
         {
+            VeldeVelPlugin.MoveCornerIcons.Value = true;
             VeldeVelPlugin.HideCornerIcons.Value = true;
             Host.Run(1);
         }

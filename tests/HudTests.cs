@@ -63,8 +63,22 @@ public class HudTests
             p.SetHealth(VeldeVelPlugin.LowHealthText.Value - 5f);
             Host.Run(1);
             Assert.Equal(VeldeVelPlugin.LowHealthTextColor.Value, number.color);
+
+            // Back from the vial to the bar, the bar's lagging trail shows again.
+            VeldeVelPlugin.HealthMode.Value = HealthDisplay.Bar;
+            Host.Run(1);
+            Assert.True(Mod.Find("HealthBar/Trail").GetComponent<Graphic>().enabled);
+            // A name taken off the hide list gives that game bar back.
+            VeldeVelPlugin.VanillaFieldsToHide.Value = "m_healthBarRoot,m_staminaBar2Root";
+            Host.Run(1);
+            Assert.Equal(Vector3.one, hud.m_eitrBarRoot.transform.localScale);
         }
-        finally { p.m_baseHP = 25f; p.SetHealth(25f); p.SetMaxStamina(50f, false); p.AddStamina(50f); Host.Run(1); }
+        finally
+        {
+            VeldeVelPlugin.HealthMode.Value = HealthDisplay.Vial;
+            VeldeVelPlugin.VanillaFieldsToHide.Value = (string)VeldeVelPlugin.VanillaFieldsToHide.DefaultValue;
+            p.m_baseHP = 25f; p.SetHealth(25f); p.SetMaxStamina(50f, false); p.AddStamina(50f); Host.Run(1);
+        }
     }
 
     [Fact]

@@ -228,6 +228,11 @@ public class InventoryTests
         Assert.Equal("20 / 25", lines[lines.IndexOf("Health") + 1]);
         Assert.Equal("6", lines[lines.IndexOf("Armor") + 1]);
         Assert.Equal("12 / 300", lines[lines.IndexOf("Weight") + 1]);
+        // With the panels no longer split, the sheet goes with them.
+        VeldeVel.VeldeVelPlugin.InventorySplit.Value = false;
+        Host.Run(10);
+        VeldeVel.VeldeVelPlugin.InventorySplit.Value = true;
+        Assert.DoesNotContain(InventoryGui.instance.GetComponentsInChildren<Transform>(), t => t.name == "RH_CharSheet");
         InventoryGui.instance.Hide();
         p.UnequipItem(mail);
         inv.RemoveItem(mail);

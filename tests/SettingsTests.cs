@@ -169,6 +169,7 @@ public class SettingsTests
         // LogPanelTree: the backpack's layout, the first time it opens.
         Assert.Contains("VeldeVel backpack panel layout (LogPanelTree):\n  grid width 8,", log);
         Assert.Contains("    PlayerGrid ", log);
+        Assert.DoesNotContain("background copied: none", log);
         // LogTiming: every 5 s the frame rate, the slowest frame (the 0.25 s frames) and the mod's parts.
         Assert.Matches(@"VeldeVel t=5s fps=\d+ slowestFrameMs=250\.0 modWorstMs=[\d.]+ ms/frame:.* ringsAndBar=[\d.]+", log);
     }
