@@ -116,7 +116,7 @@ namespace RingHUD
             public Image Back, Icon, DurBack, Dur;
             public DigitText Label;
             public Component[] Name;        // the empty-slot name (GuiText shadow pair)
-            public Component Tip;           // a copy of the game's InventoryElement tooltip, for the hover card (F-EQ2)
+            public Component Tip;           // a copy of the game's InventoryElement tooltip, for the hover card
             public ItemDrop.ItemData TipItem;
             public float TipAt;             // the copied text is rebuilt at most once a second, not every layout pass
             public bool TipEmpty;           // the stock "Empty slot" copy is already in the fields, so an empty slot does not rebuild it every pass
@@ -164,13 +164,13 @@ namespace RingHUD
                 Tx.Size(s.Rt, new Vector2(size, size));
                 ItemDrop.ItemData it = Equipment.InSlot(inv, i);
                 bool has = it != null;
-                GameTooltip(s, it, i);   // install the game's InventoryElement tooltip onto the chip (lazily, once) and keep it bound to the worn item (F-EQ2)
+                GameTooltip(s, it, i);   // install the game's InventoryElement tooltip onto the chip (lazily, once) and keep it bound to the worn item
                 Sprite spr = has ? it.GetIcon() : null;
                 if (s.Icon.sprite != spr) s.Icon.sprite = spr;
                 Tx.Enabled(s.Icon, spr != null);
                 Tx.Enabled(s.Label, false);
                 if (s.Name == null) s.Name = GameText.Shadowed(s.Rt, size * 0.22f, new Color(1f, 1f, 1f, 0.5f));
-                // Approximate body silhouette behind the empty slot, tinted with the configured silhouette colour so an empty slot stays identifiable (F-ES1).
+                // Approximate body silhouette behind the empty slot, tinted with the configured silhouette colour so an empty slot stays identifiable.
                 Sprite noIcon = !has && RingHUDPlugin.ArmourSilhouettes.Value ? Silhouette(i) : null;
                 if (s.Ghost.sprite != noIcon) s.Ghost.sprite = noIcon;
                 Tx.Enabled(s.Ghost, noIcon != null);
@@ -189,7 +189,7 @@ namespace RingHUD
                 ArmourDot(s, size, has ? Mathf.RoundToInt(it.GetArmor()) : 0);
                 if (showName && s.Name != null)
                     GameText.Place(s.Name, Vector2.zero, Equipment.Labels[i], size * 0.9f, size * 0.22f, new Color(1f, 1f, 1f, 0.5f));
-                // Durability bar (F-ES3): the game's own element, cloned from its grid slot. When that cannot be cloned, a plain bar is drawn instead.
+                // Durability bar: the game's own element, cloned from its grid slot. When that cannot be cloned, a plain bar is drawn instead.
                 bool usesDur = has && it.m_shared.m_useDurability;
                 if (GameBar(s, size, usesDur ? it : null))
                 {
@@ -215,7 +215,7 @@ namespace RingHUD
             }
         }
 
-        // The armour-value badge, top right of the chip, its centre near the corner (F-EQ1). The badge is currently switched off.
+        // The armour-value badge, top right of the chip, its centre near the corner. The badge is currently switched off.
         private static void ArmourDot(Slot s, float size, int armour)
         {
             bool show = false;
@@ -304,7 +304,7 @@ namespace RingHUD
             return true;
         }
 
-        // Copy the inventory grid's own InventoryElement tooltip component and its fields onto the chip, so hovering the worn item shows the game's card (F-EQ2).
+        // Copy the inventory grid's own InventoryElement tooltip component and its fields onto the chip, so hovering the worn item shows the game's card.
         // Lazy, once per chip; the item is refreshed every pass and the text rebuilt at most once a second. An empty slot shows its title and "Empty slot".
         private static void GameTooltip(Slot s, ItemDrop.ItemData it, int i)
         {
@@ -438,11 +438,11 @@ namespace RingHUD
             return img;
         }
 
-        // A hovered equipment slot: its item (null when empty) and the element's rect in screen space, for `HoverTips` (F-SC9).
+        // A hovered equipment slot: its item (null when empty) and the element's rect in screen space, for `HoverTips`.
         public static bool Hit(Vector2 screen, out ItemDrop.ItemData item, out Rect r)
             => Hit(screen, out item, out r, out _);
 
-        // As above, also the row the cursor is over (0 helmet, 1 cape, 2 chest, 3 legs, 4 trinket, 5 belt), so the context menu can wear the item (F-EQC1).
+        // As above, also the row the cursor is over (0 helmet, 1 cape, 2 chest, 3 legs, 4 trinket, 5 belt), so the context menu can wear the item.
         public static bool Hit(Vector2 screen, out ItemDrop.ItemData item, out Rect r, out int slot)
         {
             item = null;

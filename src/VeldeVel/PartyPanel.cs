@@ -9,7 +9,7 @@ using UnityEngine.UI;
 namespace VeldeVel
 {
     // =====================================================================
-    // The fellow players (F2).
+    // The fellow players.
     //
     // The data arrives by RPC.  OnParty only stores the latest line per
     // person; Gather does all the checking, so nothing here reads the game
