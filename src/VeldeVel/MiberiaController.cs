@@ -123,7 +123,7 @@ private RectTransform _root;
             _eitr = new Ring("Eitr", _root, shineDelay: 0.24f, thickScale: 0.9f, lowTextColor: VeldeVelPlugin.LowHealthTextColor.Value)
             { Frameless = true, NumberBonus = 1f, Electric = true, LowBelow = 25f, TextColor = new Color(0.78f, 0.52f, 1f, 1f) };
 
-            // This thickness is only the starting value; LateUpdate3 reapplies the setting every
+            // This thickness is only the starting value; UpdateRings reapplies the setting every
             // frame so changes show live.
             _stamina = new Ring("Stamina", _root, shineDelay: 0.12f, rounded: false, thickScale: VeldeVelPlugin.StaminaThickness.Value, lowTextColor: VeldeVelPlugin.LowHealthTextColor.Value)
             { VialBronze = true, NumberBonus = 5f, SoftShadow = true, TextColor = new Color(1f, 0.81f, 0.29f, 1f) };
@@ -177,7 +177,7 @@ private RectTransform _root;
             try
             {
                 if (Bisect.KeyHintsOff) KeyHintHider.Restore();
-                else LateUpdate2();
+                else ApplyKeyHints();
             }
             catch (Exception e) { Fail(0, "key hints", e); }
 
@@ -187,7 +187,7 @@ private RectTransform _root;
                 // Disabling the canvas here also pauses the tooltip step further down, which
                 // checks the canvas.
                 if (Bisect.RingsOff) Tx.Enabled(_canvas, false);
-                else LateUpdate3();
+                else UpdateRings();
             }
             catch (Exception e) { Fail(1, "rings", e); }
 
@@ -245,7 +245,7 @@ private RectTransform _root;
             if (VeldeVelPlugin.DebugTiming.Value || Bisect.On) Perf.Frame();
         }
 
-        private void LateUpdate3()
+        private void UpdateRings()
         {
             Player p = Player.m_localPlayer;
             Hud hud = Hud.instance;
@@ -407,7 +407,7 @@ private RectTransform _root;
             if (!hide && c.transform.localScale != Vector3.one) c.transform.localScale = Vector3.one;
         }
 
-        private void LateUpdate2()
+        private void ApplyKeyHints()
         {
             KeyHintHider.Apply();
         }
