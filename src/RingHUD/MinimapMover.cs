@@ -251,7 +251,6 @@ namespace RingHUD {
 				}
 			}
 			if (_rimGo != null) Tx.Active(_rimGo, !d);
-			if (!d && _windImage != null) Tx.Enabled(_windImage, true);
 		}
 
 		static void RoundMap(RectTransform root) {

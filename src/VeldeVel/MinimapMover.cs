@@ -418,11 +418,6 @@ namespace VeldeVel
             {
                 Tx.Active(_rimGo, !d);
             }
-            // Apply disables the arrow while extras are off, so it is switched back on here.
-            if (!d && _windImage != null)
-            {
-                Tx.Enabled(_windImage, true);
-            }
         }
 
         private static void RoundMap(RectTransform root)
@@ -635,6 +630,7 @@ namespace VeldeVel
 
             if (!Bisect.MapExtrasOff)
             {
+                // The arrow is switched off below while extras are off, and back on here.
                 if (_windImage != null)
                 {
                     Tx.Enabled(_windImage, true);
