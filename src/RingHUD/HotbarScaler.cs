@@ -257,7 +257,6 @@ namespace RingHUD
             {
                 low = new bool[16];
                 LowFlags[id] = low;
-                NextLowScan[id] = 0f;
             }
             if (!NextLowScan.TryGetValue(id, out float due) || Time.unscaledTime >= due)
             {

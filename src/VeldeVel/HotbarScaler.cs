@@ -306,7 +306,6 @@ namespace VeldeVel
             {
                 low = new bool[16];
                 LowFlags[id] = low;
-                NextLowScan[id] = 0f;           // force a rescan for the new bar
             }
             NextLowScan.TryGetValue(id, out float nextLowScan);
             if (Time.unscaledTime >= nextLowScan)
