@@ -423,12 +423,11 @@ namespace VeldeVel
             }
         }
 
-        /// <summary>True when another face with a live model already stands on this slot.</summary>
-        private static bool SpotTaken(Face self, int slot)
+        /// <summary>True when another face with a live model already stands on this spot.</summary>
+        private static bool SpotTaken(Face self, Vector3 spot)
         {
-            Vector3 s = new Vector3(40f + 12f * slot, 6000f, 0f);
             foreach (Face o in Faces.Values)
-                if (o != self && o.Model != null && o.Spot == s) return true;
+                if (o != self && o.Model != null && o.Spot == spot) return true;
             return false;
         }
 
@@ -462,9 +461,9 @@ namespace VeldeVel
                 // Spots are 12 apart on x across 64 slots, high above the world. For example, a
                 // _nextSpot of 65 gives slot 1 and x = 52. A slot still held by a live face is
                 // skipped.
-                int slot = _nextSpot++ % 64;
-                for (int tries = 0; tries < 64 && SpotTaken(f, slot); tries++) slot = _nextSpot++ % 64;
-                f.Spot = new Vector3(40f + 12f * slot, 6000f, 0f);
+                int tries = 0;
+                do f.Spot = new Vector3(40f + 12f * (_nextSpot++ % 64), 6000f, 0f);
+                while (++tries < 64 && SpotTaken(f, f.Spot));
                 // The flag is held only for this one Instantiate. The finally resets it even if
                 // instantiation throws, so later spawns are unaffected.
                 ZNetView.m_forceDisableInit = true;
